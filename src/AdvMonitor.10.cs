@@ -7,24 +7,16 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Management;
 using IDComponent.Utility;
-using IDComponent.Logs;
-using IDComponent.Memory;
-using IDComponent.Encryption;
 using ExchDBBkp;
 using IDComponent.TCP;
-using IDComponent.IPC.Client;
 using IDComponent.AppResource;
 using SqlwrapperLib;
 using SqlwrapperLib.DBOperations;
-using VmwareBackup.VMOperations;
-using VmwareBackup.LogHelper;
 using hypervbkplib.HypervOperations;
-using hypervbkplib.LogHelper;
 using office365lib;
 using System.Resources;
 using System.Runtime.InteropServices;
 using Newtonsoft.Json;
-using IDComponent.Vault;
 
 namespace BrimeRel
 {

@@ -10,15 +10,10 @@ using System.Diagnostics;
 using System.Linq;
 using System.IO;
 using System.Threading;
-using BrimeRel.Log;
-using BrimeRel.CheckSum;
-using BrimeRel.RestoreHelper;
-using BrimeRel.CopyFile;
 using System.Reflection;
 using System.Text;
 using IDComponent.TCP;
 using Newtonsoft.Json;
-using BrimeRel.AdvSync;
 
 namespace BrimeRel {
     partial class AdvMonitor {
@@ -351,7 +346,7 @@ namespace BrimeRel {
                         // the count can throw; the empty catch then skips deletion for this
                         // mailbox.
                         if (boolIsIncrcount) {
-                            IDComponent.Utility.Util.DeleteBackupsetfolder(backuppath + "\\" + sDomainName + "\\" + sMailboxDir + "\\");
+                            DeleteBackupsetfolder(backuppath + "\\" + sDomainName + "\\" + sMailboxDir + "\\");
                         }
                     }
                     catch {
@@ -552,7 +547,7 @@ namespace BrimeRel {
                     string estimatedTime = String.Format("{0:00}:{1:00}:{2:00}", ts2.Hours, ts2.Minutes, ts2.Seconds);
                     // The totpers, telapse, tleft, completedfiles and remainingfiles attributes
                     // make up the progress item sent to the listener and written to the UI file.
-                    networkMessage = "<item desc=\"" + "Office365 backup" + "\" fname=\"" + "NoName" + "\" totpers=\"" + totalPercentValue + "\" telapse=\"" + elapsedTime + "\" tleft=\"" + estimatedTime + "\"completedfiles=\"" + Convert.ToString(backedupMailBoxes) + "\" remainingfiles=\"" + Convert.ToString(totalMailBoxes) + "\"/>";
+                    networkMessage = "<item desc=\"" + "Office365 backup" + "\" fname=\"" + "NoName" + "\" totpers=\"" + totalPercentValue + "\" telapse=\"" + elapsedTime + "\" tleft=\"" + estimatedTime + "\" completedfiles=\"" + Convert.ToString(backedupMailBoxes) + "\" remainingfiles=\"" + Convert.ToString(totalMailBoxes) + "\"/>";
                     TCPIP.Instance.SendMessage(new ProgressResponse("", ((int)progressType).ToString() + "::" + networkMessage, ptType, appUserName));
                     System.IO.File.WriteAllText(strLocalPath + IBCOMMON + @"\Office365Progress_ui.txt", networkMessage);
                 }

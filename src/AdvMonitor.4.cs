@@ -1,7 +1,6 @@
 namespace BrimeRel
 {
     using IDComponent.BackupRestore;
-    using IDComponent.MachineManagement;
     using IDComponent.Utility;
     using System;
     using System.Collections;
@@ -639,7 +638,7 @@ namespace BrimeRel
                 {
                     objUtil.Write_SystemBkpRestrTrace("AdvMonitor:Full backup:Deleting IDACL folder:" + sIDACLUploadFolder, Util.Operation.Backup);
 
-                    Util.ForceDeleteDirectory(sIDACLUploadFolder);
+                    ForceDeleteDirectory(sIDACLUploadFolder);
 
                     if (!(Directory.Exists(sIDACLUploadFolder)))
                     {

@@ -83,7 +83,7 @@ namespace BrimeRel
                 }
 
                 embpath = embpath + "EMB";
-                Util.ForceDeleteDirectory(embpath);
+                ForceDeleteDirectory(embpath);
 
                 if (Directory.Exists(embpath))
                 {

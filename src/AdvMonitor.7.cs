@@ -6,31 +6,16 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
-using BriveDor;
 using BriveDor.DiskImageBackup;
-using BriveDor.ExchangeBackup;
-using BriveDor.MSSQLBackup;
-using BriveDor.Office365;
-using BriveDor.Sqlbase;
-using BriveDor.Sqlwrapper;
 using IDComponent;
 using IDComponent.AppResource;
-using IDComponent.Interface;
 using IDComponent.Localization;
 using IDComponent.TCP;
 using IDComponent.Utility;
-using BriveDor.HypervBackup;
-using BriveDor.VmwareBackup;
 using System.Net.Http;
-using IDPrem.Admin;
-using IDComponent.Utility.SmtpErrorCodes;
 using System.Runtime.Serialization.Json;
 using System.Data.Common;
-using IDComponent.Entity.RequestV2;
-using IDComponent.Entity;
 using static IDComponent.TCP.CancelOperationsManager;
-using IDFramework.Configurations;
-using IDComponent.CommonV2.JSON.Response;
 using System.Net.NetworkInformation;
 using System.ServiceProcess;
 using Microsoft.Win32;
@@ -38,7 +23,6 @@ using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Management;
 using Microsoft.VisualBasic;
-using BriveDor.Cryptography;
 namespace BrimeRel
 {
 	internal partial class AdvMonitor
@@ -222,11 +206,11 @@ namespace BrimeRel
                     {
                         if (Directory.Exists(sDestinationPath + IDComponent.AppResource.ResourceDictionary.Resources.GetResource("IBIDDISKIMAGEDATA")))
                         {
-                            Util.ForceDeleteDirectory(sDestinationPath + IDComponent.AppResource.ResourceDictionary.Resources.GetResource("IBIDDISKIMAGEDATA"));
+                            ForceDeleteDirectory(sDestinationPath + IDComponent.AppResource.ResourceDictionary.Resources.GetResource("IBIDDISKIMAGEDATA"));
                         }
                         if (Directory.Exists(sDestinationPath + IDComponent.AppResource.ResourceDictionary.Resources.GetResource("IBIDSYSTEMIMAGEDATA")))
                         {
-                            Util.ForceDeleteDirectory(sDestinationPath + IDComponent.AppResource.ResourceDictionary.Resources.GetResource("IBIDSYSTEMIMAGEDATA"));
+                            ForceDeleteDirectory(sDestinationPath + IDComponent.AppResource.ResourceDictionary.Resources.GetResource("IBIDSYSTEMIMAGEDATA"));
                         }
                     }
                     catch (Exception ex)

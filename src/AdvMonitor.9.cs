@@ -119,7 +119,7 @@ namespace BrimeRel
                         // The whole VM backup folder is removed so the next run starts a fresh
                         // set.
                         objUtil.Write_Trace("Failure BackupStatus deleting vmfolder" + item);
-                        this.DeleteBackupsetfolder(item);
+                        DeleteBackupsetfolder(item);
                         flag = false;
                     }
                 }
@@ -488,7 +488,7 @@ namespace BrimeRel
                         // the reason to sysbkperrorfile.txt.
                         if (!String.IsNullOrEmpty(sdestPath))
                         {
-                            Util.DeleteBackupsetfolder(sdestPath);
+                            DeleteBackupsetfolder(sdestPath);
                             if (System.IO.Directory.Exists(sdestPath))
                             {
                                 objUtil.WriteFile(strLocalPath + this.IBCOMMON + @"\", "sysdestpathdel.txt", "sysdestpathdel" + sdestPath, System.Text.Encoding.Unicode);

@@ -38,6 +38,7 @@ namespace BrimeRel
         string ELMERAIDRIVE = string.Empty;
         string IBWINIDRIVEINI = string.Empty;
         string IBWINSERVERINI = string.Empty;
+        string IBACKUPIDRIVE = string.Empty;
         string strSessionFile = string.Empty;
         public Dictionary<string, DiskInfo> InternalDiskInfo = new Dictionary<string, DiskInfo>();
 
@@ -121,6 +122,7 @@ namespace BrimeRel
             this.ELMERAIDRIVE = AppResource.ResourceDictionary.Resources.GetResource("ELMERAIDRIVE");
             this.IBWINIDRIVEINI = AppResource.ResourceDictionary.Resources.GetResource("IBWINIDRIVEINI");
             this.IBWINSERVERINI = AppResource.ResourceDictionary.Resources.GetResource("IBWINSERVERINI");
+            this.IBACKUPIDRIVE = AppResource.ResourceDictionary.Resources.GetResource("IBACKUPIDRIVE");
 
             objUtil = new Util(strLocalPath, APPPATH);
         }

@@ -80,7 +80,7 @@ namespace BrimeRel
                     EmbFolder = IBCommonPath + sCurrentUser + "\\EMB";
                     if (Directory.Exists(EmbFolder + "\\"))
                     {
-                        Util.ForceDeleteDirectory(EmbFolder + "\\");
+                        ForceDeleteDirectory(EmbFolder + "\\");
 
                         objUtil.Write_Trace("[TRACE ADDED][AdvMonitor.StartSystemBackup()] Deleting EMB Folder");
 
@@ -401,7 +401,7 @@ namespace BrimeRel
                 // later in this run remain.
                 if (Directory.Exists(EmbFolder + "\\"))
                 {
-                    Util.ForceDeleteDirectory(EmbFolder + "\\");
+                    ForceDeleteDirectory(EmbFolder + "\\");
                 }
                 string DBOperationFilePath = IDComponent.BackupRestore.EntireMachineBackup.Instance.EnumerationFolderPath + "DBOperation.txt";
                 if (File.Exists(DBOperationFilePath))
@@ -480,7 +480,7 @@ namespace BrimeRel
 
                                 if (Directory.Exists(embFolder))
                                 {
-                                    Util.ForceDeleteDirectory(embFolder);
+                                    ForceDeleteDirectory(embFolder);
 
                                 }
                                 Util.CreateDirStructure(embFolder);

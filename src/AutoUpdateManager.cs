@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using IDComponent.Utility;
-using IDComponent.Memory;
-using IDComponent.Encryption;
 using IDComponent.Connect;
 using BrimeRel.RemoteManage;
 using System.Net;
