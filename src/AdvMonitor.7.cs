@@ -15,7 +15,6 @@ using IDComponent.Utility;
 using System.Net.Http;
 using System.Runtime.Serialization.Json;
 using System.Data.Common;
-using static IDComponent.TCP.CancelOperationsManager;
 using System.Net.NetworkInformation;
 using System.ServiceProcess;
 using Microsoft.Win32;
@@ -773,6 +772,11 @@ namespace BrimeRel
 					if (rule.AccessControlType == System.Security.AccessControl.AccessControlType.Deny)
 						return false;
 				}
+				return true;
+			}
+			catch (PlatformNotSupportedException)
+			{
+				// No ACLs on this platform (Mono): the read-only flag is the whole check.
 				return true;
 			}
 			catch
