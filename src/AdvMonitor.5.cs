@@ -380,7 +380,7 @@ namespace BrimeRel
 
                 objUtil.Write_Trace("LaunchUSNProcess Parameters -  " + sExePathAndName + " cmdLine: " + cmdLine + " termfile: " + termfile + " strAdmStatus: " + strAdmStatus);
 
-                ProcessStartInfo startInfo = new(sExePathAndName, cmdLine);
+                ProcessStartInfo startInfo = new(sExePathAndName.Trim('"'), System.Text.RegularExpressions.Regex.Replace(cmdLine, @"\\+""", "\""));
                 startInfo.UseShellExecute = false;
                 startInfo.ErrorDialog = false;
                 startInfo.CreateNoWindow = true;
@@ -460,7 +460,7 @@ namespace BrimeRel
                 // an earlier run is ended before the new one starts.
                 Util.IsExeRunning(sProcessName, true);
 
-                ProcessStartInfo startInfo = new(sExePathAndName, cmdLine);
+                ProcessStartInfo startInfo = new(sExePathAndName.Trim('"'), System.Text.RegularExpressions.Regex.Replace(cmdLine, @"\\+""", "\""));
 
                 startInfo.UseShellExecute = false;
                 startInfo.ErrorDialog = false;

@@ -183,7 +183,7 @@ namespace BrimeRel
                 sPureExeName = sPureExeName.Replace("\"", "");
                 objUtil.Write_Trace("LaunchSystemBkpProcess Parameters -  " + sExePathAndName + " cmdline: " + cmdline + " termfile: " + termfile + " strAdmStatus: " + strAdmStatus);
                 IDComponent.Utility.Util.IsExeRunning(sPureExeName, true);
-                ProcessStartInfo psInfo = new ProcessStartInfo(sExePathAndName, cmdline);
+                ProcessStartInfo psInfo = new ProcessStartInfo(sExePathAndName.Trim('"'), cmdline);
                 psInfo.UseShellExecute = false;
                 psInfo.ErrorDialog = false;
                 psInfo.CreateNoWindow = true;
