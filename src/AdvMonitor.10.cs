@@ -388,7 +388,7 @@ namespace BrimeRel
                                 //Get the Currently selected ExchangeProfile..
                                 if (arrAllValues.Length >= 5)
                                 {
-                                    strCurProfile = arrAllValues[4];
+                                    strCurProfile = arrAllValues[4].TrimEnd('\r', '\n');
                                 }
 
                                 //Start A New Backup Process
@@ -415,7 +415,7 @@ namespace BrimeRel
                             //Get the Currently selected Profile..
                             if (arrAllValues.Length >= 5)
                             {
-                                strCurProfile = arrAllValues[4];
+                                strCurProfile = arrAllValues[4].TrimEnd('\r', '\n');
                             }
 
                             //Start A New Backup Process
@@ -436,7 +436,7 @@ namespace BrimeRel
                             //Get the Currently selected Profile..
                             if (arrAllValues.Length >= 5)
                             {
-                                strCurProfile = arrAllValues[4];
+                                strCurProfile = arrAllValues[4].TrimEnd('\r', '\n');
                             }
 
                             //Start A New Backup Process
@@ -457,7 +457,7 @@ namespace BrimeRel
                             //Get the Currently selected Profile..
                             if (arrAllValues.Length >= 5)
                             {
-                                strCurProfile = arrAllValues[4];
+                                strCurProfile = arrAllValues[4].TrimEnd('\r', '\n');
                             }
 
                             // For Hyper-V, the first line may hold user and password separated by
@@ -489,7 +489,7 @@ namespace BrimeRel
                             //Get the Currently selected Profile..
                             if (arrAllValues.Length >= 5)
                             {
-                                strCurProfile = arrAllValues[4];
+                                strCurProfile = arrAllValues[4].TrimEnd('\r', '\n');
                             }
 
                             //Start A New Backup Process
@@ -510,7 +510,7 @@ namespace BrimeRel
                             //Get the Currently selected Profile..
                             if (arrAllValues.Length >= 5)
                             {
-                                strCurProfile = arrAllValues[4];
+                                strCurProfile = arrAllValues[4].TrimEnd('\r', '\n');
                             }
 
                             //System Backup Process A New Backup Process
@@ -537,7 +537,7 @@ namespace BrimeRel
                             //Get the Currently selected Profile..
                             if (arrAllValues.Length >= 5)
                             {
-                                strCurProfile = arrAllValues[4];
+                                strCurProfile = arrAllValues[4].TrimEnd('\r', '\n');
                             }
 
                             //Office 365 Backup Process A New Backup Process

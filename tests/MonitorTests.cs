@@ -15,7 +15,7 @@ namespace BrimeRel.Tests
             using (TestEnv env = new TestEnv())
             {
                 env.Request("user", "-", "term.txt", "NoSuchType");
-                Process agent = Process.Start(new ProcessStartInfo("mono", "\"" + env.ExeFolder + "BrimeRel.exe\" \"" + env.Data + "\"") { UseShellExecute = false });
+                Process agent = Process.Start(new ProcessStartInfo("mono", "\"" + AppDomain.CurrentDomain.BaseDirectory + "/BrimeRel.exe\" \"" + env.Data + "\"") { UseShellExecute = false });
                 try
                 {
                     Stopwatch sw = Stopwatch.StartNew();
@@ -32,13 +32,13 @@ namespace BrimeRel.Tests
         }
 
         [Theory]
-        [InlineData(new[] { "user", "-", "term.txt", "NoSuchType" })]
-        [InlineData(new[] { "only one line" })]
-        public void UnknownOrShortRequestStartsNothingAndIsDeleted(string[] lines)
+        [InlineData("user\n-\nterm.txt\nNoSuchType")]
+        [InlineData("only one line")]
+        public void UnknownOrShortRequestStartsNothingAndIsDeleted(string request)
         {
             using (TestEnv env = new TestEnv())
             {
-                env.Request(lines);
+                env.Request(request.Split('\n'));
                 env.Dispatch(env.Monitor());
                 Assert.False(env.RequestPending);
                 Assert.Null(env.Status);

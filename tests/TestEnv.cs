@@ -52,7 +52,7 @@ namespace BrimeRel.Tests
 
         /// <summary>Writes the request file as the desktop app does (one line each).</summary>
         public void Request(params string[] lines) =>
-            File.WriteAllText(Common + ResourceDictionary.Resources.GetResource("admadv"), string.Join("\r\n", lines) + "\r\n", Encoding.Unicode);
+            File.WriteAllText(Common + ResourceDictionary.Resources.GetResource("admadv"), string.Join("\n", lines) + "\n", Encoding.Unicode);
 
         public bool RequestPending => File.Exists(Common + ResourceDictionary.Resources.GetResource("admadv"));
 

@@ -1,4 +1,4 @@
-namespace IDComponent
+namespace IDComponent.Utility
 {
     /// <summary>A mapped network share stored by the desktop app (a row of the map details file).</summary>
     public class MapDetails
@@ -16,7 +16,10 @@ namespace IDComponent
         public string UserName { get; set; }
         public string Password { get; set; }
     }
+}
 
+namespace IDComponent
+{
     /// <summary>Fixed values of the agent.</summary>
     public partial class Constants
     {

@@ -5,8 +5,8 @@ using System.IO;
 namespace IDComponent.AppResource
 {
     /// <summary>
-    /// The agent's named resources (file and folder names), read once from Data/Resources.txt
-    /// beside the assembly as key=value lines.
+    /// The agent's named resources (file and folder names), read once from Data/Resources.txt in the program folder
+    /// as key=value lines.
     /// </summary>
     public class ResourceDictionary
     {
@@ -16,7 +16,7 @@ namespace IDComponent.AppResource
 
         internal ResourceDictionary(string fileName)
         {
-            string file = Path.Combine(Path.GetDirectoryName(typeof(ResourceDictionary).Assembly.Location), "Data", fileName);
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", fileName);
             foreach (string line in File.ReadAllLines(file))
             {
                 int eq = line.IndexOf('=');

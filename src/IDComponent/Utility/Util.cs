@@ -46,7 +46,7 @@ namespace IDComponent.Utility
         {
             lock (fileLock)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                Directory.CreateDirectory(path.Substring(0, path.LastIndexOfAny(new[] { '\\', '/' })));
                 File.AppendAllText(path, line + Environment.NewLine);
             }
         }
@@ -122,7 +122,7 @@ namespace IDComponent.Utility
         }
 
         /// <summary>Reads the file as UTF-8 (or as its byte-order mark says); a missing or locked file gives an empty string.</summary>
-        public void ReadUTF8file(string folder, string file, ref string content, long maxLength)
+        public void ReadUTF8file(string folder, string file, ref string content, long maxLength = -1)
         {
             content = string.Empty;
             try
@@ -233,11 +233,16 @@ namespace IDComponent.Utility
         #endregion
 
         #region Ini profiles
+        private static string IniPath(string folder, string iniFile)
+        {
+            return folder.TrimEnd('\\', '/') + "\\" + iniFile.TrimStart('\\', '/');
+        }
+
         /// <summary>Reads key from [section] of the ini file in folder; value is empty when absent.</summary>
         public void ReadUserProfile(string folder, string iniFile, string section, string key, ref string value)
         {
             value = string.Empty;
-            string path = folder + iniFile;
+            string path = IniPath(folder, iniFile);
             if (!File.Exists(path))
                 return;
             string current = null;
@@ -259,7 +264,7 @@ namespace IDComponent.Utility
         {
             lock (fileLock)
             {
-                string path = folder + iniFile;
+                string path = IniPath(folder, iniFile);
                 Directory.CreateDirectory(folder);
                 List<string> lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
                 int start = lines.FindIndex(l => string.Equals(l.Trim(), "[" + section + "]", StringComparison.OrdinalIgnoreCase));
@@ -363,6 +368,8 @@ namespace IDComponent.Utility
             {
                 output = ex.Message;
             }
+            if (!string.IsNullOrEmpty(password))
+                output = output.Replace(password, "****");
             Write_Trace("Util.CheckNetUseCommand: net use " + uncPath + " as " + userName + " failed: " + output);
             errors.AddRange(output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
             return false;
