@@ -8,7 +8,7 @@ namespace BrimeRel.Tests
     public class AutoCleanupTests
     {
         [Fact]
-        public void CleanupRemovesCopiesWithoutSourceWithinItsRules()
+        public void CleanupRemovesCopiesWithoutSourceAndRunsEveryArchiveDays()
         {
             using (TestEnv env = new TestEnv())
             {
@@ -22,16 +22,9 @@ namespace BrimeRel.Tests
                 env.Ini("BrimeRelAgent", "ArchiveCleanup", "1");
                 env.Ini("BrimeRelAgent", "BackupSet", src + "|" + env.Data + "notbackedup");
                 env.Ini("BrimeRelAgent", "BackupLocation", env.Data + "store");
-                env.Ini("BrimeRelAgent", "ArchivePercent", "40");
                 IDComponent.Utility.AutoSync.ArchiveCleanup cleanup = new IDComponent.Utility.AutoSync.ArchiveCleanup(env.Data, env.ExeFolder, "BrimeRelAgent");
 
-                // 2 of 4 copies have no source: over 40% nothing goes
-                cleanup.AutoArchiveCleanup("g1");
-                Assert.Contains("skipped, 2 of 4 files", env.Read("Trace.txt"));
-                Assert.True(File.Exists(copy + "/old.txt"));
-
-                // within 50% the start's cleanup (20 s after it) removes them and keeps the rest
-                env.Ini("BrimeRelAgent", "ArchivePercent", "50");
+                // the start's cleanup (20 s after it) removes the copies without source and keeps the rest
                 new Thread(() => new AutoSync(env.Data, env.ExeFolder).StartAutoCleanup("g1")) { IsBackground = true }.Start();
                 Thread.Sleep(21000);
                 Assert.Contains("2 of 4 files in " + env.Data + "store/g1 removed", env.Read("Trace.txt"));

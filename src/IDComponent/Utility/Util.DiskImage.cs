@@ -56,12 +56,7 @@ namespace IDComponent.Utility
         /// <summary>Bytes with two decimals in the largest unit: "1.50 GB".</summary>
         public static string FormatSizeDiskImg2Digit(long bytes)
         {
-            string[] units = { "bytes", "KB", "MB", "GB", "TB" };
-            int i = 0;
-            double n = bytes;
-            for (; n >= 1024 && i < units.Length - 1; i++)
-                n /= 1024;
-            return n.ToString("0.00") + " " + units[i];
+            return FormatBytes(bytes, "0.00");
         }
 
         /// <summary>The file's text from line nFromLine on (shared read, so a writer may hold it); bDelete removes it after.</summary>

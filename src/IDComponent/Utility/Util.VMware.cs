@@ -64,12 +64,7 @@ namespace IDComponent.Utility
         /// <summary>Bytes as "1.5 GB" in the current culture.</summary>
         public static string FormatSizeWithCulture(long bytes)
         {
-            string[] units = { "bytes", "KB", "MB", "GB", "TB" };
-            int i = 0;
-            double n = bytes;
-            for (; n >= 1024 && i < units.Length - 1; i++)
-                n /= 1024;
-            return n.ToString("0.##", CultureInfo.CurrentCulture) + " " + units[i];
+            return FormatBytes(bytes, "0.##");
         }
 
         /// <summary>A one-way token of a password for traces: equal passwords give equal tokens, the password is not shown.</summary>

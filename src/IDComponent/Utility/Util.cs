@@ -447,6 +447,17 @@ namespace IDComponent.Utility
             return (Assembly.GetEntryAssembly() ?? typeof(Util).Assembly).GetName().Version.ToString();
         }
 
+        /// <summary>Bytes in the largest unit that keeps the number at or above 1 ("1.5 GB" with "0.##").</summary>
+        private static string FormatBytes(long bytes, string format)
+        {
+            string[] units = { "bytes", "KB", "MB", "GB", "TB" };
+            int i = 0;
+            double n = bytes;
+            for (; n >= 1024 && i < units.Length - 1; i++)
+                n /= 1024;
+            return n.ToString(format, System.Globalization.CultureInfo.CurrentCulture) + " " + units[i];
+        }
+
         public static object ReadFromRegistry(string hive, string key, string valueName)
         {
             try { return Registry.GetValue(hive + "\\" + key, valueName, null); }

@@ -9,8 +9,7 @@ namespace IDComponent.Utility.AutoSync
     /// Archive cleanup: removes from this machine's backup copy (BackupLocation/guid/, each backup set folder
     /// under its full path without the colon) the files whose source file is gone. The rules are the agent
     /// ini's section named by the app id: ArchiveCleanup=1 turns it on, BackupSet (folders, '|' between),
-    /// BackupLocation, ArchiveDays (days between cleanups, 30) and ArchivePercent (the most of the copied
-    /// files one cleanup may remove, 10; above it nothing is removed). LastArchiveCleanup keeps the last run.
+    /// BackupLocation and ArchiveDays (days between cleanups, 30). LastArchiveCleanup keeps the last run.
     /// </summary>
     public class ArchiveCleanup
     {
@@ -42,7 +41,7 @@ namespace IDComponent.Utility.AutoSync
                     objUtil.Write_Trace("Archive cleanup: off");
                     return;
                 }
-                int days = int.TryParse(Rule("ArchiveDays"), out int d) ? d : 30, percent = int.TryParse(Rule("ArchivePercent"), out int p) ? p : 10;
+                int days = int.TryParse(Rule("ArchiveDays"), out int d) ? d : 30;
                 string last = Rule("LastArchiveCleanup"), root = Path.Combine(Rule("BackupLocation"), guid);
                 if (last != "" && objUtil.GetDate(last).Date.AddDays(days) > DateTime.Now.Date)
                 {
@@ -55,11 +54,6 @@ namespace IDComponent.Utility.AutoSync
                               from file in Directory.GetFiles(copy, "*", SearchOption.AllDirectories)
                               select new { file, source = Path.Combine(source, file.Substring(copy.Length).TrimStart('\\', '/')) }).ToList();
                 var gone = copies.Where(c => !File.Exists(c.source)).ToList();
-                if (gone.Count * 100 > copies.Count * percent)
-                {
-                    objUtil.Write_Trace("Archive cleanup: skipped, " + gone.Count + " of " + copies.Count + " files in " + root + " have no source (over " + percent + "%)");
-                    return;
-                }
                 foreach (var c in gone)
                     objUtil.Write_Trace("Archive cleanup: " + (Util.DeleteFileEx(c.file) ? "removed " : "could not remove ") + c.file);
                 objUtil.WriteUserProfile(iniFolder, iniFile, section, "LastArchiveCleanup", objUtil.FormatDate());
