@@ -3,12 +3,13 @@
 // STUB_USN_JOURNAL (edit a volume's usn to simulate changes, its id to simulate a recreated journal). The journal
 // point of each snapshot is kept beside that file (.snap = this run, .last = the run before). Results go where the
 // agent waits for them: EntireMachineBackup's isEmptyBackupSet / emptyBkpsetEvent and UsnStatus.txt in its
-// enumeration folder (reached by reflection, as IDComponent references this library).
+// enumeration folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
+using IDComponent.BackupRestore;
+using IDComponent.Utility;
 
 namespace UsnJournal
 {
@@ -21,10 +22,10 @@ namespace UsnJournal
 
         private static string Letter(string volume) => volume.Trim().TrimEnd('\\', ':').ToUpperInvariant();
 
-        private static void Trace(object util, string text) => util?.GetType().GetMethod("Write_Trace")?.Invoke(util, new object[] { "UsnProgram: " + text });
+        private static void Trace(Util util, string text) => util?.Write_Trace("UsnProgram: " + text);
 
         /// <summary>Records the journal point of each volume of the '#'-separated list (the snapshot moment).</summary>
-        public static void GetUsnInfoForNtFsVolumes(string volumes, object util)
+        public static void GetUsnInfoForNtFsVolumes(string volumes, Util util)
         {
             Dictionary<string, string> now = Read(Journal);
             var snap = volumes.Split('#').Where(v => v.Trim('\\').Length > 0 && !v.Contains("?")).Select(Letter).Distinct()
@@ -37,7 +38,7 @@ namespace UsnJournal
         }
 
         /// <summary>True when a volume has no earlier journal point or its journal was recreated since.</summary>
-        public static bool CheckIfFullScanRequired(Dictionary<string, string> volumes, object util, string username, bool isOnlineBackup)
+        public static bool CheckIfFullScanRequired(Dictionary<string, string> volumes, Util util, string username, bool isOnlineBackup)
         {
             Dictionary<string, string> last = Read(Journal + ".last"), snap = Read(Journal + ".snap");
             bool full = volumes.Keys.Select(Letter).Any(l => !last.ContainsKey(l) || !snap.ContainsKey(l) || last[l].Split(',')[0] != snap[l].Split(',')[0]);
@@ -46,21 +47,20 @@ namespace UsnJournal
         }
 
         /// <summary>Reads the changes between the two journal points: any change makes the backup set non-empty.</summary>
-        public static void GetJournalService(Dictionary<string, string> volumes, object util, bool unused, string username, bool isOnlineBackup)
+        public static void GetJournalService(Dictionary<string, string> volumes, Util util, bool unused, string username, bool isOnlineBackup)
         {
-            Type t = Type.GetType("IDComponent.BackupRestore.EntireMachineBackup, IDComponent");
-            object emb = t.GetProperty("Instance").GetValue(null);
+            EntireMachineBackup emb = EntireMachineBackup.Instance;
             Dictionary<string, string> last = Read(Journal + ".last"), snap = Read(Journal + ".snap");
             var letters = volumes.Keys.Select(Letter).ToList();
             bool recreated = letters.Any(l => !last.ContainsKey(l) || !snap.ContainsKey(l) || last[l].Split(',')[0] != snap[l].Split(',')[0]);
             bool changed = recreated || letters.Any(l => last[l] != snap[l]);
             if (changed)
-                t.GetField("isEmptyBackupSet").SetValue(emb, false);
-            string folder = (string)t.GetField("EnumerationFolderPath").GetValue(emb);
+                emb.isEmptyBackupSet = false;
+            string folder = emb.EnumerationFolderPath;
             Directory.CreateDirectory(folder);
             File.WriteAllText(folder + "UsnStatus.txt", recreated ? "fullscan" : "SUCCESS");
             Trace(util, "changes: " + changed + ", journal recreated: " + recreated);
-            ((EventWaitHandle)t.GetField("emptyBkpsetEvent").GetValue(emb)).Set();
+            emb.emptyBkpsetEvent.Set();
         }
     }
 }
