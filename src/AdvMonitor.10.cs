@@ -358,12 +358,12 @@ namespace BrimeRel
             try
             {
                 // An exception before the final delete leaves the request file in place, so the
-                // poll loop picks it up again ten seconds later. A file with fewer than two lines
+                // poll loop picks it up again ten seconds later. A file with fewer than three lines
                 // starts nothing but is still deleted.
                 objUtil.Read_File(strLocalPath + IBCOMMON + "\\", strAdmAdvFile, ref sCmdLines);
                 // Empty lines are removed, so a blank line shifts every later field up by one.
                 string[] arrAllValues = sCmdLines.Split(new string[] { "\n" }, StringSplitOptions.RemoveEmptyEntries);
-                if (arrAllValues.Length >= 2)
+                if (arrAllValues.Length >= 3)
                 {
                     // TrimEnd strips the \r left by CRLF line endings.
                     sUserName = arrAllValues[0].TrimEnd('\r', '\n');

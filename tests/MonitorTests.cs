@@ -33,7 +33,7 @@ namespace BrimeRel.Tests
 
         [Theory]
         [InlineData("user\n-\nterm.txt\nNoSuchType")]
-        [InlineData("only one line")]
+        [InlineData("line0\nline1")]
         public void UnknownOrShortRequestStartsNothingAndIsDeleted(string request)
         {
             using (TestEnv env = new TestEnv())
