@@ -30,7 +30,10 @@ namespace BrimeRel
             {
                 string[] sCmdArglist = sCmdArgs.Split(new char[] { (char)8 }, StringSplitOptions.RemoveEmptyEntries);
                 if (sCmdArglist.Length <= 4)
+                {
+                    objUtil.Write_Trace("AdvMonitor.StartHyperVBackup: the request carries no backup arguments (destination, set, session log, folder, user).");
                     return false;
+                }
                 string sDestPath = sCmdArglist[0], s = sCmdArglist[1], sSessionlog = sCmdArglist[2];
                 username = sCmdArglist[4];
                 sDrivename = sCmdArglist.Length > 5 ? sCmdArglist[5] : sDestPath.StartsWith(@"\\") ? sDestPath : string.Empty;

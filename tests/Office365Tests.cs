@@ -27,13 +27,13 @@ namespace BrimeRel.Tests
                     Environment.SetEnvironmentVariable("STUB_O365_PROGRESS_DIR", env.Common);
                     AdvMonitor monitor = env.Monitor();
                     Func<string> log = () => string.Concat(Directory.GetFiles(env.Common).Select(File.ReadAllText).Where(t => t.StartsWith("[HEADER:]")));
-                    Action<string, string> run = (tenant, list) => {
-                        env.Request("u", "1\badmin@contoso.com\b" + tenant + "\b" + dest + "\b" + list + "\bO365 [Local]\b" + dest, "term.txt", "Office 365");
+                    Action<string, string, string> run = (tenant, selectAll, mailboxes) => {
+                        env.Request("u", "1\badmin@contoso.com\b" + tenant + "\b" + dest + "\b" + selectAll + "\bO365 [Local]\b" + dest + "||" + mailboxes, "term.txt", "Office 365");
                         env.Dispatch(monitor);
                     };
 
                     // select-all: the tenant's list (through the token endpoint) replaces the named one
-                    run("tenant=t1", "TRUE||nobody@contoso.com");
+                    run("tenant=t1", "TRUE", "nobody@contoso.com");
                     Assert.Equal("1", env.Status);
                     Assert.Equal("alice@contoso.com\nbob@contoso.com\n", env.Read(IDComponent.Constants.ALLMAILBOXFILE).Replace("\r", ""));
                     foreach (string box in new[] { "alice", "bob" })
@@ -46,12 +46,12 @@ namespace BrimeRel.Tests
 
                     // an unknown mailbox fails with its reason; "3" in the term file stops before the next one
                     File.WriteAllText(env.Data + "term.txt", "3");
-                    run("tenant=t1", "false||ghost@contoso.com\bcarol@contoso.com");
+                    run("tenant=t1", "false", "ghost@contoso.com\bcarol@contoso.com");
                     Assert.Equal("3", env.Status);
                     Assert.Contains("ghost@contoso.com failed: " + dest + " \nReason: The remote server returned an error: (404) Not Found.", log());
                     Assert.DoesNotContain("carol", log());
 
-                    run("t1", "false||alice@contoso.com");
+                    run("t1", "false", "alice@contoso.com");
                     Assert.Contains("unable to log in to the tenant", log());
                     Assert.Equal("1", env.Status);
                 }

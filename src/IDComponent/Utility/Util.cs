@@ -295,13 +295,13 @@ namespace IDComponent.Utility
         #region Mapped drives
         /// <summary>
         /// Looks the share up in the map information file (MapIMinfo.txt: UNC path|drive letter|user|password per line).
-        /// No file gives null; no matching row gives an empty record.
+        /// No file or no matching row gives an empty record.
         /// </summary>
         public MapDriveUNCInfo ReadMapInformation(string driveLetter, string uncPath, bool byDrive, bool decrypt)
         {
             string path = CommonPath("MapIMinfo.txt");
             if (!File.Exists(path))
-                return null;
+                return new MapDriveUNCInfo();
             foreach (string line in File.ReadAllLines(path))
             {
                 string[] f = line.Split('|');
