@@ -10,7 +10,7 @@ namespace AdvanceBackup
     /// </summary>
     public static class AdvanceBackupInterface
     {
-        private static string VMwareFolder { get { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/') + "\\VMware\\"; } }
+        private static string VMwareFolder { get { return System.IO.Path.GetDirectoryName(typeof(AdvanceBackupInterface).Assembly.Location).TrimEnd('\\', '/') + "\\VMware\\"; } }
 
         private static bool VddkPresent(string binFolder)
         {

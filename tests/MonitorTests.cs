@@ -15,7 +15,7 @@ namespace BrimeRel.Tests
             using (TestEnv env = new TestEnv())
             {
                 env.Request("user", "-", "term.txt", "NoSuchType");
-                Process agent = Process.Start(new ProcessStartInfo("mono", "\"" + AppDomain.CurrentDomain.BaseDirectory + "/BrimeRel.exe\" \"" + env.Data + "\"") { UseShellExecute = false });
+                Process agent = Process.Start(new ProcessStartInfo("mono", "\"" + Path.GetDirectoryName(typeof(TestEnv).Assembly.Location) + "/BrimeRel.exe\" \"" + env.Data + "\"") { UseShellExecute = false });
                 try
                 {
                     Stopwatch sw = Stopwatch.StartNew();

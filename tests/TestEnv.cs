@@ -19,7 +19,7 @@ namespace BrimeRel.Tests
     {
         public readonly string Data;
         public readonly string Common;
-        public readonly string ExeFolder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\') + "\\";
+        public readonly string ExeFolder = Path.GetDirectoryName(typeof(TestEnv).Assembly.Location).TrimEnd('/', '\\') + "\\";
         public readonly List<string> TcpLines = new List<string>();
         private readonly TcpListener listener;
 

@@ -16,7 +16,7 @@ namespace IDComponent.AppResource
 
         internal ResourceDictionary(string fileName)
         {
-            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", fileName);
+            string file = Path.Combine(Path.GetDirectoryName(typeof(ResourceDictionary).Assembly.Location), "Data", fileName);
             foreach (string line in File.ReadAllLines(file))
             {
                 int eq = line.IndexOf('=');

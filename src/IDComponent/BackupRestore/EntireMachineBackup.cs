@@ -36,7 +36,7 @@ namespace IDComponent.BackupRestore
         public XmlDocument stateXmlreport;
         public readonly List<EntireMachineBackupDriveInfo> Drives = new List<EntireMachineBackupDriveInfo>();
 
-        private static readonly string StateFile = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\') + "/EMBState.ini";
+        private static readonly string StateFile = System.IO.Path.GetDirectoryName(typeof(EntireMachineBackup).Assembly.Location).TrimEnd('/', '\\') + "/EMBState.ini";
 
         /// <summary>Starts a run: drives cleared, status files in the program folder's EMBEnumeration folder.</summary>
         public void Initialize(string applicationStartupPath)
