@@ -27,7 +27,7 @@ namespace IDComponent
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine("TCPIP.SendMessage: desktop app not reached: " + ex.Message);
+                Utility.Util.Latest?.Write_Trace("TCPIP.SendMessage: desktop app not reached: " + ex.Message);
                 return false;
             }
         }

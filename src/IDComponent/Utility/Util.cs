@@ -30,8 +30,12 @@ namespace IDComponent.Utility
         public string EXEPATH { get; }
         public string IBCOMMON { get; }
 
+        /// <summary>The latest Util made, for traces of code that has none (the TCP sender).</summary>
+        internal static Util Latest;
+
         public Util(string localPath, string exePath)
         {
+            Latest = this;
             APPDATA_PATH = localPath;
             EXEPATH = exePath;
             IBCOMMON = ResourceDictionary.Resources.GetResource("IBCOMMON");
