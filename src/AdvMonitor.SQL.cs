@@ -27,7 +27,7 @@ namespace BrimeRel
                 string[] arrCmdArgs = cmdArgs.Split((char)8);
                 string backuppath = arrCmdArgs[0];
                 string[] arrDatabases = arrCmdArgs[1].Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(d => d.Trim()).ToArray();
-                string sUncPath = arrCmdArgs.Length > 2 ? arrCmdArgs[2] : string.Empty;
+                string sUncPath = arrCmdArgs.Length > 2 ? arrCmdArgs[2] : backuppath.StartsWith(@"\\") ? backuppath : string.Empty;
                 string sSessionFileName = sSessionFile, strAppUserName = string.Empty, strTermFileData = string.Empty;
                 bool bIsManualTermination = false;
                 int nCompleted = 0;
