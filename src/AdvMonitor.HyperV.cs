@@ -52,27 +52,8 @@ namespace BrimeRel
                 ProgressType progressType = s.ToLowerInvariant().EndsWith("[local]") ? ProgressType.VMBackup_Local
                     : s.ToLowerInvariant().EndsWith("[express]") ? ProgressType.Vmbackup_Express : ProgressType.VMBackup;
 
-                // A share is connected with the credentials of the map information file, else of the map details file,
-                // looked up as given and with the host toggled between IP address and name; map_perm.txt as the siblings.
-                if (sDestPath.StartsWith(@"\\"))
-                {
-                    string sShare = sDrivename.TrimEnd('\\'), sToggled = objUtil.ToggleIPAddressHostName(sShare);
-                    MapDriveUNCInfo map = objUtil.ReadMapInformation(string.Empty, sShare, false, false);
-                    if (map == null || string.IsNullOrEmpty(map.UNCPath))
-                        map = objUtil.ReadMapInformation(string.Empty, sToggled, false, false);
-                    MapDetails login = map != null && !string.IsNullOrEmpty(map.DriveLetter) ? new MapDetails { UserName = map.UserName, Password = map.Password }
-                        : objUtil.GetMapDriveDetails().FirstOrDefault(m => new[] { sShare, sToggled }.Any(p => string.Equals(m.RemotePath.TrimEnd('\\'), p, StringComparison.OrdinalIgnoreCase)));
-                    List<string> lstErrors = new List<string>();
-                    if (login == null || !objUtil.CheckNetUseCommand_upload(sShare, login.UserName, login.Password, ref lstErrors, ref Nu_ConnectionPath, ""))
-                    {
-                        string errormsg = string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_FAIL_NETDRV"), "Hyper-V backup", sDrivename)
-                            + (login == null ? "" : LocalizationResourceManager.GetLocalizedMessage("LBLERRORADV") + objUtil.GetErrorByPriority(lstErrors));
-                        objUtil.Write_Trace(errormsg);
-                        objUtil.Write_Log(sSessionlog, errormsg, (int)OpType.Crit);
-                        File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + "\\map_perm.txt", login == null ? "2" : "3");
-                        return false;
-                    }
-                }
+                if (sDestPath.StartsWith(@"\\") && !ConnectShare(sDrivename, "Hyper-V backup", sSessionlog, ref Nu_ConnectionPath))
+                    return false;
                 sDestPath = sDestPath.TrimEnd('\\') + "\\";
                 try
                 {
@@ -150,6 +131,31 @@ namespace BrimeRel
                     objUtil.WriteUserServerProfile("DISKIMAGETIMEELAPSED", string.Format("{0:00}:{1:00}:{2:00}", swstpimg.Elapsed.Hours, swstpimg.Elapsed.Minutes, swstpimg.Elapsed.Seconds), username);
             }
             return isToggleEventOccurred;
+        }
+
+        /// <summary>
+        /// Connects the share with the credentials of the map information file, else of the map details file, looked up
+        /// as given and with the host toggled between IP address and name. On failure the session log says so and
+        /// map_perm.txt holds "2" when no stored login matches the share, "3" when net use failed.
+        /// </summary>
+        private bool ConnectShare(string sShare, string sOperation, string sSessionlog, ref string sConnection)
+        {
+            sShare = sShare.TrimEnd('\\');
+            string sToggled = objUtil.ToggleIPAddressHostName(sShare);
+            MapDriveUNCInfo map = objUtil.ReadMapInformation(string.Empty, sShare, false, false);
+            if (string.IsNullOrEmpty(map.UNCPath))
+                map = objUtil.ReadMapInformation(string.Empty, sToggled, false, false);
+            MapDetails login = !string.IsNullOrEmpty(map.DriveLetter) ? new MapDetails { UserName = map.UserName, Password = map.Password }
+                : objUtil.GetMapDriveDetails().FirstOrDefault(m => new[] { sShare, sToggled }.Any(p => string.Equals(m.RemotePath.TrimEnd('\\'), p, StringComparison.OrdinalIgnoreCase)));
+            List<string> lstErrors = new List<string>();
+            if (login != null && objUtil.CheckNetUseCommand_upload(sShare, login.UserName, login.Password, ref lstErrors, ref sConnection, ""))
+                return true;
+            string errormsg = string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_FAIL_NETDRV"), sOperation, sShare)
+                + (login == null ? "" : LocalizationResourceManager.GetLocalizedMessage("LBLERRORADV") + objUtil.GetErrorByPriority(lstErrors));
+            objUtil.Write_Trace(errormsg);
+            objUtil.Write_Log(sSessionlog, errormsg, (int)OpType.Crit);
+            File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + "\\map_perm.txt", login == null ? "2" : "3");
+            return false;
         }
     }
 }

@@ -41,34 +41,9 @@ namespace BrimeRel
 
                 if (backuppath.StartsWith(@"\\"))
                 {
-                    string sServerPath = sUncPath.TrimEnd('\\'), sToggled = objUtil.ToggleIPAddressHostName(sServerPath), sMappedDriveConnection = string.Empty, sUser = null, sPwd = null;
-                    MapDriveUNCInfo objMapDriveUNCInfo = objUtil.ReadMapInformation("", sServerPath, false, false);
-                    if (objMapDriveUNCInfo != null && string.IsNullOrEmpty(objMapDriveUNCInfo.UNCPath))
-                    {
-                        objMapDriveUNCInfo = objUtil.ReadMapInformation("", sToggled, false, false);
-                    }
-                    if (objMapDriveUNCInfo != null && !string.IsNullOrEmpty(objMapDriveUNCInfo.DriveLetter))
-                    {
-                        sUser = objMapDriveUNCInfo.UserName; sPwd = objMapDriveUNCInfo.Password;
-                    }
-                    else
-                    {
-                        foreach (MapDetails objMapDetails in objUtil.GetMapDriveDetails().Where(m => new[] { sServerPath, sToggled }.Any(p => string.Equals(p, m.RemotePath.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))))
-                        {
-                            sUser = objMapDetails.UserName; sPwd = objMapDetails.Password;
-                        }
-                    }
-                    string sAlertLogMsg = string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_FAIL_NETDRV"), "SQL server backup", sUncPath);
-                    List<string> arrErrPriorDesc = new List<string>();
-                    // "2": no stored map details match the share, "3": net use failed.
-                    if (sUser == null || !objUtil.CheckNetUseCommand_upload(sServerPath, sUser, sPwd, ref arrErrPriorDesc, ref sMappedDriveConnection, ""))
-                    {
-                        sAlertLogMsg += sUser == null ? "" : LocalizationResourceManager.GetLocalizedMessage("LBLERRORADV") + objUtil.GetErrorByPriority(arrErrPriorDesc);
-                        objUtil.Write_Trace(sAlertLogMsg);
-                        objUtil.Write_Log(sSessionFileName, sAlertLogMsg, 2);
-                        File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + @"\map_perm.txt", sUser == null ? "2" : "3");
+                    string sMappedDriveConnection = string.Empty;
+                    if (!ConnectShare(sUncPath, "SQL server backup", sSessionFileName, ref sMappedDriveConnection))
                         return false;
-                    }
                     if (!Util.nUncPaths.Contains(sMappedDriveConnection))
                     {
                         Util.nUncPaths.Add(sMappedDriveConnection);

@@ -17,11 +17,3 @@ namespace IDComponent.Utility
         public string Password { get; set; }
     }
 }
-
-namespace IDComponent
-{
-    /// <summary>Fixed values of the agent.</summary>
-    public partial class Constants
-    {
-    }
-}

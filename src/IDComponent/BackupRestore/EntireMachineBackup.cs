@@ -34,7 +34,7 @@ namespace IDComponent.BackupRestore
         public ManualResetEvent emptyBkpsetEvent = new ManualResetEvent(false);
         public List<XmlElement> diskXmlelement;
         public XmlDocument stateXmlreport;
-        public readonly List<EntireMachineBackupDriveInfo> Drives = new List<EntireMachineBackupDriveInfo>();
+        private readonly List<EntireMachineBackupDriveInfo> Drives = new List<EntireMachineBackupDriveInfo>();
 
         private static readonly string StateFile = System.IO.Path.GetDirectoryName(typeof(EntireMachineBackup).Assembly.Location).TrimEnd('/', '\\') + "/EMBState.ini";
 
@@ -60,9 +60,9 @@ namespace IDComponent.BackupRestore
         public int GetBackupCount(string username, bool isOnlineBackup) =>
             int.TryParse(Get(username + (isOnlineBackup ? ".Online" : ".Local")), out int v) ? v + 1 : 0;
 
-        /// <summary>Numbers the current backup: restart at count (a new full backup) or count on from the last.</summary>
+        /// <summary>Numbers the current backup count (every caller restarts the set at 0 for a new full backup).</summary>
         public void SetBackupCountForCurrentBackup(string username, bool isOnlineBackup, int count, bool restart) =>
-            Set(username + (isOnlineBackup ? ".Online" : ".Local"), (restart ? count : GetBackupCount(username, isOnlineBackup) + count).ToString());
+            Set(username + (isOnlineBackup ? ".Online" : ".Local"), count.ToString());
 
         private static Dictionary<string, string> Load() => !File.Exists(StateFile) ? new Dictionary<string, string>()
             : File.ReadAllLines(StateFile).Select(l => l.Split('=')).Where(f => f.Length == 2).ToDictionary(f => f[0], f => f[1]);

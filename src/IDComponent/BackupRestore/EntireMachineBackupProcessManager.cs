@@ -20,20 +20,16 @@ namespace IDComponent.BackupRestore
             }
         }
 
-        /// <summary>Extracts every entry of the zip into the folder, replacing files; the zip is deleted when asked.</summary>
+        /// <summary>Extracts every entry of the zip into the folder, replacing files (the one caller keeps the zip).</summary>
         public void DotNetUnZipFile(string zipPath, string folder, bool deleteZip)
         {
-            string temp = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            ZipFile.ExtractToDirectory(zipPath, temp);
-            foreach (string file in Directory.GetFiles(temp, "*", SearchOption.AllDirectories))
-            {
-                string target = folder.TrimEnd('\\', '/') + "\\" + file.Substring(temp.Length + 1);
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target, true);
-            }
-            Directory.Delete(temp, true);
-            if (deleteZip)
-                File.Delete(zipPath);
+            using (ZipArchive zip = ZipFile.OpenRead(zipPath))
+                foreach (ZipArchiveEntry entry in zip.Entries)
+                {
+                    string target = folder.TrimEnd('\\', '/') + "\\" + entry.FullName;
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    entry.ExtractToFile(target, true);
+                }
         }
     }
 }

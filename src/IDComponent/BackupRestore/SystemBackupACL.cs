@@ -6,11 +6,10 @@ namespace IDComponent.BackupRestore
     public class SystemBackupACL
     {
         private FileStream db;
-        public string EnumerationFolderPath { get; private set; }
 
         /// <summary>Opens the DB; a missing or locked file throws.</summary>
         public static SystemBackupACL GetInstance(string dbPath, string enumerationFolderPath) =>
-            new SystemBackupACL { db = new FileStream(dbPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None), EnumerationFolderPath = enumerationFolderPath };
+            new SystemBackupACL { db = new FileStream(dbPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None) };
 
         /// <summary>Prepares the DB for an update run; an empty DB has nothing to update and throws.</summary>
         public void SetInitialFlagsForUpdate()

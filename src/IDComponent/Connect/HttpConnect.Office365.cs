@@ -9,7 +9,7 @@ namespace IDComponent.Connect
     public partial class HttpConnect
     {
         /// <summary>
-        /// Sends data with the method to protocol + host + path (or to the host's mapped address) and gives the
+        /// Sends data with the method to the host's path (https, or the host's mapped address) and gives the
         /// answer's text in response, also for an error answer. True when the server answered with success;
         /// a failure is traced. Without proxy the call goes direct; tls12 asks for TLS 1.2.
         /// </summary>
@@ -19,8 +19,7 @@ namespace IDComponent.Connect
             {
                 if (tls12)
                     ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                string baseUrl = BaseUrl(host);
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create((baseUrl.StartsWith("https://") ? protocol + host : baseUrl) + path);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(BaseUrl(host) + path);
                 request.Method = method;
                 request.ContentType = contentType;
                 if (!proxy)

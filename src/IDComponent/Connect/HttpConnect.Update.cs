@@ -7,22 +7,19 @@ namespace IDComponent.Connect
     public partial class HttpConnect
     {
         /// <summary>
-        /// Sends data to the host's path (a POST carries it as a form body, any other method after the path) and
-        /// gives the answer's text. Without proxy the call goes direct. A failed call throws.
+        /// Sends data as a form body to the host's path and gives the answer's text. Without proxy the call goes
+        /// direct. A failed call throws.
         /// </summary>
         public void ExecutePost(string host, string path, string data, bool proxy, string method, out string response)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(BaseUrl(host) + path + (method == "POST" ? "" : data));
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(BaseUrl(host) + path);
             request.Method = method;
             if (!proxy)
                 request.Proxy = null;
-            if (method == "POST")
-            {
-                byte[] body = Encoding.UTF8.GetBytes(data);
-                request.ContentType = "application/x-www-form-urlencoded";
-                using (Stream stream = request.GetRequestStream())
-                    stream.Write(body, 0, body.Length);
-            }
+            byte[] body = Encoding.UTF8.GetBytes(data);
+            request.ContentType = "application/x-www-form-urlencoded";
+            using (Stream stream = request.GetRequestStream())
+                stream.Write(body, 0, body.Length);
             using (WebResponse answer = request.GetResponse())
             using (StreamReader reader = new StreamReader(answer.GetResponseStream()))
                 response = reader.ReadToEnd();

@@ -59,13 +59,11 @@ namespace IDComponent.Utility
             return FormatBytes(bytes, "0.00");
         }
 
-        /// <summary>The file's text from line nFromLine on (shared read, so a writer may hold it); bDelete removes it after.</summary>
+        /// <summary>The file's whole text (shared read, so a writer may hold it; the one caller reads from line 0 and keeps the file).</summary>
         public void File_ReadLineAll(string sFolder, string sFile, bool bDelete, Encoding encoding, int nFromLine, ref string sContent)
         {
             using (StreamReader reader = new StreamReader(new FileStream(sFolder + sFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), encoding))
-                sContent = string.Join(Environment.NewLine, reader.ReadToEnd().Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).Skip(nFromLine));
-            if (bDelete)
-                DeleteFileEx(sFolder + sFile);
+                sContent = reader.ReadToEnd();
         }
 
         public void WriteFile_Append(string sFolder, string sFile, string sText, Encoding encoding)

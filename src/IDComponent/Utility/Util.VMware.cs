@@ -87,10 +87,10 @@ namespace IDComponent.Utility
             }
         }
 
-        /// <summary>Removes a net use connection (the drive letter when given, else the connection) and forgets it.</summary>
+        /// <summary>Removes a net use connection and forgets it (every caller passes no drive letter).</summary>
         public bool CheckNetUse_Delete(string connection, ref string driveName, string driveLetter)
         {
-            driveName = string.IsNullOrEmpty(driveLetter) ? connection : driveLetter;
+            driveName = connection;
             if (string.IsNullOrEmpty(driveName))
                 return false;
             nUncPaths.Remove(connection);

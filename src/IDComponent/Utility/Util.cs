@@ -136,8 +136,6 @@ namespace IDComponent.Utility
                     return;
                 using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), Encoding.UTF8, true))
                     content = reader.ReadToEnd();
-                if (maxLength >= 0 && content.Length > maxLength)
-                    content = content.Substring(0, (int)maxLength);
             }
             catch (Exception ex)
             {
@@ -185,14 +183,8 @@ namespace IDComponent.Utility
             return DeleteFileEx(path);
         }
 
-        /// <summary>Deletes a file, or a folder with its content when isFolder is set.</summary>
-        public static bool Delete(bool isFolder, string path)
-        {
-            if (!isFolder)
-                return DeleteFileEx(path);
-            try { Directory.Delete(path, true); return true; }
-            catch { return false; }
-        }
+        /// <summary>Deletes the file (every caller passes a file).</summary>
+        public static bool Delete(bool isFolder, string path) => DeleteFileEx(path);
 
         public static bool FileExists_Long(string path)
         {
@@ -211,20 +203,19 @@ namespace IDComponent.Utility
         }
 
         /// <summary>True when a file can be created and deleted in the folder.</summary>
-        public async Task<bool> ChkforWriteAccess_Folder(string folder)
+        public Task<bool> ChkforWriteAccess_Folder(string folder)
         {
-            await Task.Yield();
             try
             {
                 string probe = folder.TrimEnd('\\', '/') + "\\" + Guid.NewGuid().ToString("N") + ".tmp";
                 File.WriteAllText(probe, "");
                 File.Delete(probe);
-                return true;
+                return Task.FromResult(true);
             }
             catch (Exception ex)
             {
                 Write_Trace("Util.ChkforWriteAccess_Folder: " + folder + ": " + ex.Message);
-                return false;
+                return Task.FromResult(false);
             }
         }
 
@@ -346,7 +337,7 @@ namespace IDComponent.Utility
         }
 
         /// <summary>
-        /// Connects the share with net use (on any free drive letter unless one is given). On success the
+        /// Connects the share with net use on any free drive letter (every caller passes none). On success the
         /// connection (drive letter) is returned in connection; on failure the output lines go to errors.
         /// </summary>
         public bool CheckNetUseCommand(string uncPath, string userName, string password, ref List<string> errors, ref string connection, string driveLetter, bool persistent)
@@ -354,7 +345,7 @@ namespace IDComponent.Utility
             string output;
             try
             {
-                ProcessStartInfo psi = new ProcessStartInfo("net", "use " + (string.IsNullOrEmpty(driveLetter) ? "*" : driveLetter) + " \"" + uncPath + "\" \"" + password + "\" /user:\"" + userName + "\"" + (persistent ? " /persistent:yes" : ""))
+                ProcessStartInfo psi = new ProcessStartInfo("net", "use * \"" + uncPath + "\" \"" + password + "\" /user:\"" + userName + "\"")
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
                 using (Process p = Process.Start(psi))
                 {
@@ -363,7 +354,7 @@ namespace IDComponent.Utility
                     System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(output, @"\b([A-Z]:)");
                     if (p.ExitCode == 0)
                     {
-                        connection = m.Success ? m.Groups[1].Value : driveLetter;
+                        connection = m.Success ? m.Groups[1].Value : string.Empty;
                         return true;
                     }
                 }
