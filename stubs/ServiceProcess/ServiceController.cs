@@ -6,7 +6,7 @@ using System.IO;
 
 namespace System.ServiceProcess
 {
-    public enum ServiceControllerStatus { Stopped = 1, StartPending = 2, StopPending = 3, Running = 4, ContinuePending = 5, PausePending = 6, Paused = 7 }
+    public enum ServiceControllerStatus { Stopped = 1, StartPending = 2, StopPending = 3, Running = 4, Paused = 7 }
 
     public class ServiceController
     {

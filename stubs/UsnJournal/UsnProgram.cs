@@ -24,6 +24,10 @@ namespace UsnJournal
 
         private static void Trace(Util util, string text) => util?.Write_Trace("UsnProgram: " + text);
 
+        /// <summary>True when a volume lacks a journal point or its journal id changed between the two points.</summary>
+        private static bool Recreated(IEnumerable<string> letters, Dictionary<string, string> last, Dictionary<string, string> snap) =>
+            letters.Any(l => !last.ContainsKey(l) || !snap.ContainsKey(l) || last[l].Split(',')[0] != snap[l].Split(',')[0]);
+
         /// <summary>Records the journal point of each volume of the '#'-separated list (the snapshot moment).</summary>
         public static void GetUsnInfoForNtFsVolumes(string volumes, Util util)
         {
@@ -40,8 +44,7 @@ namespace UsnJournal
         /// <summary>True when a volume has no earlier journal point or its journal was recreated since.</summary>
         public static bool CheckIfFullScanRequired(Dictionary<string, string> volumes, Util util, string username, bool isOnlineBackup)
         {
-            Dictionary<string, string> last = Read(Journal + ".last"), snap = Read(Journal + ".snap");
-            bool full = volumes.Keys.Select(Letter).Any(l => !last.ContainsKey(l) || !snap.ContainsKey(l) || last[l].Split(',')[0] != snap[l].Split(',')[0]);
+            bool full = Recreated(volumes.Keys.Select(Letter), Read(Journal + ".last"), Read(Journal + ".snap"));
             Trace(util, "full scan required: " + full);
             return full;
         }
@@ -52,7 +55,7 @@ namespace UsnJournal
             EntireMachineBackup emb = EntireMachineBackup.Instance;
             Dictionary<string, string> last = Read(Journal + ".last"), snap = Read(Journal + ".snap");
             var letters = volumes.Keys.Select(Letter).ToList();
-            bool recreated = letters.Any(l => !last.ContainsKey(l) || !snap.ContainsKey(l) || last[l].Split(',')[0] != snap[l].Split(',')[0]);
+            bool recreated = Recreated(letters, last, snap);
             bool changed = recreated || letters.Any(l => last[l] != snap[l]);
             if (changed)
                 emb.isEmptyBackupSet = false;

@@ -131,7 +131,6 @@ namespace System.Management
                 case "uint16": return v.Value<ushort>();
                 case "uint32": return v.Value<uint>();
                 case "uint64": return v.Value<ulong>();
-                case "sint64": return v.Value<long>();
             }
             if (v is JArray a)
                 return a.Select(x => x.ToString()).ToArray();
