@@ -463,7 +463,7 @@ namespace BrimeRel
                             // For Hyper-V, the first line may hold user and password separated by
                             // a backspace. Both parts must be non-empty to replace the first two
                             // lines.
-                            string[] arbkpstatus = arrAllValues[0].Split(new char[] { '\b' }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] arbkpstatus = arrAllValues[0].TrimEnd('\r', '\n').Split(new char[] { '\b' }, StringSplitOptions.RemoveEmptyEntries);
 
                             if (arbkpstatus.Length > 1)
                             {

@@ -470,9 +470,9 @@ namespace BrimeRel {
                 }
 
                 Thread.Sleep(1 * 500);
-                // The elapsed time is formatted from hours, minutes and seconds, so a run of more
-                // than a day wraps in the hours field.
-                string calc = String.Format("{0:00}:{1:00}:{2:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds);
+                // The elapsed time is formatted from total hours, minutes and seconds, so a run of
+                // more than a day shows 24 hours or more.
+                string calc = String.Format("{0:00}:{1:00}:{2:00}", (int)stopWatch.Elapsed.TotalHours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds);
                 objUtil.WriteUserServerProfile("DISKIMAGETIMEELAPSED", calc, appUserName);
                 // The status file gets "3" when the run was aborted and "1" otherwise, even if
                 // some mailboxes failed.
@@ -614,17 +614,17 @@ namespace BrimeRel {
                             this.objUtil.Write_Trace("AdvMonitor.GetOsVersion: os version is " + strOSInfo);
                             // The last dot-separated part is dropped before conversion, so
                             // "6.1.7601" becomes 6.1. When that text does not parse, the code
-                            // falls back to the first two parts. How the dot is read depends on
-                            // the current culture.
+                            // falls back to the first two parts. The dot is read as the decimal
+                            // point whatever the current culture.
                             string osString = strOSInfo.Substring(0, strOSInfo.LastIndexOf('.'));
                             try {
-                                osVersion = Convert.ToDouble(osString);
+                                osVersion = Convert.ToDouble(osString, System.Globalization.CultureInfo.InvariantCulture);
                             }
                             catch (Exception ex) {
                                 this.objUtil.Write_Trace("error in converting the os version to double\n " + ex.ToString());
                                 int index = strOSInfo.IndexOf('.', strOSInfo.IndexOf('.') + 1);
                                 osString = strOSInfo.Substring(0, index);
-                                osVersion = Convert.ToDouble(osString);
+                                osVersion = Convert.ToDouble(osString, System.Globalization.CultureInfo.InvariantCulture);
                             }
                         }
                         string BuildNumber = (string)mo.Properties["BuildNumber"].Value;

@@ -480,11 +480,15 @@ namespace BrimeRel
                                 {
 
                                     objUtil.Write_Trace(name2 + "is a bit locked drive , skipping the backup for this drive");
-                                    using (FileStream fs3 = File.Open(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\BitlockedVolumes.txt", FileMode.Append, FileAccess.Write, FileShare.Read))
-                                    using (StreamWriter writer3 = new StreamWriter(fs3, Encoding.Unicode))
+                                    try
                                     {
-                                        writer3.WriteLine(name2 + "\\");
+                                        using (FileStream fs3 = File.Open(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\BitlockedVolumes.txt", FileMode.Append, FileAccess.Write, FileShare.Read))
+                                        using (StreamWriter writer3 = new StreamWriter(fs3, Encoding.Unicode))
+                                        {
+                                            writer3.WriteLine(name2 + "\\");
+                                        }
                                     }
+                                    catch { }
                                     if (name2 == OSdrive)
                                     {
                                         objUtil.Write_Trace("Os drive is a bit locked, skipping the backup ");
@@ -516,7 +520,7 @@ namespace BrimeRel
             try
             {
                 objUtil.Write_Trace("entered AdvMonitor.check_vssservice(), service name is  " + SERVICENAME);
-                ServiceController sc = new ServiceController(SERVICENAME);
+                using ServiceController sc = new ServiceController(SERVICENAME);
                 switch (sc.Status)
                 {
                     case ServiceControllerStatus.Running:
@@ -543,7 +547,7 @@ namespace BrimeRel
 
         public void StartService(string serviceName, int timeoutMilliseconds)
         {
-            ServiceController service = new ServiceController(serviceName);
+            using ServiceController service = new ServiceController(serviceName);
             try
             {
                 objUtil.Write_Trace("entered AdvMonitor.StartService(), service name is  " + serviceName);

@@ -317,7 +317,7 @@ namespace BrimeRel
 
             try
             {
-                StreamReader reader = new(globalpath);
+                using StreamReader reader = new(globalpath);
                 string line = string.Empty;
 
                 while ((line = reader.ReadLine()) != null)
@@ -388,7 +388,7 @@ namespace BrimeRel
                 startInfo.Verb = "runas";
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 objUtil.Write_Trace("AdvMonitor.LaunchUSNProcess: Before exe launch.");
-                Process p = Process.Start(startInfo);
+                using Process p = Process.Start(startInfo);
                 bool exitStatus = true;
 
                 do
@@ -404,7 +404,7 @@ namespace BrimeRel
                     if (termContents.Trim() == "3")
                     {
                         objUtil.Write_SystemBkpRestrTrace("AdvMonitor.LaunchUSNProcess:Cancelled, Killing USN", Util.Operation.write);
-                        Util.IsExeRunning(sProcessName, false);
+                        Util.IsExeRunning(sProcessName, true);
                         objUtil.WriteFile(strLocalPath + IBCOMMON + "\\", strAdmStatus, "3", Encoding.Unicode);
                         exitStatus = false;
 
@@ -477,7 +477,7 @@ namespace BrimeRel
                     Util.CreateDirStructure(EntireMachineBackup.Instance.EnumerationFolderPath);
                 }
 
-                Process p = Process.Start(startInfo);
+                using Process p = Process.Start(startInfo);
 
                 // IncrementalEMBBackup waits for this marker before it checks whether the reader
                 // is running, so it must be written only after Process.Start returns.

@@ -300,10 +300,10 @@ namespace BrimeRel
                     ProfileName = IDComponent.Utility.Util.GetCurrentProfilename()
                 });
 
-                // Only Hours, Minutes and Seconds are used, so whole days are dropped. For
-                // example, 1 day 2:03:04 is stored as "02:03:04".
+                // Whole days count into the hours. For example, 1 day 2:03:04 is stored as
+                // "26:03:04".
                 string tsv = string.Format("{0:00}:{1:00}:{2:00}",
-                    IDComponent.BackupRestore.DiskImageBackup.TotalTimeElaplsed.Hours,
+                    (int)IDComponent.BackupRestore.DiskImageBackup.TotalTimeElaplsed.TotalHours,
                     IDComponent.BackupRestore.DiskImageBackup.TotalTimeElaplsed.Minutes,
                     IDComponent.BackupRestore.DiskImageBackup.TotalTimeElaplsed.Seconds);
                 objUtil.WriteUserServerProfile("DISKIMAGETIMEELAPSED", tsv, strUserName);

@@ -419,11 +419,10 @@ namespace BrimeRel
                         nRemainingVms--;
                         continue;
                     }
-                    string vmPath = string.Empty;
+                    string vmPath = ConstructVMwareBackupFolderPath(sDestPath, sDataCentre, sVmIP, vmname);
                     bool isIncremental = IsIncrementalBackupchk(sDestPath, sDataCentre, sVmIP, vmname, sUsername, sPassword, sPort, sDataCentre, sIPAddress, lstItem.vmSrvDetails.LoginType);
                     if (isIncremental)
                     {
-                        vmPath = ConstructVMwareBackupFolderPath(sDestPath, sDataCentre, sVmIP, vmname);
                         long localVmdkSize = objUtil.GetVMBackupLocalSize(vmPath);
                         objUtil.Write_Trace("AdvMonitor.StartVMwareBackup - Local vmdk files size in folder " + vmPath + " is: " + Convert.ToString(localVmdkSize));
                         if (localVmdkSize > 0) //Backup Exists
@@ -447,8 +446,7 @@ namespace BrimeRel
                     objUtil.Write_Trace("[StartVMwareBackup]: nDiskFreeSpace: " + nDiskFreeSpace.ToString() + " requiredVmSize: " + nRequiredVmSize.ToString());
                     System.Threading.Thread.Sleep(10);
                     // When space is short, the status is cleared and NoFreeSpace is set in
-                    // backup.ini. For a non-incremental VM, vmPath is still empty at this point,
-                    // so the ini path is only "\backup.ini".
+                    // the VM folder's backup.ini.
                     if (nDiskFreeSpace < nRequiredVmSize)
                     {
                         objUtil.WriteUserProfile(vmPath, "\\backup.ini", vmname, "BackupStatus", "");
@@ -540,11 +538,10 @@ namespace BrimeRel
                     objUtil.CheckNetUse_Delete(Nu_ConnectionPath, ref sDriveName, "");
                 }
 
-                // The elapsed time is saved only when timing actually started. Hours wrap at 24
-                // because only the Hours component is formatted.
+                // The elapsed time is saved only when timing actually started.
                 if (swstpimg != null)
                 {
-                    string diskimagefinaltime = string.Format("{0:00}:{1:00}:{2:00}", swstpimg.Elapsed.Hours, swstpimg.Elapsed.Minutes, swstpimg.Elapsed.Seconds);
+                    string diskimagefinaltime = string.Format("{0:00}:{1:00}:{2:00}", (int)swstpimg.Elapsed.TotalHours, swstpimg.Elapsed.Minutes, swstpimg.Elapsed.Seconds);
                     objUtil.WriteUserServerProfile("DISKIMAGETIMEELAPSED", diskimagefinaltime, username);
                 }
 

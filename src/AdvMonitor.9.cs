@@ -336,7 +336,7 @@ namespace BrimeRel
                     WriteAppVersion();
                     
                     // Only UNC destinations go through map lookup and net use. A local destination
-                    // skips straight to clearing and recreating the folder below.
+                    // skips to writing the input file and to clearing and recreating the folder below.
                     if (!string.IsNullOrEmpty(sdestPath) && sdestPath.StartsWith(@"\\"))
                     {
                         //* -----[ Get UNCPath from map data ]----- 
@@ -463,6 +463,9 @@ namespace BrimeRel
                             System.IO.File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + @"\" + @"map_perm.txt", "1");
                             return;
                         }
+                    }
+                    if (!string.IsNullOrEmpty(sdestPath))
+                    {
                         string requestPath_ = string.Format(@"{0}{1}", strLocalPath, "SysStateInput.dat");
                         IDComponent.Utility.Util.Delete(false, requestPath_);
                         string requestPath_metadata_ = string.Format(@"{0}\{1}", sdestPath, "IBMetadata.xml");
@@ -639,9 +642,9 @@ namespace BrimeRel
 
                 if (sPureExeName.ToLowerInvariant() != this.IBID_DISKIMAGEBACKUPEXE.ToLowerInvariant())
                 {
-                    // TimeSpan.Hours wraps at 24, so a run longer than a day is stored as hh:mm:ss
-                    // modulo 24 hours.
-                    string elapsedTime = string.Format("{0:00}:{1:00}:{2:00}", sw.Elapsed.Hours, sw.Elapsed.Minutes, sw.Elapsed.Seconds);
+                    // Whole days count into the hours, so a run longer than a day is stored as 24
+                    // hours or more.
+                    string elapsedTime = string.Format("{0:00}:{1:00}:{2:00}", (int)sw.Elapsed.TotalHours, sw.Elapsed.Minutes, sw.Elapsed.Seconds);
                     objUtil.WriteUserServerProfile("DISKIMAGETIMEELAPSED", elapsedTime, sAppUserName);
                 } 
                 

@@ -128,7 +128,7 @@ namespace BrimeRel
                     objUtil.CheckNetUse_Delete(Nu_ConnectionPath, ref sDriveName, "");
                 }
                 if (swstpimg != null)
-                    objUtil.WriteUserServerProfile("DISKIMAGETIMEELAPSED", string.Format("{0:00}:{1:00}:{2:00}", swstpimg.Elapsed.Hours, swstpimg.Elapsed.Minutes, swstpimg.Elapsed.Seconds), username);
+                    objUtil.WriteUserServerProfile("DISKIMAGETIMEELAPSED", string.Format("{0:00}:{1:00}:{2:00}", (int)swstpimg.Elapsed.TotalHours, swstpimg.Elapsed.Minutes, swstpimg.Elapsed.Seconds), username);
             }
             return isToggleEventOccurred;
         }

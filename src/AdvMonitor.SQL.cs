@@ -104,7 +104,7 @@ namespace BrimeRel
                 } while (bkpThread.IsAlive);
                 CalculateSQLBackupProgress(strAppUserName, swStopWatch, nCompleted, arrDatabases.Length);
 
-                objUtil.WriteUserServerProfile("DISKIMAGETIMEELAPSED", string.Format("{0:00}:{1:00}:{2:00}", swStopWatch.Elapsed.Hours, swStopWatch.Elapsed.Minutes, swStopWatch.Elapsed.Seconds), strAppUserName);
+                objUtil.WriteUserServerProfile("DISKIMAGETIMEELAPSED", string.Format("{0:00}:{1:00}:{2:00}", (int)swStopWatch.Elapsed.TotalHours, swStopWatch.Elapsed.Minutes, swStopWatch.Elapsed.Seconds), strAppUserName);
                 objUtil.WriteFile((strLocalPath + IBCOMMON + @"\"), strAdmStatus, bIsManualTermination ? "3" : "1", Encoding.Unicode);
                 return bIsManualTermination;
             }

@@ -425,10 +425,9 @@ namespace BrimeRel
 
                 Thread.Sleep(500);
 
-                // Only the Hours, Minutes and Seconds components are used, so days are dropped: a
-                // run of 1 day 2:05:03 prints as "02:05:03". The total also includes the 35.5
-                // seconds of waits above.
-                sTimeElapsed = string.Format("{0:00}:{1:00}:{2:00}", swStopWatch.Elapsed.Hours, swStopWatch.Elapsed.Minutes, swStopWatch.Elapsed.Seconds);
+                // Days count into the hours: a run of 1 day 2:05:03 prints as "26:05:03". The
+                // total also includes the 35.5 seconds of waits above.
+                sTimeElapsed = string.Format("{0:00}:{1:00}:{2:00}", (int)swStopWatch.Elapsed.TotalHours, swStopWatch.Elapsed.Minutes, swStopWatch.Elapsed.Seconds);
 
                 objUtil.WriteUserServerProfile("DISKIMAGETIMEELAPSED", sTimeElapsed, strAppUserName);
 

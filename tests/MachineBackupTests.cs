@@ -31,36 +31,46 @@ namespace BrimeRel.Tests
             var d = new List<Dictionary<string, object>> {
                 I("Win32_OperatingSystem", "Win32_OperatingSystem=@", "Version", os, "BuildNumber", "1", "BootDevice", "\\Device\\HarddiskVolume1", "Caption", "Windows",
                   "Name", "Windows", "OSArchitecture", "64-bit", "OSLanguage:uint32", 1033, "OSProductSuite:uint32", 256, "OSType:uint16", 18,
-                  "PortableOperatingSystem", false, "Primary", true, "ProductType:uint32", 1, "Status", "OK"),
-                I("Win32_DiskDrive", "Win32_DiskDrive.DeviceID=\"PHYSICALDRIVE0\"", "Index:uint32", 0, "MediaType", "Fixed hard disk media", "Size:uint64", 64000000000, "BytesPerSector:uint32", 512),
-                I("MSFT_Disk", "MSFT_Disk.Number=0", "Number:uint32", 0, "BootFromDisk", true) };
-            for (int n = 0; n < parts.Length; n++)
-            {
-                var p = parts[n];
-                d.Add(I("Win32_DiskPartition", Part(0, n), "DiskIndex:uint32", 0, "Index:uint32", n, "Type", partitionType, "PrimaryPartition", true,
-                    "Bootable", p.boot, "BootPartition", p.boot, "Size:uint64", 1000000 * (n + 1)));
-                d.Add(I("Win32_DiskDriveToDiskPartition", "", "Antecedent", "Win32_DiskDrive.DeviceID=\"PHYSICALDRIVE0\"", "Dependent", Part(0, n)));
-                d.Add(I("MSFT_Partition", "MSFT_Partition.N=" + n, "DiskNumber:uint32", 0, "PartitionNumber:uint32", n + 1, "AccessPaths", new[] { p.path },
-                    "MbrType:uint16", p.mbr, "GptType", p.gpt, "Size:uint64", 1000000 * (n + 1), "IsSystem", p.path.Contains("?"), "IsBoot", p.boot));
-                if (!p.path.Contains("?"))
-                {
-                    string l = p.path;
-                    d.Add(I("Win32_LogicalDisk", "Win32_LogicalDisk.DeviceID=\"" + l + "\"", "DeviceID", l, "Name", l, "FileSystem", "NTFS", "Size:uint64", 900000));
-                    d.Add(I("Win32_LogicalDiskToPartition", "", "Antecedent", Part(0, n), "Dependent", "Win32_LogicalDisk.DeviceID=\"" + l + "\""));
-                    d.Add(I("MSFT_Volume", "MSFT_Volume.L=" + l, "DriveLetter", "", "Path", l, "FileSystem", "NTFS"));
-                }
-            }
+                  "PortableOperatingSystem", false, "Primary", true, "ProductType:uint32", 1, "Status", "OK") };
+            Disk(d, 0, partitionType, parts);
             File.WriteAllText(env.Data + "wmi.json", JsonConvert.SerializeObject(d));
             Environment.SetEnvironmentVariable("STUB_WMI_DATA", env.Data + "wmi.json");
             Environment.SetEnvironmentVariable("SystemDrive", "/");
         }
 
-        private static void Lock(TestEnv env, string volume)
+        /// <summary>A fixed disk with its partitions; disk 0 is the boot disk.</summary>
+        private static void Disk(List<Dictionary<string, object>> d, int disk, string partitionType, params (string path, object mbr, string gpt, bool boot)[] parts)
+        {
+            string drive = "Win32_DiskDrive.DeviceID=\"PHYSICALDRIVE" + disk + "\"";
+            d.Add(I("Win32_DiskDrive", drive, "Index:uint32", disk, "MediaType", "Fixed hard disk media", "Size:uint64", 64000000000, "BytesPerSector:uint32", 512));
+            d.Add(I("MSFT_Disk", "MSFT_Disk.Number=" + disk, "Number:uint32", disk, "BootFromDisk", disk == 0));
+            for (int n = 0; n < parts.Length; n++)
+            {
+                var p = parts[n];
+                d.Add(I("Win32_DiskPartition", Part(disk, n), "DiskIndex:uint32", disk, "Index:uint32", n, "Type", partitionType, "PrimaryPartition", true,
+                    "Bootable", p.boot, "BootPartition", p.boot, "Size:uint64", 1000000 * (n + 1)));
+                d.Add(I("Win32_DiskDriveToDiskPartition", "", "Antecedent", drive, "Dependent", Part(disk, n)));
+                d.Add(I("MSFT_Partition", "MSFT_Partition.N=" + disk + "." + n, "DiskNumber:uint32", disk, "PartitionNumber:uint32", n + 1, "AccessPaths", new[] { p.path },
+                    "MbrType:uint16", p.mbr, "GptType", p.gpt, "Size:uint64", 1000000 * (n + 1), "IsSystem", p.path.Contains("?"), "IsBoot", p.boot));
+                if (!p.path.Contains("?"))
+                {
+                    string l = p.path;
+                    d.Add(I("Win32_LogicalDisk", "Win32_LogicalDisk.DeviceID=\"" + l + "\"", "DeviceID", l, "Name", l, "FileSystem", "NTFS", "Size:uint64", 900000));
+                    d.Add(I("Win32_LogicalDiskToPartition", "", "Antecedent", Part(disk, n), "Dependent", "Win32_LogicalDisk.DeviceID=\"" + l + "\""));
+                    d.Add(I("MSFT_Volume", "MSFT_Volume.L=" + l, "DriveLetter", "", "Path", l, "FileSystem", "NTFS"));
+                }
+            }
+        }
+
+        private static void Add(TestEnv env, Action<List<Dictionary<string, object>>> add)
         {
             var d = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(File.ReadAllText(env.Data + "wmi.json"));
-            d.Add(I("Win32_EncryptableVolume", "E=" + volume, "DriveLetter", null, "DeviceID", volume, "ProtectionStatus:uint32", 2));
+            add(d);
             File.WriteAllText(env.Data + "wmi.json", JsonConvert.SerializeObject(d));
         }
+
+        private static void Lock(TestEnv env, string volume) =>
+            Add(env, d => d.Add(I("Win32_EncryptableVolume", "E=" + volume, "DriveLetter", null, "DeviceID", volume, "ProtectionStatus:uint32", 2)));
 
         private static string Run(TestEnv env, string user)
         {
@@ -133,6 +143,14 @@ namespace BrimeRel.Tests
                 var list = new List<XmlElement>();
                 Assert.Equal("#/", env.Monitor().getAllVolumes(ref list, new XmlDocument(), ref fallback, ref span, ref version));
                 Assert.Equal(6.1, version);
+
+                // A second disk whose first partition is locked: the first disk's element is still closed and reported.
+                string vol3 = Directory.CreateDirectory(env.Data + "vol3").FullName, vol4 = Directory.CreateDirectory(env.Data + "vol4").FullName;
+                Add(env, d => Disk(d, 1, "Installable File System", (vol3, 7, null, false), (vol4, 7, null, false)));
+                Lock(env, vol3);
+                list = new List<XmlElement>();
+                env.Monitor().getAllVolumes(ref list, new XmlDocument(), ref fallback, ref span, ref version);
+                Assert.Equal("0|1", string.Join("|", list.Where(e => e.Name == "Disk").Select(e => e.GetAttribute("Index"))));
                 Lock(env, "/");
                 fallback = "";
                 Assert.Equal("", env.Monitor().getAllVolumes(ref list, new XmlDocument(), ref fallback, ref span, ref version));
@@ -162,7 +180,17 @@ namespace BrimeRel.Tests
             using (TestEnv env = new TestEnv())
             {
                 Wmi(env, "6.0.6002", "Installable File System", ("/", 7, null, true));
-                Assert.False(env.Monitor().StartSystemBackup("IDMachineBkset\b-\b" + env.ExeFolder.TrimEnd('\\') + "\bvista", "term.txt", "admstatus.txt", "s.log"));
+                // Refused also where the dot groups digits (6.0 read as 60).
+                System.Globalization.CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+                Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                try
+                {
+                    Assert.False(env.Monitor().StartSystemBackup("IDMachineBkset\b-\b" + env.ExeFolder.TrimEnd('\\') + "\bvista", "term.txt", "admstatus.txt", "s.log"));
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
                 Assert.Contains("Machine backup needs Windows 7 or later.", env.Read("s.log"));
                 Assert.Equal("3", File.ReadAllText(env.ExeFolder + "globalpath.txt"));
             }

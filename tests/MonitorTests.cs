@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -66,6 +67,12 @@ namespace BrimeRel.Tests
                 Assert.Contains("totpers=\"100\"", env.Read("exchbrickbkpprogress_ui.txt"));
                 Assert.Contains("cumsize=\\\"6000\\\"", env.Tcp);
                 Assert.False(env.RequestPending);
+
+                // A system-state run to a local folder gets its input file.
+                File.WriteAllText(env.Common + "sysdestpath.txt", env.Data + "sysdest", Encoding.Unicode);
+                env.Request(env.ExeFolder + "SystemBackUp.exe", "SysStateBackup\btask2", "term.txt");
+                env.Dispatch(env.Monitor());
+                Assert.Contains(env.Data + "sysdest", File.ReadAllText(env.Data + "SysStateInput.dat"));
             }
         }
 

@@ -56,6 +56,12 @@ namespace BrimeRel.Tests
                 log = run();
                 Assert.Equal("3", env.Status);
                 Assert.DoesNotContain("vm2", log);
+
+                // A VM larger than the free space is marked in its own folder's backup.ini.
+                File.WriteAllText(env.Data + "term.txt", "");
+                File.WriteAllText(env.Common + "u1/VMware/set1[Local].json", "[" + Vm("big", "9000 TB") + "]");
+                run();
+                Assert.Contains("NoFreeSpace=true", File.ReadAllText(dest + "big/backup.ini"));
             }
         }
     }

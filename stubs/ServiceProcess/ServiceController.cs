@@ -8,11 +8,14 @@ namespace System.ServiceProcess
 {
     public enum ServiceControllerStatus { Stopped = 1, StartPending = 2, StopPending = 3, Running = 4, Paused = 7 }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private readonly string name;
 
         public ServiceController(string name) { this.name = name; }
+
+        /// <summary>No handle is held: each call reads the state file.</summary>
+        public void Dispose() { }
 
         private static string StateFile => Environment.GetEnvironmentVariable("STUB_SERVICES_FILE") ?? "";
 
