@@ -139,7 +139,7 @@ namespace BrimeRel
                 IDComponent.BackupRestore.DiskImageBackup.nCountValCompleted = 0;
                 IDComponent.BackupRestore.DiskImageBackup.timeTaken = TimeSpan.Zero;
                 IDComponent.BackupRestore.DiskImageBackup.tmEstimatedTimeLeft = TimeSpan.Zero;
-                IDComponent.BackupRestore.DiskImageBackup.TotalTimeElaplsed = TimeSpan.Zero;
+                IDComponent.BackupRestore.DiskImageBackup.TotalTimeElapsed = TimeSpan.Zero;
 
                 foreach (string strArguments in strVolumes)
                 {
@@ -303,9 +303,9 @@ namespace BrimeRel
                 // Whole days count into the hours. For example, 1 day 2:03:04 is stored as
                 // "26:03:04".
                 string tsv = string.Format("{0:00}:{1:00}:{2:00}",
-                    (int)IDComponent.BackupRestore.DiskImageBackup.TotalTimeElaplsed.TotalHours,
-                    IDComponent.BackupRestore.DiskImageBackup.TotalTimeElaplsed.Minutes,
-                    IDComponent.BackupRestore.DiskImageBackup.TotalTimeElaplsed.Seconds);
+                    (int)IDComponent.BackupRestore.DiskImageBackup.TotalTimeElapsed.TotalHours,
+                    IDComponent.BackupRestore.DiskImageBackup.TotalTimeElapsed.Minutes,
+                    IDComponent.BackupRestore.DiskImageBackup.TotalTimeElapsed.Seconds);
                 objUtil.WriteUserServerProfile("DISKIMAGETIMEELAPSED", tsv, strUserName);
 
                 // A cancel writes "3". Every other path that reaches this point writes "1", even
@@ -322,7 +322,7 @@ namespace BrimeRel
                 IDComponent.BackupRestore.DiskImageBackup.nCountValCompleted = 0;
                 IDComponent.BackupRestore.DiskImageBackup.timeTaken = TimeSpan.Zero;
                 IDComponent.BackupRestore.DiskImageBackup.tmEstimatedTimeLeft = TimeSpan.Zero;
-                IDComponent.BackupRestore.DiskImageBackup.TotalTimeElaplsed = TimeSpan.Zero;
+                IDComponent.BackupRestore.DiskImageBackup.TotalTimeElapsed = TimeSpan.Zero;
 
                 objUtil.Write_Trace("End of AdvMonitor.StartDiskImageBackup.");
                 return bCancel;

@@ -24,7 +24,7 @@ namespace BrimeRel
         /// snapshot list still matches what the server reports now. A missing ini, any other
         /// status, or any exception leaves the result false, which means a full backup.
         /// </summary>
-        private bool IsIncrementalBackupchk(string destPath, string dataCentre, string vmIP, string vmName, string username, string apssword, string port, string datacentername, string sserverip, string logintype)
+        private bool IsIncrementalBackupchk(string destPath, string dataCentre, string vmIP, string vmName, string username, string password, string port, string datacentername, string sserverip, string logintype)
         {
             // The password argument is replaced by "****" so it never reaches the trace file.
             objUtil.Write_Trace("Entered into IsIncrementalBackupchk function :: values are :: " + destPath + " " + dataCentre + " " + vmIP + " " + vmName + " " + username + " " + "****" + " " + port + " " + datacentername + " " + sserverip);
@@ -53,7 +53,7 @@ namespace BrimeRel
                     if (logintype.Trim().ToLowerInvariant() == "vcenter")
                     {
                         objUtil.WriteTrace("IsIncrementalBackupchk Login type is ::" + logintype.ToString());
-                        chk = SnapNameCheck(sserverip, username, apssword, port, vmName, str6, vmIP, datacentername);
+                        chk = SnapNameCheck(sserverip, username, password, port, vmName, str6, vmIP, datacentername);
                         if (chk.Count > 0)
                         {
                             for (int i = 0; i < chk.Count; i++)
@@ -65,7 +65,7 @@ namespace BrimeRel
                     else
                     {
                         objUtil.WriteTrace("IsIncrementalBackupchk Login type is ::" + logintype.ToString());
-                        chk = SnapNameCheck(vmIP, username, apssword, port, vmName, str6, null, null);
+                        chk = SnapNameCheck(vmIP, username, password, port, vmName, str6, null, null);
                         if (chk.Count > 0)
                         {
                             for (int i = 0; i < chk.Count; i++)
@@ -238,7 +238,7 @@ namespace BrimeRel
         /// to the client. Finally it writes "1", "3" or "ERROR" to the status file, with the same
         /// meanings as for the system backup above.
         /// </summary>
-        private void LaunchAdvacnceProcess(string sExePathAndName, string cmdline, string termfile, string strAdmStatus)
+        private void LaunchAdvanceProcess(string sExePathAndName, string cmdline, string termfile, string strAdmStatus)
         {
             try
             {
@@ -252,7 +252,7 @@ namespace BrimeRel
                 bool diskimage = false;
                 string sAppUserName = string.Empty;
                 System.Diagnostics.Stopwatch sw = null;
-                objUtil.Write_Trace("AdvMonitor.LaunchAdvacnceProcess Parameters -  " + sExePathAndName + " cmdline: " + cmdline + " termfile: " + termfile + " strAdmStatus: " + strAdmStatus);
+                objUtil.Write_Trace("AdvMonitor.LaunchAdvanceProcess Parameters -  " + sExePathAndName + " cmdline: " + cmdline + " termfile: " + termfile + " strAdmStatus: " + strAdmStatus);
                 if (sPureExeName.ToLowerInvariant() == this.IBID_DISKIMAGEBACKUPEXE.ToLowerInvariant())
                 {
                     IDComponent.Utility.Util.IsExeRunning(sPureExeName, true);
@@ -380,7 +380,7 @@ namespace BrimeRel
                         if (!foundMatchinFirstfile)
                         {
                             // Not found in map file [1]. Trying in map file [2]
-                            objUtil.Write_Trace("[AdvMonitor.LaunchAdvacnceProcess()]: System State backup: Did not find map data in First file. Trying in second file.");
+                            objUtil.Write_Trace("[AdvMonitor.LaunchAdvanceProcess()]: System State backup: Did not find map data in First file. Trying in second file.");
                             List<MapDetails> lstMapDetails = objUtil.GetMapDriveDetails();
                             string destFolderPath = destFolderPath_;
                             destFolderPath = destFolderPath.TrimEnd('\\');
@@ -444,7 +444,7 @@ namespace BrimeRel
                             catch (Exception ex)
                             {
                                 objUtil.Write_Log(session, "System State Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR") + sdestPath + "\\ " + LocalizationResourceManager.GetLocalizedMessage("MSG_EMAIL_REASON") + ex.Message.ToString(), 2);
-                                objUtil.Write_Trace("AdvMonitor.LaunchAdvacnceProcess() System State Backup - Error in CreateDirectory:  " + sdestPath + " Reason: " + ex.ToString());
+                                objUtil.Write_Trace("AdvMonitor.LaunchAdvanceProcess() System State Backup - Error in CreateDirectory:  " + sdestPath + " Reason: " + ex.ToString());
                                 return;
                             }
                         }
@@ -452,14 +452,14 @@ namespace BrimeRel
                         if (!Directory.Exists(sdestPath))
                         {
                             objUtil.Write_Log(session, "System State Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR_2") + sdestPath, 2);
-                            objUtil.Write_Trace("AdvMonitor.LaunchAdvacnceProcess(): System State Backup: Unable to create the directory: " + sdestPath);
+                            objUtil.Write_Trace("AdvMonitor.LaunchAdvanceProcess(): System State Backup: Unable to create the directory: " + sdestPath);
                             return;
                         }
 
                         if (!objUtil.ChkforWriteAccess_Folder(sdestPath).Result)
                         {
                             objUtil.Write_Log(session, "System State Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_PERMISSION_DENIED") + sdestPath, 2);
-                            objUtil.Write_Trace("AdvMonitor.LaunchAdvacnceProcess(): System State Backup: Unable to continue backup. Reason: Permission denied to the path: " + sdestPath);
+                            objUtil.Write_Trace("AdvMonitor.LaunchAdvanceProcess(): System State Backup: Unable to continue backup. Reason: Permission denied to the path: " + sdestPath);
                             System.IO.File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + @"\" + @"map_perm.txt", "1");
                             return;
                         }
@@ -476,7 +476,7 @@ namespace BrimeRel
                         // SysStateInput.dat.
                         string sInput = strLocalPath + "IBCOMMON\\" + "\u0008" + "sysbkptracefile.txt" + "\u0008" + "sysbkperrorfile.txt" + "\u0008" + "sysbkpstatusfile.txt" + "\u0008" + dryRunOption + "\u0008" + sdestPath + "\u0008" + requestPath_metadata_ + "\u0008";
 
-                        objUtil.Write_Trace("AdvMonitor.LaunchAdvacnceProcess(): System State Backup: System state Input data: " + sInput);
+                        objUtil.Write_Trace("AdvMonitor.LaunchAdvanceProcess(): System State Backup: System state Input data: " + sInput);
                         using (StreamWriter sw_metadata = new StreamWriter(strLocalPath + @"SysStateInput.dat", false, Encoding.Unicode))
                         {
                             sw_metadata.Write(sInput);
@@ -660,7 +660,7 @@ namespace BrimeRel
             catch (Exception ex)
             {
                 objUtil.WriteFile(strLocalPath + this.IBCOMMON + @"\", strAdmStatus, "ERROR", System.Text.Encoding.Unicode);
-                objUtil.Write_Trace("ERROR LaunchAdvacnceProcess:" + ex.ToString());
+                objUtil.Write_Trace("ERROR LaunchAdvanceProcess:" + ex.ToString());
             }
         }
         /// <summary>

@@ -347,7 +347,7 @@ namespace BrimeRel
         /// password, sBriveDorUserName, backup type and an optional profile. "3" is written to the
         /// status file when a start succeeds and "1" when it fails.
         /// </summary>
-        private void GetCommandInfoandLunch(string strAdmAdvFile, string strAdmStatus)
+        private void GetCommandInfoAndLaunch(string strAdmAdvFile, string strAdmStatus)
         {
             string sUserName       = string.Empty;
             string sAppPwd         = string.Empty;
@@ -405,7 +405,7 @@ namespace BrimeRel
                             else
                             {
                                 //Start A New Process of Backup
-                                LaunchAdvacnceProcess(sUserName, sAppPwd, sBriveDorUserName, strAdmStatus);
+                                LaunchAdvanceProcess(sUserName, sAppPwd, sBriveDorUserName, strAdmStatus);
                             }
                         }
                         else if (arrAllValues[3].TrimEnd('\r', '\n') == "SQL Server")
@@ -555,7 +555,7 @@ namespace BrimeRel
                     else
                     {
                         //Start A New Process of Backup
-                        LaunchAdvacnceProcess(sUserName, sAppPwd, sBriveDorUserName, strAdmStatus);
+                        LaunchAdvanceProcess(sUserName, sAppPwd, sBriveDorUserName, strAdmStatus);
                     }
                 }
                 //Wait for a Sec to Avoid File Access Blocked Exception
@@ -602,7 +602,7 @@ namespace BrimeRel
                 //Check Any Desktop App Advance Backup is Trigged
                 if (Util.FileExists_Long(strLocalPath + IBCOMMON + "\\" + ADMIN_ADV_FILE))
                 {
-                    GetCommandInfoandLunch(ADMIN_ADV_FILE, ADMSTATUS);
+                    GetCommandInfoAndLaunch(ADMIN_ADV_FILE, ADMSTATUS);
                 }
 
             }

@@ -89,7 +89,7 @@ namespace BrimeRel
                 }
                 // An empty or missing backup set ends the run with false, meaning "not cancelled
                 // by the user". It does not report a failure.
-                List<Util.VMListDeatils> VmListDetailsArray = objUtil.GetVMwareBackupsetContent(username, s);
+                List<Util.VMListDetails> VmListDetailsArray = objUtil.GetVMwareBackupsetContent(username, s);
                 if (VmListDetailsArray == null || VmListDetailsArray.Count <= 0)
                 {
                     return false;
@@ -370,7 +370,7 @@ namespace BrimeRel
                 // same arithmetic.
                 nTotSizeOfAllVm = CalculateTotalVmSize(VmListDetailsArray, sDestPath);
 
-                foreach (Util.VMListDeatils lstItem in VmListDetailsArray)
+                foreach (Util.VMListDetails lstItem in VmListDetailsArray)
                 {
                     sDataCentre = lstItem.vm_datacentre;
                     sVmIP = lstItem.vm_ip;
@@ -554,12 +554,12 @@ namespace BrimeRel
         /// as the main loop. It writes the total in KB to VMWareTotalBackupsetSize.txt. On an
         /// exception it returns the partial sum and does not write the file.
         /// </summary>
-        private ulong CalculateTotalVmSize(List<Util.VMListDeatils> lstVMDetailsList, string sDestPath)
+        private ulong CalculateTotalVmSize(List<Util.VMListDetails> lstVMDetailsList, string sDestPath)
         {
             ulong nTotSizeOfAllVm = 0;
             try
             {
-                foreach (Util.VMListDeatils lstItem in lstVMDetailsList)
+                foreach (Util.VMListDetails lstItem in lstVMDetailsList)
                 {
                     string sDataCentre = lstItem.vm_datacentre;
                     string sIPAddress = lstItem.vmSrvDetails.Server;

@@ -8,6 +8,6 @@ namespace IDComponent.BackupRestore
         /// <summary>Images completed in this run.</summary>
         public static int nCountValCompleted;
         /// <summary>Time of the last image, time left (estimate) and time of all images of this run.</summary>
-        public static TimeSpan timeTaken, tmEstimatedTimeLeft, TotalTimeElaplsed;
+        public static TimeSpan timeTaken, tmEstimatedTimeLeft, TotalTimeElapsed;
     }
 }

@@ -28,7 +28,7 @@ namespace IDComponent.TCP
                 {
                     process.WaitForExit();
                     DiskImageBackup.timeTaken = sw.Elapsed;
-                    DiskImageBackup.TotalTimeElaplsed += sw.Elapsed;
+                    DiskImageBackup.TotalTimeElapsed += sw.Elapsed;
                     DiskImageBackup.nCountValCompleted++;
                     return process.ExitCode == 0;
                 }

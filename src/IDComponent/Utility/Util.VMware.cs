@@ -14,7 +14,7 @@ namespace IDComponent.Utility
     public partial class Util
     {
         /// <summary>One VM of a VMware backup set, with the host (ESXi or vCenter) it is reached through.</summary>
-        public class VMListDeatils
+        public class VMListDetails
         {
             public string vm_datacentre = "", vm_ip = "", vm_name = "", vm_vmxpath = "", vm_size = "";
             public VMServerDetails vmSrvDetails = new VMServerDetails();
@@ -27,20 +27,20 @@ namespace IDComponent.Utility
 
         /// <summary>
         /// The VMs of the user's VMware backup set, from the file the desktop app saves:
-        /// &lt;data&gt;\&lt;IBCOMMON&gt;\&lt;user&gt;\VMware\&lt;set name&gt;.json, a JSON array of VMListDeatils.
+        /// &lt;data&gt;\&lt;IBCOMMON&gt;\&lt;user&gt;\VMware\&lt;set name&gt;.json, a JSON array of VMListDetails.
         /// A missing or unreadable file gives an empty list.
         /// </summary>
-        public List<VMListDeatils> GetVMwareBackupsetContent(string userName, string setName)
+        public List<VMListDetails> GetVMwareBackupsetContent(string userName, string setName)
         {
             string path = APPDATA_PATH + IBCOMMON + "\\" + userName + "\\VMware\\" + setName + ".json";
             try
             {
-                return JsonConvert.DeserializeObject<List<VMListDeatils>>(File.ReadAllText(path)) ?? new List<VMListDeatils>();
+                return JsonConvert.DeserializeObject<List<VMListDetails>>(File.ReadAllText(path)) ?? new List<VMListDetails>();
             }
             catch (Exception ex)
             {
                 Write_Trace("Util.GetVMwareBackupsetContent: backup set " + path + " not read: " + ex.Message);
-                return new List<VMListDeatils>();
+                return new List<VMListDetails>();
             }
         }
 
