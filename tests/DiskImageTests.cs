@@ -9,7 +9,7 @@ namespace BrimeRel.Tests
     public class DiskImageTests
     {
         /// <summary>
-        /// Job 8: two disks imaged into one destination, a second run incremental, a source larger than the
+        /// Two disks imaged into one destination, a second run incremental, a source larger than the
         /// destination's free space refused, and an entry with two fields starting nothing.
         /// </summary>
         [Fact]

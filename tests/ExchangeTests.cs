@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>Job 4: Exchange Server backup of the databases the backup file names; a UNC folder without map data.</summary>
+    /// <summary>Exchange Server backup of the databases the backup file names; a UNC folder without map data.</summary>
     public class ExchangeTests
     {
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>Job 7: Hyper-V backup of a set's VMs, an unknown VM logged as failed, user stop.</summary>
+    /// <summary>Hyper-V backup of a set's VMs, an unknown VM logged as failed, user stop.</summary>
     public class HyperVTests
     {
         [Fact]

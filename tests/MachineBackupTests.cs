@@ -10,7 +10,7 @@ using Xunit;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>Job 9: machine backup, with the disk report built from the WMI stand-in's data.</summary>
+    /// <summary>Machine backup, with the disk report built from the WMI stand-in's data.</summary>
     public class MachineBackupTests
     {
         private static Dictionary<string, object> I(string cls, string rel, params object[] kv)

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>Jobs 1-3 and 13: the start, the monitor's dispatch, the generic launcher and CDP notifications.</summary>
+    /// <summary>The start, the monitor's dispatch, the generic launcher and CDP notifications.</summary>
     public class MonitorTests
     {
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>Job 5: SQL Server backup, one .bak per database; a missing database is logged as failed; user stop.</summary>
+    /// <summary>SQL Server backup, one .bak per database; a missing database is logged as failed; user stop.</summary>
     public class SqlTests
     {
         [Fact]

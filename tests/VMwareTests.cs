@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BrimeRel.Tests
 {
-    /// <summary>Job 6: VMware backup of a set; incremental or full per the VMs' snapshots; empty VM skipped; user stop.</summary>
+    /// <summary>VMware backup of a set; incremental or full per the VMs' snapshots; empty VM skipped; user stop.</summary>
     public class VMwareTests
     {
         private static string Vm(string name, string size) =>
