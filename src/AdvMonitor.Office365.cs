@@ -21,7 +21,7 @@ namespace BrimeRel {
         public bool StartOffice365Backup(string sCmdArgs, String termfile, String strAdmStatus, String sSessionFile) {
             try {
                 string appUserName = string.Empty;
-                string strPath = string.Empty;
+                string strTenant = string.Empty;
                 string username = string.Empty;
                 string password = string.Empty;
                 string backuppath = string.Empty;
@@ -34,22 +34,22 @@ namespace BrimeRel {
                 bool bsuccess = false;
                 bool isAbrt = false;
                 ulong uFreeSpace = 0;
-                bool boolIsIncrcount = false;
-                string riscount = string.Empty;
+                bool bStartNewSet = false;
+                string strIniValue = string.Empty;
                 string jobType = string.Empty;
                 System.Diagnostics.Stopwatch stopWatch = null;
                 int count = 0;
                 string ownProfilePath = string.Empty;
                 string newMapDrvUNCDir = string.Empty;
                 office365lib.office365bkp objOffice365 = new office365lib.office365bkp();
-                string[] delimiter2 = new string[] { "||" };
+                string[] partDelimiter = new string[] { "||" };
                 // sCmdArgs must contain two "||"-separated parts. The first holds the parameters
                 // listed below, separated by backspace characters. The second is the
                 // backspace-separated mailbox list. Empty entries are dropped only from the
                 // mailbox list.
-                string[] arrCmdParams = sCmdArgs.Split(delimiter2, StringSplitOptions.RemoveEmptyEntries);
+                string[] arrCmdParams = sCmdArgs.Split(partDelimiter, StringSplitOptions.RemoveEmptyEntries);
                 char[] delimiter = new char[] { '\b' };
-                string[] arrCmdParams2 = arrCmdParams[0].Split(delimiter, StringSplitOptions.None);
+                string[] arrParamFields = arrCmdParams[0].Split(delimiter, StringSplitOptions.None);
                 List<string> selectedMailboxList = arrCmdParams[1].Split(delimiter, StringSplitOptions.RemoveEmptyEntries).ToList();
 
                 /*0 - OP Type
@@ -64,12 +64,12 @@ namespace BrimeRel {
                 try {
                     // A missing field is traced and the parsing continues. The fields already read
                     // keep their values and the rest stay empty.
-                    username = arrCmdParams2[1].ToString();
-                    password = arrCmdParams2[2].ToString();
-                    backuppath = arrCmdParams2[3].ToString();
-                    mailboxlist = arrCmdParams2[4].ToString();
-                    jobType = arrCmdParams2[5].ToString();
-                    ownProfilePath = arrCmdParams2[6].ToString();
+                    username = arrParamFields[1];
+                    password = arrParamFields[2];
+                    backuppath = arrParamFields[3];
+                    mailboxlist = arrParamFields[4];
+                    jobType = arrParamFields[5];
+                    ownProfilePath = arrParamFields[6];
                 }
                 catch (Exception ex) {
                     objUtil.Write_Trace("Error in AdvMonitor.StartOffice365Backup: Taking arrCmdParams: " + ex.ToString());
@@ -90,7 +90,7 @@ namespace BrimeRel {
                 }
 
                 this.strSessionFile = session_file;
-                objUtil.Write_Log(session_file, "[HEADER:]", 0);
+                objUtil.Write_Log(session_file, "[HEADER:]", Util.LogType.Info);
 
                 // Only UNC destinations go through drive mapping, directory creation and the
                 // write-access check. Local paths skip all of these and go straight to the tenant
@@ -120,7 +120,7 @@ namespace BrimeRel {
                             string errMessageNetUse = objUtil.GetErrorByPriority(lstNetUseCmdOutput);
                             string errMessageNetUse_partner = string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_FAIL_NETDRV"), "Microsoft 365 backup", newMapDrvUNCDir) + LocalizationResourceManager.GetLocalizedMessage("LBLERRORADV") + errMessageNetUse;
                             objUtil.Write_Trace(errMessageNetUse_partner + " Because of Net Use error.");
-                            objUtil.Write_Log(session_file, errMessageNetUse_partner, 2);
+                            objUtil.Write_Log(session_file, errMessageNetUse_partner, Util.LogType.Error);
                             // map_perm.txt receives a status code for whoever reads it. "3" means
                             // net use failed, "2" means no mapping was found, and "1" means write
                             // permission was denied.
@@ -167,7 +167,7 @@ namespace BrimeRel {
                                     string errMessageNetUse = objUtil.GetErrorByPriority(lstNetUseCmdOutput);
                                     string errMessageNetUse_partner = string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_FAIL_NETDRV"), "Microsoft 365 backup", newMapDrvUNCDir) + LocalizationResourceManager.GetLocalizedMessage("LBLERRORADV") + errMessageNetUse;
                                     objUtil.Write_Trace(errMessageNetUse_partner + " Because of Net Use error.");
-                                    objUtil.Write_Log(session_file, errMessageNetUse_partner, 2);
+                                    objUtil.Write_Log(session_file, errMessageNetUse_partner, Util.LogType.Error);
                                     File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + @"\map_perm.txt", "3");
                                     return false;
                                 }
@@ -182,7 +182,7 @@ namespace BrimeRel {
                     {
                         string errMessage = string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_FAIL_NETDRV"), "Microsoft 365 backup", ownProfilePath);
                         objUtil.Write_Trace(errMessage + " Because Mapped drive details file not found.");
-                        objUtil.Write_Log(session_file, errMessage, 2);
+                        objUtil.Write_Log(session_file, errMessage, Util.LogType.Error);
                         File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + @"\map_perm.txt", "2");
                         return false;
                     }
@@ -193,7 +193,7 @@ namespace BrimeRel {
                         }
                         catch (Exception e) {
 
-                            objUtil.Write_Log(session_file, "Microsoft 365 Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR") + backuppath + "\\ " + LocalizationResourceManager.GetLocalizedMessage("MSG_EMAIL_REASON") + e.Message.ToString(), 2);
+                            objUtil.Write_Log(session_file, "Microsoft 365 Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR") + backuppath + "\\ " + LocalizationResourceManager.GetLocalizedMessage("MSG_EMAIL_REASON") + e.Message, Util.LogType.Error);
                             objUtil.Write_Trace("AdvMonitor.StartOffice365Backup - Error in CreateDirectory:  " + backuppath + " Reason: " + e.ToString());
                             return false;
                         }
@@ -201,12 +201,12 @@ namespace BrimeRel {
                     // This second check catches a CreateDirectory call that returned without
                     // throwing but still left no directory behind.
                     if (!Directory.Exists(backuppath)) {
-                        objUtil.Write_Log(session_file, "Microsoft 365 Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR_2") + backuppath, 2);
+                        objUtil.Write_Log(session_file, "Microsoft 365 Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR_2") + backuppath, Util.LogType.Error);
                         objUtil.Write_Trace("AdvMonitor.StartOffice365Backup: Microsoft 365 Backup: Unable to create the directory: " + backuppath);
                         return false;
                     }
                     if (!objUtil.ChkforWriteAccess_Folder(backuppath).Result) {
-                        objUtil.Write_Log(session_file, "Microsoft 365 Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_PERMISSION_DENIED") + backuppath, 2);
+                        objUtil.Write_Log(session_file, "Microsoft 365 Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_PERMISSION_DENIED") + backuppath, Util.LogType.Error);
                         objUtil.Write_Trace("AdvMonitor.StartOffice365Backup: Microsoft 365 Backup: Unable to continue backup. Reason: Permission denied to the path: " + backuppath);
                         File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + @"\map_perm.txt", "1");
                         return false;
@@ -219,10 +219,10 @@ namespace BrimeRel {
                     password = password.Replace("tenant=", string.Empty);
                 }
                 else {
-                    objUtil.Write_Log(session_file, LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_M365_LGNFAIL"), 2);
+                    objUtil.Write_Log(session_file, LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_M365_LGNFAIL"), Util.LogType.Error);
                     return false;
                 }
-                strPath = password;
+                strTenant = password;
 
                 try {
                     if (!objUtil.CheckIdentityClientDLLExist()) {
@@ -247,7 +247,7 @@ namespace BrimeRel {
                     try {
 
                         HttpConnect httpConnect = new HttpConnect(objUtil.APPDATA_PATH, objUtil.EXEPATH);
-                        bool retresp = httpConnect.HttpPost("login.microsoftonline.com", "/" + strPath + "/oauth2/v2.0/token?", "grant_type=client_credentials&client_id=" + Constants.office365AppID + "&client_secret=" + Constants.office365ClientSecret + "&scope=https://outlook.office.com/.default", false, "https://", "POST", ref response, "application/x-www-form-urlencoded", true);
+                        bool retresp = httpConnect.HttpPost("login.microsoftonline.com", "/" + strTenant + "/oauth2/v2.0/token?", "grant_type=client_credentials&client_id=" + Constants.office365AppID + "&client_secret=" + Constants.office365ClientSecret + "&scope=https://outlook.office.com/.default", false, "https://", "POST", ref response, "application/x-www-form-urlencoded", true);
                         if (!retresp) {
                             objUtil.Write_Trace("");
                         }
@@ -258,7 +258,7 @@ namespace BrimeRel {
 
                     }
                     catch (Exception ex) {
-                        objUtil.Write_Trace("StartOffice365Backup:selectAll exception in token generation:" + ex.Message.ToString());
+                        objUtil.Write_Trace("StartOffice365Backup:selectAll exception in token generation:" + ex.Message);
                     }
                     if (string.IsNullOrEmpty(password)) {
                         objUtil.Write_Trace("StartOffice365Backup:selectAll token generation failed");
@@ -315,37 +315,37 @@ namespace BrimeRel {
                         sDomainName = sMailbox;
                     }
                     try {
-                        riscount = string.Empty;
-                        objUtil.ReadUserProfile(backuppath + "\\" + sDomainName + "\\" + sMailboxDir + "\\", "backup.ini", "Backup", "Count", ref riscount);
-                        if (string.IsNullOrEmpty(riscount)) {
-                            boolIsIncrcount = true;
+                        strIniValue = string.Empty;
+                        objUtil.ReadUserProfile(backuppath + "\\" + sDomainName + "\\" + sMailboxDir + "\\", "backup.ini", "Backup", "Count", ref strIniValue);
+                        if (string.IsNullOrEmpty(strIniValue)) {
+                            bStartNewSet = true;
                         }
                         else {
-                            boolIsIncrcount = false;
-                            count = Convert.ToInt32(riscount);
+                            bStartNewSet = false;
+                            count = Convert.ToInt32(strIniValue);
                             // A stored count of zero or less, or of 15 or more, is treated the
                             // same as a missing count. In either case the mailbox folder is
                             // cleared and a fresh backup set is started. For example, "7" with
                             // Success=true and the .ofl file present keeps the existing set.
                             if (count <= 0 || count >= 15) {
-                                boolIsIncrcount = true;
+                                bStartNewSet = true;
                             }
                         }
 
-                        riscount = string.Empty;
-                        objUtil.ReadUserProfile(backuppath + "\\" + sDomainName + "\\" + sMailboxDir + "\\", "backup.ini", "Backup", "Success", ref riscount);
-                        if (riscount.Trim().ToLowerInvariant() != "true") {
-                            boolIsIncrcount = true;
+                        strIniValue = string.Empty;
+                        objUtil.ReadUserProfile(backuppath + "\\" + sDomainName + "\\" + sMailboxDir + "\\", "backup.ini", "Backup", "Success", ref strIniValue);
+                        if (strIniValue.Trim().ToLowerInvariant() != "true") {
+                            bStartNewSet = true;
                         }
 
                         if (!System.IO.File.Exists(backuppath + "\\" + sDomainName + "\\" + sMailboxDir + "\\" + sFileName)) {
-                            boolIsIncrcount = true;
+                            bStartNewSet = true;
                         }
                         // Any of these triggers clears the backup set: no count, a count out of
                         // range, Success not "true", or no .ofl file. Reading the ini or parsing
                         // the count can throw; the empty catch then skips deletion for this
                         // mailbox.
-                        if (boolIsIncrcount) {
+                        if (bStartNewSet) {
                             DeleteBackupsetfolder(backuppath + "\\" + sDomainName + "\\" + sMailboxDir + "\\");
                         }
                     }
@@ -359,8 +359,8 @@ namespace BrimeRel {
                         }
                         catch (Exception e) {
                             objUtil.WriteUserProfile(backuppath + "\\" + sDomainName + "\\" + sMailboxDir + "\\", "backup.ini", "Backup", "Success", "false");
-                            objUtil.Write_Trace("Error in Office 365 backup - CreateDirectory: " + backuppath + "\\" + sDomainName + "\\" + sMailboxDir + "\\" + " Reason: " + e.Message.ToString());
-                            objUtil.Write_Log(session_file, LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR_2") + backuppath + "\\" + sDomainName + "\\" + sMailboxDir + "\\" + " " + LocalizationResourceManager.GetLocalizedMessage("MSG_EMAIL_REASON") + e.Message.ToString(), 2);
+                            objUtil.Write_Trace("Error in Office 365 backup - CreateDirectory: " + backuppath + "\\" + sDomainName + "\\" + sMailboxDir + "\\" + " Reason: " + e.Message);
+                            objUtil.Write_Log(session_file, LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR_2") + backuppath + "\\" + sDomainName + "\\" + sMailboxDir + "\\" + " " + LocalizationResourceManager.GetLocalizedMessage("MSG_EMAIL_REASON") + e.Message, Util.LogType.Error);
                             // A directory failure ends the loop, so none of the remaining
                             // mailboxes are attempted. isAbrt stays false, so the run is still
                             // reported with status "1".
@@ -393,9 +393,9 @@ namespace BrimeRel {
                     // "true" and starts a fresh set.
                     objUtil.WriteUserProfile(backuppath + "\\" + sDomainName + "\\" + sMailboxDir + "\\", "backup.ini", "Backup", "Success", string.Empty);
                     // password holds the access token from the select-all step at this point; it
-                    // is reset to the tenant value kept in strPath so that every mailbox backup
+                    // is reset to the tenant value kept in strTenant so that every mailbox backup
                     // gets the same credential argument.
-                    password = strPath;
+                    password = strTenant;
                     // The backup runs on its own thread so this thread can poll progress and the
                     // termination file every two seconds. bsuccess is written by that thread and
                     // read only after the polling loop ends.
@@ -455,7 +455,7 @@ namespace BrimeRel {
                             }
                         }
                         objUtil.Write_Trace("Office 365 Backup failed for - Mailbox: " + sMailbox + " File Name: " + backuppath + "\\" + sDomainName + "\\" + sMailboxDir + "\\" + sFileName);
-                        objUtil.Write_Log(session_file, string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_M365_FAIL"), sMailbox, (backuppath + " " + errordetails)), 2);
+                        objUtil.Write_Log(session_file, string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_M365_FAIL"), sMailbox, (backuppath + " " + errordetails)), Util.LogType.Error);
                         objUtil.WriteUserProfile(backuppath + "\\" + sDomainName + "\\" + sMailboxDir + "\\", "backup.ini", "Backup", "Success", "false");
                     }
 
@@ -472,8 +472,8 @@ namespace BrimeRel {
                 Thread.Sleep(1 * 500);
                 // The elapsed time is formatted from total hours, minutes and seconds, so a run of
                 // more than a day shows 24 hours or more.
-                string calc = String.Format("{0:00}:{1:00}:{2:00}", (int)stopWatch.Elapsed.TotalHours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds);
-                objUtil.WriteUserServerProfile("DISKIMAGETIMEELAPSED", calc, appUserName);
+                string strElapsedTime = String.Format("{0:00}:{1:00}:{2:00}", (int)stopWatch.Elapsed.TotalHours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds);
+                objUtil.WriteUserServerProfile("DISKIMAGETIMEELAPSED", strElapsedTime, appUserName);
                 // The status file gets "3" when the run was aborted and "1" otherwise, even if
                 // some mailboxes failed.
                 if (isAbrt) {
@@ -489,7 +489,7 @@ namespace BrimeRel {
 
             }
             catch (Exception ex) {
-                objUtil.Write_Trace("Error in StartOffice365Backup: " + ex.Message.ToString());
+                objUtil.Write_Trace("Error in StartOffice365Backup: " + ex.Message);
                 return false;
             }
         }
@@ -528,14 +528,14 @@ namespace BrimeRel {
                     // The file is expected to hold "done,perMailbox", where the first number is
                     // the count of finished items and the second is the number of items per
                     // mailbox. A line with no comma throws here, and the error is only traced.
-                    string[] backedUpMailBoxes = backedUpInfo.Split(new char[] { ',' });
+                    string[] progressFields = backedUpInfo.Split(new char[] { ',' });
                     int totalPercentValue = 0;
                     bool res1, res2;
-                    int restoredMBCount, eachMBFilesCount;
-                    res1 = int.TryParse(backedUpMailBoxes[0], out restoredMBCount);
-                    res2 = int.TryParse(backedUpMailBoxes[1], out eachMBFilesCount);
+                    int backedUpItemCount, eachMBFilesCount;
+                    res1 = int.TryParse(progressFields[0], out backedUpItemCount);
+                    res2 = int.TryParse(progressFields[1], out eachMBFilesCount);
                     if (res1 && res2)
-                        totalPercentValue = CalculateBackupProgress(restoredMBCount, eachMBFilesCount, totalMailBoxes);
+                        totalPercentValue = CalculateBackupProgress(backedUpItemCount, eachMBFilesCount, totalMailBoxes);
                     else {
                         objUtil.Write_Trace("Error in parsing the data from progress file - CalculateOffice365BackupProgress:");
                         return;
@@ -562,14 +562,14 @@ namespace BrimeRel {
 
 
         /// <summary>
-        /// The result is remFileCount divided by (totalFileCount × totalMailBoxes), scaled to a
+        /// The result is doneFileCount divided by (perMailboxFileCount × totalMailBoxes), scaled to a
         /// percent. For example, 30 done with 20 per mailbox and 3 mailboxes gives 30/60 = 50. A
         /// zero divisor in float gives infinity or NaN, and the conversion then throws, so 0 is
         /// returned.
         /// </summary>
-        private int CalculateBackupProgress(int remFileCount, int totalFileCount, int totalMailBoxes) {
+        private int CalculateBackupProgress(int doneFileCount, int perMailboxFileCount, int totalMailBoxes) {
             try {
-                return Convert.ToInt32((((float)remFileCount / (float)(totalFileCount * totalMailBoxes)) * 100));
+                return Convert.ToInt32((((float)doneFileCount / (float)(perMailboxFileCount * totalMailBoxes)) * 100));
             }
             catch (Exception ex) {
                 objUtil.Write_Trace("Error in AdvMonitor.CalculateBackupProgress: " + ex.ToString());
@@ -688,7 +688,7 @@ namespace BrimeRel {
                     foreach (ManagementObject mo in mos.Get())
                     {
                         string bootFromDisk = Convert.ToString(mo["BootFromDisk"]);
-                        string bus = Convert.ToString(mo["Number"]);
+                        string number = Convert.ToString(mo["Number"]);
                         val = "true";
                     }
                     // The query runs a second time just to count results. "false" is returned only

@@ -22,7 +22,7 @@ namespace BrimeRel
 {
     partial class AdvMonitor
     {
-        #region SnapShotResponseInfo
+        #region Native disk layout
         /// <summary>
         /// Win32 disk-layout types marshalled by hand. Every FieldOffset mirrors the native layout,
         /// so moving a field or changing its type shifts every later read from the buffer the
@@ -264,12 +264,12 @@ namespace BrimeRel
                 // Expected layout is
                 // DescFormat|Percentage|TotalSize|CompletedSize|CompletedFileCount|RemainingFileCount.
                 // The first field is not read and extra fields are ignored.
-                string[] arrCmdArgs = sProgressData.Split(new char[] { '|' }, StringSplitOptions.None);
+                string[] arrProgressFields = sProgressData.Split(new char[] { '|' }, StringSplitOptions.None);
                 // A short line, such as one from a partially written file, is skipped until the
                 // next call.
-                if (arrCmdArgs.Length < 6)
+                if (arrProgressFields.Length < 6)
                 {
-                    objUtil.Write_Trace("AdvMonitor.CalculateExchBrickBackupProgress arrCmdArgs.Length: " + arrCmdArgs.Length);
+                    objUtil.Write_Trace("AdvMonitor.CalculateExchBrickBackupProgress arrCmdArgs.Length: " + arrProgressFields.Length);
                     return;
                 }
                 else
@@ -277,21 +277,21 @@ namespace BrimeRel
                     // Updated Format DescFormat|Percentage|TotalSize|CompletedSize|CompletedFileCount|RemainingFileCount
 
                     //percentage calulation..
-                    totalpercentage = Convert.ToInt32(arrCmdArgs[1]);
+                    totalpercentage = Convert.ToInt32(arrProgressFields[1]);
 
-                    totrfsize = Convert.ToInt64(arrCmdArgs[2]);
-                    cumsize = Convert.ToInt64(arrCmdArgs[3]);
+                    totrfsize = Convert.ToInt64(arrProgressFields[2]);
+                    cumsize = Convert.ToInt64(arrProgressFields[3]);
 
                     // Default FileCount
-                    completedFiles = Convert.ToInt32(arrCmdArgs[4]);
-                    remainingFiles = Convert.ToInt32(arrCmdArgs[5]);
+                    completedFiles = Convert.ToInt32(arrProgressFields[4]);
+                    remainingFiles = Convert.ToInt32(arrProgressFields[5]);
 
                     objTime = swStopWatch.Elapsed;
                     string sElapTime = string.Format("{0:00}:{1:00}:{2:00}", objTime.Hours, objTime.Minutes, objTime.Seconds);
 
                     // The estimate comes from the raw size strings and the elapsed time, and is
                     // returned in seconds.
-                    estimatedTime = CalculateEstimatedTime(arrCmdArgs[2], arrCmdArgs[3], objTime);
+                    estimatedTime = CalculateEstimatedTime(arrProgressFields[2], arrProgressFields[3], objTime);
 
                     // For example, 5400 seconds becomes 01:30:00.
                     esTime = TimeSpan.FromSeconds(Convert.ToDouble(estimatedTime));
@@ -317,7 +317,7 @@ namespace BrimeRel
 
 
         
-        #region Office365Backup
+        #region Volume disk extents
         /// <summary>
         /// Default sequential layout puts StartingOffset at offset 8, after four bytes of padding,
         /// as in the native struct. Each extent is 24 bytes.
@@ -353,7 +353,7 @@ namespace BrimeRel
             string sAppPwd         = string.Empty;
             string sCmdLines       = "";
             string sBriveDorUserName = string.Empty;
-            string strProfile      = string.Empty;
+            string strExchVersion  = string.Empty;
 
             try
             {
@@ -378,10 +378,10 @@ namespace BrimeRel
                         if (arrAllValues[3].TrimEnd('\r', '\n') == "Exchange Server")
                         {
                             //Read Exchange version..
-                            objUtil.ReadUserProfile(strLocalPath + IBCOMMON + "\\", IBWININI, IBACKUPIDRIVE, "ExchVersion", ref strProfile);
+                            objUtil.ReadUserProfile(strLocalPath + IBCOMMON + "\\", IBWININI, IBACKUPIDRIVE, "ExchVersion", ref strExchVersion);
                             // Only these two stored versions use StartExchangeBackup. Any other
                             // value, including none, falls back to the generic launcher.
-                            if ((strProfile == "2013") || (strProfile == "2010"))
+                            if ((strExchVersion == "2013") || (strExchVersion == "2010"))
                             {
                                 string strCurProfile = string.Empty;
 
@@ -463,12 +463,12 @@ namespace BrimeRel
                             // For Hyper-V, the first line may hold user and password separated by
                             // a backspace. Both parts must be non-empty to replace the first two
                             // lines.
-                            string[] arbkpstatus = arrAllValues[0].TrimEnd('\r', '\n').Split(new char[] { '\b' }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] arrUserPwd = arrAllValues[0].TrimEnd('\r', '\n').Split(new char[] { '\b' }, StringSplitOptions.RemoveEmptyEntries);
 
-                            if (arbkpstatus.Length > 1)
+                            if (arrUserPwd.Length > 1)
                             {
-                                sUserName = arbkpstatus[0];
-                                sAppPwd = arbkpstatus[1];
+                                sUserName = arrUserPwd[0];
+                                sAppPwd = arrUserPwd[1];
                             }
 
                             //Start A New Backup Process
