@@ -32,25 +32,25 @@ namespace BrimeRel
                 foreach (ManagementObject wmi_HD in myDrive.Get())
                 {
                     string diskpartition = "RAW";
-                    uint v1 = (UInt32)wmi_HD.Properties["Index"].Value;
-                    if (dynamicDisks.Contains(v1.ToString()))
+                    uint driveIndex = (UInt32)wmi_HD.Properties["Index"].Value;
+                    if (dynamicDisks.Contains(driveIndex.ToString()))
                     {
                         XmlElement tnode = null;
-                        Hashtable volumn_drive_mapping = new Hashtable();
-                        ListPartition(Convert.ToInt32(v1), ref diskpartition, ref volumn_drive_mapping);
+                        Hashtable partitionTypes = new Hashtable();
+                        ListPartition(Convert.ToInt32(driveIndex), ref diskpartition, ref partitionTypes);
                         ManagementObjectSearcher wmi_PD = new ManagementObjectSearcher(string.Format("associators of {{{0}}} where AssocClass = Win32_DiskDriveToDiskPartition", wmi_HD.Path.RelativePath));
-                        foreach (ManagementObject ardvd in wmi_PD.Get())
+                        foreach (ManagementObject partition in wmi_PD.Get())
                         {
-                            uint diskIndex = (UInt32)ardvd.Properties["DiskIndex"].Value;
-                            uint v2 = (UInt32)ardvd.Properties["Index"].Value;
-                            v2 = v2 + 1;
+                            uint diskIndex = (UInt32)partition.Properties["DiskIndex"].Value;
+                            uint partitionNumber = (UInt32)partition.Properties["Index"].Value;
+                            partitionNumber = partitionNumber + 1;
 
-                            bool isActive = (Boolean)ardvd.Properties["Bootable"].Value;
-                            bool isPrimary = (Boolean)ardvd.Properties["BootPartition"].Value;
+                            bool isActive = (Boolean)partition.Properties["Bootable"].Value;
+                            bool isPrimary = (Boolean)partition.Properties["BootPartition"].Value;
                             string isSystem_str = "";
                             string partName = "System";
                             string isBoot_str = "false";
-                            string partType = (string)ardvd.Properties["Type"].Value;
+                            string partType = (string)partition.Properties["Type"].Value;
 
                             if ((isPrimary == true) && (isActive != false))
                                 isSystem_str = "true";
@@ -67,10 +67,10 @@ namespace BrimeRel
                             }
                             else
                             {
-                                partName = (string)volumn_drive_mapping[v2.ToString()];
+                                partName = (string)partitionTypes[partitionNumber.ToString()];
                             }
 
-                            UInt64 size = (UInt64)ardvd.Properties["Size"].Value;
+                            UInt64 size = (UInt64)partition.Properties["Size"].Value;
                             if (!diskINDEXes.Contains(diskIndex.ToString()))
                             {
                                 tnode = report.CreateElement("Disk");
@@ -102,31 +102,31 @@ namespace BrimeRel
                             t.SetAttribute("PartitionType", diskpartition);
                             t.SetAttribute("PartitionName", partName);
 
-                            ManagementObjectSearcher wmi_PD_LD = new ManagementObjectSearcher(string.Format("associators of {{{0}}} where AssocClass = Win32_LogicalDiskToPartition", ardvd.Path.RelativePath));
+                            ManagementObjectSearcher wmi_PD_LD = new ManagementObjectSearcher(string.Format("associators of {{{0}}} where AssocClass = Win32_LogicalDiskToPartition", partition.Path.RelativePath));
                             int logicaldiskcount = wmi_PD_LD.Get().Count;
 
-                            foreach (ManagementObject aldspcr in wmi_PD_LD.Get())
+                            foreach (ManagementObject logicalDisk in wmi_PD_LD.Get())
                             {
-                                string name2 = Convert.ToString(aldspcr.Properties["Name"].Value);
-                                if (!driveReplacedWithBitLocked.Contains(name2 + "\\"))
+                                string driveName = Convert.ToString(logicalDisk.Properties["Name"].Value);
+                                if (!driveReplacedWithBitLocked.Contains(driveName + "\\"))
                                 {
-                                    partName = name2;
+                                    partName = driveName;
 
-                                    if (!partitionNameList.Contains(name2))
-                                        partitionNameList.Add(name2);
+                                    if (!partitionNameList.Contains(driveName))
+                                        partitionNameList.Add(driveName);
                                     else
                                     {
                                         isSpannedDisk = true;
                                     }
                                     isBoot_str = "false";
-                                    if (name2 == OSdrive)
+                                    if (driveName == OSdrive)
                                     {
                                         isBoot_str = "true";
                                         tnode.SetAttribute("BootFromdisk", "true");
                                     }
 
-                                    string fileSystem = Convert.ToString(aldspcr.Properties["FileSystem"].Value);
-                                    UInt64 fsize = Convert.ToUInt64(aldspcr.Properties["Size"].Value);
+                                    string fileSystem = Convert.ToString(logicalDisk.Properties["FileSystem"].Value);
+                                    UInt64 fsize = Convert.ToUInt64(logicalDisk.Properties["Size"].Value);
                                     XmlElement tempnode = report.CreateElement("Partition");
                                     int curr_num1 = tnode.ChildNodes.Count + 1;
                                     tempnode.SetAttribute("PartitionNumber", curr_num1.ToString());
@@ -154,8 +154,8 @@ namespace BrimeRel
                                 }
                                 else
                                 {
-                                    objUtil.Write_Trace(name2 + "is a bit locked drive , skipping the backup for this drive");
-                                    if (name2 == OSdrive)
+                                    objUtil.Write_Trace(driveName + "is a bit locked drive , skipping the backup for this drive");
+                                    if (driveName == OSdrive)
                                     {
                                         objUtil.Write_Trace("Os drive is a bit locked, skipping the backup ");
                                         isOsDriveLocked = true;
@@ -166,7 +166,7 @@ namespace BrimeRel
                                         using (FileStream fs3 = File.Open(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\BitlockedVolumes.txt", FileMode.Append, FileAccess.Write, FileShare.Read))
                                         using (StreamWriter writer3 = new StreamWriter(fs3, Encoding.Unicode))
                                         {
-                                            writer3.WriteLine(name2 + "\\");
+                                            writer3.WriteLine(driveName + "\\");
                                         }
                                     }
                                     catch (Exception)
@@ -239,16 +239,16 @@ namespace BrimeRel
 
                 if (version >= 6.1)
                 {
-                    List<string> diskpartition = GetDiskInformation();
+                    List<string> internalDisks = GetDiskInformation();
 
-                    List<string> dynamicDisks = GetDynamicDisks(diskpartition);
+                    List<string> dynamicDisks = GetDynamicDisks(internalDisks);
 
                     if (dynamicDisks.Count == 0)
                     {
-                        vols = getAllPartitions_wmi(diskpartition, ref diskXmlelement, report, ref fallbackvolumes, ref isOsDriveLocked);
+                        vols = getAllPartitions_wmi(internalDisks, ref diskXmlelement, report, ref fallbackvolumes, ref isOsDriveLocked);
                         if (string.IsNullOrEmpty(vols))
                         {
-                            vols = vols + get_AllVolumes_basicDisk_fallback(diskpartition, ref diskXmlelement, report, ref fallbackvolumes, ref isOsDriveLocked);
+                            vols = vols + get_AllVolumes_basicDisk_fallback(internalDisks, ref diskXmlelement, report, ref fallbackvolumes, ref isOsDriveLocked);
                             if (vols.Length > 0)
                             {
                                 vols = vols + "\\";
@@ -268,9 +268,9 @@ namespace BrimeRel
                     {
                         objUtil.Write_Trace("entered dynamicDisk count :{0} " + dynamicDisks.Count);
 
-                        foreach (string some in dynamicDisks)
+                        foreach (string dynamicDisk in dynamicDisks)
                         {
-                            diskpartition.Remove(some);
+                            internalDisks.Remove(dynamicDisk);
                         }
 
                         bool isSpannedDisk = false;
@@ -289,12 +289,12 @@ namespace BrimeRel
                             return string.Empty;
                         }
                         objUtil.Write_Trace("dynamic volumes are " + vols);
-                        if (diskpartition.Count > 0)
+                        if (internalDisks.Count > 0)
                         {
-                            string allvolumes = getAllPartitions_wmi(diskpartition, ref diskXmlelement, report, ref fallbackvolumes, ref isOsDriveLocked);
+                            string allvolumes = getAllPartitions_wmi(internalDisks, ref diskXmlelement, report, ref fallbackvolumes, ref isOsDriveLocked);
                             if (string.IsNullOrEmpty(allvolumes))
                             {
-                                allvolumes = allvolumes + get_AllVolumes_basicDisk_fallback(diskpartition, ref diskXmlelement, report, ref fallbackvolumes, ref isOsDriveLocked);
+                                allvolumes = allvolumes + get_AllVolumes_basicDisk_fallback(internalDisks, ref diskXmlelement, report, ref fallbackvolumes, ref isOsDriveLocked);
                                 if (allvolumes.Length > 0)
                                 {
                                     allvolumes = allvolumes + "\\";
@@ -359,26 +359,26 @@ namespace BrimeRel
                 {
                     objUtil.Write_Trace("first loop");
                     string diskpartition = "RAW";
-                    uint v1 = (UInt32)wmi_HD.Properties["Index"].Value;
-                    if (internaldisk.Contains(v1.ToString()))
+                    uint driveIndex = (UInt32)wmi_HD.Properties["Index"].Value;
+                    if (internaldisk.Contains(driveIndex.ToString()))
                     {
                         XmlElement tnode = null;
-                        Hashtable volumn_drive_mapping = new Hashtable();
-                        ListPartition(Convert.ToInt32(v1), ref diskpartition, ref volumn_drive_mapping);
+                        Hashtable partitionTypes = new Hashtable();
+                        ListPartition(Convert.ToInt32(driveIndex), ref diskpartition, ref partitionTypes);
                         ManagementObjectSearcher wmi_PD = new ManagementObjectSearcher(string.Format("associators of {{{0}}} where AssocClass = Win32_DiskDriveToDiskPartition", wmi_HD.Path.RelativePath));
-                        foreach (ManagementObject ardvd in wmi_PD.Get())
+                        foreach (ManagementObject partition in wmi_PD.Get())
                         {
                             objUtil.Write_Trace("second loop");
-                            uint diskIndex = (UInt32)ardvd.Properties["DiskIndex"].Value;
-                            uint v2 = (UInt32)ardvd.Properties["Index"].Value;
-                            v2 = v2 + 1;
+                            uint diskIndex = (UInt32)partition.Properties["DiskIndex"].Value;
+                            uint partitionNumber = (UInt32)partition.Properties["Index"].Value;
+                            partitionNumber = partitionNumber + 1;
 
-                            bool isActive = (Boolean)ardvd.Properties["Bootable"].Value;
-                            bool isPrimary = (Boolean)ardvd.Properties["BootPartition"].Value;
+                            bool isActive = (Boolean)partition.Properties["Bootable"].Value;
+                            bool isPrimary = (Boolean)partition.Properties["BootPartition"].Value;
                             string isSystem_str = "";
                             string partName = "System";
                             string isBoot_str = "false";
-                            string partType = (string)ardvd.Properties["Type"].Value;
+                            string partType = (string)partition.Properties["Type"].Value;
 
                             if ((isPrimary == true) && (isActive != false))
                                 isSystem_str = "true";
@@ -395,10 +395,10 @@ namespace BrimeRel
                             }
                             else
                             {
-                                partName = (string)volumn_drive_mapping[v2.ToString()];
+                                partName = (string)partitionTypes[partitionNumber.ToString()];
                             }
 
-                            UInt64 size = (UInt64)ardvd.Properties["Size"].Value;
+                            UInt64 size = (UInt64)partition.Properties["Size"].Value;
                             if (!diskINDEXes.Contains(diskIndex.ToString()))
                             {
                                 tnode = report.CreateElement("Disk");
@@ -430,27 +430,27 @@ namespace BrimeRel
                             t.SetAttribute("PartitionType", diskpartition);
                             t.SetAttribute("PartitionName", partName);
 
-                            ManagementObjectSearcher wmi_PD_LD = new ManagementObjectSearcher(string.Format("associators of {{{0}}} where AssocClass = Win32_LogicalDiskToPartition", ardvd.Path.RelativePath));
+                            ManagementObjectSearcher wmi_PD_LD = new ManagementObjectSearcher(string.Format("associators of {{{0}}} where AssocClass = Win32_LogicalDiskToPartition", partition.Path.RelativePath));
                             int logicaldiskcount = wmi_PD_LD.Get().Count;
 
-                            foreach (ManagementObject aldspcr in wmi_PD_LD.Get())
+                            foreach (ManagementObject logicalDisk in wmi_PD_LD.Get())
                             {
                                 objUtil.Write_Trace("third loop");
-                                string name2 = Convert.ToString(aldspcr.Properties["Name"].Value);
+                                string driveName = Convert.ToString(logicalDisk.Properties["Name"].Value);
 
-                                if (!driveReplacedWithBitLocked.Contains(name2 + "\\"))
+                                if (!driveReplacedWithBitLocked.Contains(driveName + "\\"))
                                 {
-                                    partName = name2;
+                                    partName = driveName;
 
                                     isBoot_str = "false";
-                                    if (name2 == OSdrive)
+                                    if (driveName == OSdrive)
                                     {
                                         isBoot_str = "true";
                                         tnode.SetAttribute("BootFromdisk", "true");
                                     }
 
-                                    string fileSystem = Convert.ToString(aldspcr.Properties["FileSystem"].Value);
-                                    UInt64 fsize = Convert.ToUInt64(aldspcr.Properties["Size"].Value);
+                                    string fileSystem = Convert.ToString(logicalDisk.Properties["FileSystem"].Value);
+                                    UInt64 fsize = Convert.ToUInt64(logicalDisk.Properties["Size"].Value);
                                     XmlElement tempnode = report.CreateElement("Partition");
                                     int curr_num1 = tnode.ChildNodes.Count + 1;
                                     tempnode.SetAttribute("PartitionNumber", curr_num1.ToString());
@@ -479,17 +479,17 @@ namespace BrimeRel
                                 else
                                 {
 
-                                    objUtil.Write_Trace(name2 + "is a bit locked drive , skipping the backup for this drive");
+                                    objUtil.Write_Trace(driveName + "is a bit locked drive , skipping the backup for this drive");
                                     try
                                     {
                                         using (FileStream fs3 = File.Open(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\BitlockedVolumes.txt", FileMode.Append, FileAccess.Write, FileShare.Read))
                                         using (StreamWriter writer3 = new StreamWriter(fs3, Encoding.Unicode))
                                         {
-                                            writer3.WriteLine(name2 + "\\");
+                                            writer3.WriteLine(driveName + "\\");
                                         }
                                     }
                                     catch { }
-                                    if (name2 == OSdrive)
+                                    if (driveName == OSdrive)
                                     {
                                         objUtil.Write_Trace("Os drive is a bit locked, skipping the backup ");
                                         isOsDriveLocked = true;
