@@ -29,7 +29,7 @@ namespace BrimeRel
                 long iSize = 0;
                 long nTotalSize = 0;
                 long nCompletedSize = 0;
-                string nTotalSize_comma = string.Empty;
+                string strTotalSize = string.Empty;
                 bool bCancel = false;
                 string strCancelFile = string.Empty;
                 bool ishivvol = false;
@@ -49,7 +49,7 @@ namespace BrimeRel
                 }
                 objUtil.Write_Trace("Entered AdvMonitor.StartDiskImageBackup: 2");
 
-                objUtil.Write_Log(sFilepath, "[HEADER:]", 0);
+                objUtil.Write_Log(sFilepath, "[HEADER:]", Util.LogType.Info);
 
                 IDComponent.BackupRestore.DiskImageBackup.nCountValCompleted = 0;
                 IDComponent.BackupRestore.DiskImageBackup.timeTaken = TimeSpan.Zero;
@@ -76,7 +76,7 @@ namespace BrimeRel
                         }
                         else if (arrArguments.Length >= 3)
                         {
-                            strSourceDiveLetter = arrArguments[1].ToString();
+                            strSourceDiveLetter = arrArguments[1];
                             if (IsDriveBitLockerEnabled(strSourceDiveLetter))
                             {
                                 long size = GetLockedVolumeTotalSize(strSourceDiveLetter);
@@ -101,7 +101,7 @@ namespace BrimeRel
                 nTotalSize = iTotalSize;
                 // The total is passed to DoDiskImageBackup as a plain decimal string with no
                 // separators.
-                nTotalSize_comma = Convert.ToString(iTotalSize);
+                strTotalSize = Convert.ToString(iTotalSize);
 
                 #endregion
 
@@ -153,21 +153,21 @@ namespace BrimeRel
 
                         if (arrArguments.Length >= 4)
                         {
-                            strDestinationPath = arrArguments[0].ToString();
-                            strSourceDiveLetter = arrArguments[1].ToString();
-                            strDiskId = arrArguments[2].ToString();
-                            strDiskSize = arrArguments[3].ToString();
+                            strDestinationPath = arrArguments[0];
+                            strSourceDiveLetter = arrArguments[1];
+                            strDiskId = arrArguments[2];
+                            strDiskSize = arrArguments[3];
                             // ishivvol is not reset between volumes. After the loop, the last
                             // parsed volume alone picks the OpType sent in the result message.
-                            ishivvol = ishivvol = true;
+                            ishivvol = true;
                             iSize = Convert.ToInt64(strDiskSize);
                         }
                         else if (arrArguments.Length >= 3)
                         {
-                            strDestinationPath = arrArguments[0].ToString();
-                            strSourceDiveLetter = arrArguments[1].ToString();
-                            strDiskId = arrArguments[2].ToString();
-                            ishivvol = ishivvol = false;
+                            strDestinationPath = arrArguments[0];
+                            strSourceDiveLetter = arrArguments[1];
+                            strDiskId = arrArguments[2];
+                            ishivvol = false;
                             if (!IsDriveBitLockerEnabled(strSourceDiveLetter))
                             {
                                 // A three-field volume's size for the progress counts comes from
@@ -197,15 +197,15 @@ namespace BrimeRel
 
                         objUtil.ReadUserProfile(objUtil.APPDATA_PATH + IBCOMMON + "\\", IBWINIDRIVEINI, ELMERAIDRIVE, "UserName", ref strUserName);
 
-                        if (!DoDiskImageBackup(strUserName.ToString(), strDestinationPath, strSourceDiveLetter, strDiskId, strDiskSize, nTotalSize_comma, ishivvol, true, sFilepath))
+                        if (!DoDiskImageBackup(strUserName, strDestinationPath, strSourceDiveLetter, strDiskId, strDiskSize, strTotalSize, ishivvol, true, sFilepath))
                         {
                             string sReason = string.Empty;
                             try
                             {
-                                string strDisk_trace = objUtil.APPDATA_PATH + IBCOMMON + "\\" + "Disk_trace.txt";
+                                string strDisk_tracePath = objUtil.APPDATA_PATH + IBCOMMON + "\\" + "Disk_trace.txt";
                                 string sDisk_trace = string.Empty;
                                 string[] arrDisk_trace = null;
-                                if (File.Exists(strDisk_trace))
+                                if (File.Exists(strDisk_tracePath))
                                 {
                                     objUtil.File_ReadLineAll(objUtil.APPDATA_PATH + IBCOMMON + "\\", "Disk_trace.txt", false, Encoding.UTF8, 0, ref sDisk_trace);
 
@@ -254,7 +254,7 @@ namespace BrimeRel
                             }
                             // For four-field volumes the word "drive" is left out of the log
                             // message.
-                            objUtil.Write_Log(sFilepath, "Disk Image Backup of " + strSourceDiveLetter + " " + (ishivvol ? "" : "drive") + " to " + strDestinationPath + " failed. " + sReason, 2);
+                            objUtil.Write_Log(sFilepath, "Disk Image Backup of " + strSourceDiveLetter + " " + (ishivvol ? "" : "drive") + " to " + strDestinationPath + " failed. " + sReason, Util.LogType.Error);
                         }
 
                         else
@@ -329,7 +329,7 @@ namespace BrimeRel
             }
             catch (Exception ex)
             {
-                objUtil.Write_Trace("Error in AdvMonitor.StartDiskImageBackup: " + ex.Message.ToString());
+                objUtil.Write_Trace("Error in AdvMonitor.StartDiskImageBackup: " + ex.Message);
                 return false;
             }
         }

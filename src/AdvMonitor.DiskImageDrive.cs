@@ -33,7 +33,7 @@ namespace BrimeRel
 			try
 			{
 				string currexepath = this.objUtil.EXEPATH + @"\";
-				string sDiskImgFileName = string.Empty;
+				string sDiskImgCmdArgs = string.Empty;
 				string sDestinationPath = strDiskImgDestPath;
 				string sImgTempFileName = string.Empty;
 				bool isSystemDrive = false;
@@ -42,20 +42,20 @@ namespace BrimeRel
 				string mappeddrive = string.Empty;
 				if (bIsSystemImgBackup)
 				{
-					string diskPartitionType = string.Empty;
+					string firstVolume = string.Empty;
 					BriveDor.DiskImageBackup.DiskBackup.PartitionType type = DiskBackup.PartitionType.PARTITION_TYPE_UNKNOWN;
 					// For a system image the source looks like "Disk0", and its index selects the
 					// first volume, which sets the partition type in the file name.
-					var bootPartition = strSourceDiveLetter.Replace("Disk", string.Empty).Trim();
-					var bootableVolumes = new RestoreUtil(username, IDComponent.Utility.Util.StripSpecialChars(IDComponent.Utility.Util.GetCurrentProfilename())).GetVolumesOfDisk(bootPartition);
-					if (bootableVolumes.Count > 0)
+					var diskIndex = strSourceDiveLetter.Replace("Disk", string.Empty).Trim();
+					var diskVolumes = new RestoreUtil(username, IDComponent.Utility.Util.StripSpecialChars(IDComponent.Utility.Util.GetCurrentProfilename())).GetVolumesOfDisk(diskIndex);
+					if (diskVolumes.Count > 0)
 					{
-						diskPartitionType = bootableVolumes[0].ToString();
-						type = new DiskBackup().GetDiskPartitionType(diskPartitionType);
+						firstVolume = diskVolumes[0];
+						type = new DiskBackup().GetDiskPartitionType(firstVolume);
 					}
 					// Example: "DiskImage_" plus the type plus "[Disk0].img". A disk with no
 					// volumes keeps PARTITION_TYPE_UNKNOWN.
-					sImgTempFileName = string.Concat("DiskImage_", type.ToString(), "[", strSourceDiveLetter.Trim().ToString(), "].img");
+					sImgTempFileName = string.Concat("DiskImage_", type.ToString(), "[", strSourceDiveLetter.Trim(), "].img");
 				}
 				else
 					sImgTempFileName = "DiskImage" + "[" + strSourceDiveLetter[0].ToString() + "].img";
@@ -112,12 +112,11 @@ namespace BrimeRel
 							string sErrorMessage = string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_FAIL_NETDRV"), "disk image backup", mappeddrive);
 							sErrorMessage += LocalizationResourceManager.GetLocalizedMessage("LBLERRORADV") + netuseerr;
 							objUtil.Write_Trace(sErrorMessage + " Because of Net Use error.");
-							objUtil.Write_Log(sSessionlog, sErrorMessage, 2);
+							objUtil.Write_Log(sSessionlog, sErrorMessage, Util.LogType.Error);
 							File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + "\\" + "map_perm.txt", "3");
 							return bStatus;
 						}
 
-						string sMappedFolderPath = mappeddrive;
 						// The connection is added to the shared list only once, so the same
 						// mapping is not added twice.
 						if (!Util.nUncPaths.Contains(mappeddrive))
@@ -126,8 +125,8 @@ namespace BrimeRel
 							Util.nUncPaths.Add(mappeddrive);
 						}
 
-						strDiskImgDestPath = sMappedFolderPath;
-						sDestinationPath = sMappedFolderPath;
+						strDiskImgDestPath = mappeddrive;
+						sDestinationPath = mappeddrive;
 						sDestinationPath = sDestinationPath.TrimEnd('\\') + @"\";
 					}
 
@@ -160,7 +159,7 @@ namespace BrimeRel
 									string sErrorMessage = string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_FAIL_NETDRV"), "disk image backup", mappeddrive);
 									sErrorMessage += LocalizationResourceManager.GetLocalizedMessage("LBLERRORADV") + netuseerr;
 									objUtil.Write_Trace(sErrorMessage + " Because of Net Use error.");
-									objUtil.Write_Log(sSessionlog, sErrorMessage, 2);
+									objUtil.Write_Log(sSessionlog, sErrorMessage, Util.LogType.Error);
 									File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + "\\" + "map_perm.txt", "3");
 									return bStatus;
 								}
@@ -181,7 +180,7 @@ namespace BrimeRel
 					{
 						string sErrorMessage = string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_FAIL_NETDRV"), "disk image backup", strDiskImgDestPath);
 						objUtil.Write_Trace(sErrorMessage + " Because Mapped drive details file not found.");
-						objUtil.Write_Log(sSessionlog, sErrorMessage, 2);
+						objUtil.Write_Log(sSessionlog, sErrorMessage, Util.LogType.Error);
 						File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + "\\" + "map_perm.txt", "2");
 						return bStatus;
 					}
@@ -225,7 +224,7 @@ namespace BrimeRel
 						// The same folder is built again for sDestinationPath below. Both must
 						// stay equal, because the ini file is read here and the image is written
 						// there.
-						sCurrentBackupFolderValue = sDestinationPath + IBIDSYSTEMIMAGEDATA + @"\" + hostname + Path.DirectorySeparatorChar + strSourceDiveLetter.Trim().ToString();
+						sCurrentBackupFolderValue = sDestinationPath + IBIDSYSTEMIMAGEDATA + @"\" + hostname + Path.DirectorySeparatorChar + strSourceDiveLetter.Trim();
 					}
 					else
 						sCurrentBackupFolderValue = sDestinationPath + IBIDDISKIMAGEDATA + @"\" + hostname + Path.DirectorySeparatorChar + strSourceDiveLetter[0].ToString();
@@ -261,14 +260,14 @@ namespace BrimeRel
 				}
 				if (bIsSystemImgBackup)
 				{
-					sDestinationPath = sDestinationPath + IBIDSYSTEMIMAGEDATA + @"\" + hostname + Path.DirectorySeparatorChar + strSourceDiveLetter.Trim().ToString();
+					sDestinationPath = sDestinationPath + IBIDSYSTEMIMAGEDATA + @"\" + hostname + Path.DirectorySeparatorChar + strSourceDiveLetter.Trim();
 				}
 				else
 					sDestinationPath = sDestinationPath + IBIDDISKIMAGEDATA + @"\" + hostname + Path.DirectorySeparatorChar + strSourceDiveLetter[0].ToString();
 
 				string sDriveMessage = string.Empty;
 				ulong nAvailableDrivesize = 0;
-				long nBackedupSize = 0;
+				long nAvailableTotalSize = 0;
 				long nTotalDrivesize = 0;
 				long lSizeOnDestination = 0;
 
@@ -290,7 +289,7 @@ namespace BrimeRel
 						{
 							sDriveMessage = "Unable to continue disk image backup to the mapped drive: " + strDiskImgDestPath + " Run BriveDor service in Administrator mode.";
 							objUtil.Write_Trace(sDriveMessage);
-							objUtil.Write_Log(sSessionlog, sDriveMessage, 2);
+							objUtil.Write_Log(sSessionlog, sDriveMessage, Util.LogType.Error);
 							File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + "\\" + "map_perm.txt", "1");
 							return bStatus;
 						}
@@ -306,7 +305,7 @@ namespace BrimeRel
 							objUtil.Write_Trace($"AdvMonitor.DoDiskImageBackup() : Drive not ready condition - Drive: {strDiskImgDestPath.Substring(0, 3)}");
 							sDriveMessage = string.Format(AppResource.MKeys.DISKIMG_SEL_DRIVE_NOT_READY, strDiskImgDestPath.Substring(0, 3));
 							objUtil.Write_Trace(sDriveMessage);
-							objUtil.Write_Log(sSessionlog, sDriveMessage, 2);
+							objUtil.Write_Log(sSessionlog, sDriveMessage, Util.LogType.Error);
 							return bStatus;
 						}
 						nAvailableDrivesize = Convert.ToUInt64(destinationDrive.TotalFreeSpace);
@@ -332,7 +331,7 @@ namespace BrimeRel
 					// Space counted as available is the destination's free space plus the size of
 					// any existing image file, since that file may be overwritten. Example: 40 GB
 					// free plus a 60 GB old image gives 100 GB.
-					nBackedupSize = (Convert.ToInt64(nAvailableDrivesize) + lSizeOnDestination);
+					nAvailableTotalSize = (Convert.ToInt64(nAvailableDrivesize) + lSizeOnDestination);
 
 					if (bIsSystemImgBackup)
 					{
@@ -376,8 +375,8 @@ namespace BrimeRel
 									// For an OS drive that is not on a single OS partition, the
 									// first bootable partition's size is added to the required
 									// space. Example: 1,048,576 blocks of 512 bytes adds 512 MB.
-									ulong blockSize = bootablePatitions[0].NumberOfBlocks * bootablePatitions[0].BlockSize;
-									nTotalDrivesize += Convert.ToInt64(blockSize);
+									ulong partitionSize = bootablePatitions[0].NumberOfBlocks * bootablePatitions[0].BlockSize;
+									nTotalDrivesize += Convert.ToInt64(partitionSize);
 								}
 							}
 						}
@@ -405,7 +404,7 @@ namespace BrimeRel
 						{
 							string strErrMsgType = string.Format(AppResource.MKeys.DISKIMG_SRC_DEST_DRIVE_FAT_NTFS1, sDestinationPath[0].ToString());
 							objUtil.Write_Trace(strErrMsgType);
-							objUtil.Write_Log(sSessionlog, strErrMsgType, 2);
+							objUtil.Write_Log(sSessionlog, strErrMsgType, Util.LogType.Error);
 							return bStatus;
 						}
 					}
@@ -419,29 +418,29 @@ namespace BrimeRel
 				// The run stops when the available total is not larger than the required size, so
 				// an exact match also fails. The ini flag BackupDiskSpaceAvailable is set to False
 				// before returning.
-				if (nBackedupSize <= nTotalDrivesize)
+				if (nAvailableTotalSize <= nTotalDrivesize)
 				{
 					string sDiskSpace = string.Empty;
 					string sReqDiskString = isSystemDrive ? Util.FormatSize(nTotalDrivesize) + " (OS + MBR/GPT)" : Util.FormatSize(nTotalDrivesize);
 
 					// On a share with no free space reported, a message with UNC wording is shown.
-					if (strDiskImgDestPath.StartsWith(@"\") && nBackedupSize == 0)
+					if (strDiskImgDestPath.StartsWith(@"\") && nAvailableTotalSize == 0)
 					{
 						sDiskSpace = string.Format(bIsSystemImgBackup ? AppResource.MKeys.DISKIMG_DISKSPACE_HDD_UNC : AppResource.MKeys.DISKIMG_DISKSPACE_UNC,
-							Util.FormatSize(nBackedupSize),
-							strDiskImgDestPath.StartsWith(@"\") ? strDiskImgDestPath.ToString() : strDiskImgDestPath[0].ToString(),
+							Util.FormatSize(nAvailableTotalSize),
+							strDiskImgDestPath.StartsWith(@"\") ? strDiskImgDestPath : strDiskImgDestPath[0].ToString(),
 							sReqDiskString, strSourceDiveLetter);
 					}
 					else
 					{
 						sDiskSpace = string.Format(bIsSystemImgBackup ? AppResource.MKeys.DISKIMG_DISKSPACE_HDD : AppResource.MKeys.DISKIMG_DISKSPACE,
-							Util.FormatSize(nBackedupSize),
-							strDiskImgDestPath.StartsWith(@"\") ? strDiskImgDestPath.ToString() : strDiskImgDestPath[0].ToString(),
+							Util.FormatSize(nAvailableTotalSize),
+							strDiskImgDestPath.StartsWith(@"\") ? strDiskImgDestPath : strDiskImgDestPath[0].ToString(),
 							sReqDiskString, strSourceDiveLetter);
 					}
 
 					objUtil.Write_Trace(sDiskSpace);
-					objUtil.Write_Log(sSessionlog, sDiskSpace, 2);
+					objUtil.Write_Log(sSessionlog, sDiskSpace, Util.LogType.Error);
 					objUtil.WriteDiskBackupIniFile(sCurrentBackupFolderValue + "\\", "Backup.ini", "DiskBackup", "BackupDiskSpaceAvailable", "False");
 					return bStatus;
 				}
@@ -457,7 +456,7 @@ namespace BrimeRel
 						{
 							string strErrMsg1 = string.Format(AppResource.MKeys.DISKIMG_SRC_DEST_PERM_ERROR, ELMERAIDRIVE);
 							objUtil.Write_Trace(strErrMsg1);
-							objUtil.Write_Log(sSessionlog, strErrMsg1, 2);
+							objUtil.Write_Log(sSessionlog, strErrMsg1, Util.LogType.Error);
 							return bStatus;
 						}
 					}
@@ -507,11 +506,11 @@ namespace BrimeRel
 				ulong previousDiskCount = 0;
 				BriveDor.DiskImageBackup.DiskBackup objDP = new BriveDor.DiskImageBackup.DiskBackup();
 				objUtil.Write_Trace("\n\n\n[New Disk Image]: Start ********************************************************************************************************");
-				sDiskImgFileName = objDP.PrepareDriveBackupCommand(strSourceDiveLetter, sDestinationPath, strDiskId, strDiskSize, bIsSystemImgBackup, ref previousDiskCount, bIncreBackup);
-				sDiskImgFileName = sDiskImgFileName
+				sDiskImgCmdArgs = objDP.PrepareDriveBackupCommand(strSourceDiveLetter, sDestinationPath, strDiskId, strDiskSize, bIsSystemImgBackup, ref previousDiskCount, bIncreBackup);
+				sDiskImgCmdArgs = sDiskImgCmdArgs
 						+ " srcdrive=" + strSourceDiveLetter
 						+ " totalcount=" + strTotalDiskSize;
-				objUtil.Write_Trace("Disk Image Backup Cmdline : " + sDiskImgFileName);
+				objUtil.Write_Trace("Disk Image Backup Cmdline : " + sDiskImgCmdArgs);
 				objUtil.Write_Trace("Started Disk Image backup for '" + strSourceDiveLetter + "' drive with disk name: " + strDiskId);
 				if (bIncreBackup)
 				{
@@ -522,7 +521,7 @@ namespace BrimeRel
 						string strFileWriteAccessErrorMessage = "There is no write permission for the file " + sDestinationPath + "Incremental backup cannot continue.";
 
 						objUtil.Write_Trace(strFileWriteAccessErrorMessage);
-						objUtil.Write_Log(sSessionlog, strFileWriteAccessErrorMessage, 2);
+						objUtil.Write_Log(sSessionlog, strFileWriteAccessErrorMessage, Util.LogType.Error);
 						return bStatus;
 					}
 
@@ -538,7 +537,7 @@ namespace BrimeRel
 					{
 						string strFileWriteAccessErrorMessage = "Unable to continue backup as " + sDestinationPath + " file could not be deleted. \n\nTry deleting the file manually and then try the backup again.";
 						objUtil.Write_Trace(strFileWriteAccessErrorMessage);
-						objUtil.Write_Log(sSessionlog, strFileWriteAccessErrorMessage, 2);
+						objUtil.Write_Log(sSessionlog, strFileWriteAccessErrorMessage, Util.LogType.Error);
 						return bStatus;
 					}
 					// The disk backup count is reset to 0 for a full run.
@@ -559,7 +558,7 @@ namespace BrimeRel
 				// This is six lines: the kind of run, the executable, the arguments, the source,
 				// the image path and the previous disk count. The order matters to whatever reads
 				// it.
-				string strInfoContent = string.Format("{0}\r\n{1}\r\n{2}\r\n{3}\r\n{4}\r\n{5}", "DiskBackup", sCommand, sDiskImgFileName, strSourceDiveLetter, sDestinationPath, previousDiskCount);
+				string strInfoContent = string.Format("{0}\r\n{1}\r\n{2}\r\n{3}\r\n{4}\r\n{5}", "DiskBackup", sCommand, sDiskImgCmdArgs, strSourceDiveLetter, sDestinationPath, previousDiskCount);
 
 				// The old output file is removed first, with a second method tried if it is still
 				// present.
@@ -582,7 +581,7 @@ namespace BrimeRel
 				else
 				{
 					objUtil.Write_Trace("Disk image backup failed for " + strSourceDiveLetter + (bIsSystemImgBackup ? "" : " drive."));
-					objUtil.Write_Log(sSessionlog, string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_DISKIMG_FAIL"), strSourceDiveLetter + (bIsSystemImgBackup ? "" : " drive"), sDestinationPath), 2);
+					objUtil.Write_Log(sSessionlog, string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_DISKIMG_FAIL"), strSourceDiveLetter + (bIsSystemImgBackup ? "" : " drive"), sDestinationPath), Util.LogType.Error);
 				}
 				//for MBR type backup status
 				string sDiskTypeValue = string.Empty;
@@ -595,7 +594,7 @@ namespace BrimeRel
 					// not "success" logs a warning.
 					if (!string.IsNullOrEmpty(sDiskMBRBackupStatus) && sDiskMBRBackupStatus.Trim().ToLowerInvariant() != "success")
 					{
-						objUtil.Write_Log(sSessionlog, "MBR/GPT Partition backup of drive failed. MBR/GPT Partition is required for restoring Operating System drive on dissimilar hardware[different computer].", 2);
+						objUtil.Write_Log(sSessionlog, "MBR/GPT Partition backup of drive failed. MBR/GPT Partition is required for restoring Operating System drive on dissimilar hardware[different computer].", Util.LogType.Error);
 					}
 				}
 			}
@@ -815,7 +814,7 @@ namespace BrimeRel
 			}
 			catch (Exception e)
 			{
-				objUtil.Write_Trace("Error in AdvMonitor.ClearBackupFolder:" + e.Message.ToString());
+				objUtil.Write_Trace("Error in AdvMonitor.ClearBackupFolder:" + e.Message);
 			}
 		}
 	}
