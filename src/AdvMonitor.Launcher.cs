@@ -28,49 +28,47 @@ namespace BrimeRel
         {
             // The password argument is replaced by "****" so it never reaches the trace file.
             objUtil.Write_Trace("Entered into IsIncrementalBackupchk function :: values are :: " + destPath + " " + dataCentre + " " + vmIP + " " + vmName + " " + username + " " + "****" + " " + port + " " + datacentername + " " + sserverip);
-            bool flag = false;
+            bool isIncremental = false;
             try
             {
                 string path = this.ConstructVMwareBackupFolderPath(destPath, dataCentre, vmIP, vmName);
-                string str2 = path;
-                string item = str2;
                 if (File.Exists(path + "backup.ini"))
                 {
-                    string str4 = string.Empty;
-                    string str5 = string.Empty;
-                    string str6 = string.Empty;
-                    List<string> chk = new List<string>();
+                    string backupStatus = string.Empty;
+                    string currentSnapshot = string.Empty;
+                    string vmxPath = string.Empty;
+                    List<string> serverSnaps = new List<string>();
                     // Values are read from the section named after the VM. A key that is absent
                     // leaves the variable empty, and the checks below treat empty as "not
                     // recorded".
-                    objUtil.ReadUserProfile(str2, "backup.ini", vmName, "BackupStatus", ref str4);
-                    objUtil.ReadUserProfile(str2, "backup.ini", vmName, "currentsnapshot", ref str5);
-                    objUtil.ReadUserProfile(str2, "backup.ini", vmName, "vmxpath", ref str6);
+                    objUtil.ReadUserProfile(path, "backup.ini", vmName, "BackupStatus", ref backupStatus);
+                    objUtil.ReadUserProfile(path, "backup.ini", vmName, "currentsnapshot", ref currentSnapshot);
+                    objUtil.ReadUserProfile(path, "backup.ini", vmName, "vmxpath", ref vmxPath);
 
                     // For vCenter logins the snapshot query goes to the server IP, with the VM IP
                     // and datacenter name passed separately. For any other login type the VM IP
                     // itself is queried and the last two arguments are null.
                     if (logintype.Trim().ToLowerInvariant() == "vcenter")
                     {
-                        objUtil.WriteTrace("IsIncrementalBackupchk Login type is ::" + logintype.ToString());
-                        chk = SnapNameCheck(sserverip, username, password, port, vmName, str6, vmIP, datacentername);
-                        if (chk.Count > 0)
+                        objUtil.WriteTrace("IsIncrementalBackupchk Login type is ::" + logintype);
+                        serverSnaps = SnapNameCheck(sserverip, username, password, port, vmName, vmxPath, vmIP, datacentername);
+                        if (serverSnaps.Count > 0)
                         {
-                            for (int i = 0; i < chk.Count; i++)
+                            for (int i = 0; i < serverSnaps.Count; i++)
                             {
-                                objUtil.WriteTrace("from SnapNameCheck function  from server currentsnap ::" + chk[i].ToString());
+                                objUtil.WriteTrace("from SnapNameCheck function  from server currentsnap ::" + serverSnaps[i]);
                             }
                         }
                     }
                     else
                     {
-                        objUtil.WriteTrace("IsIncrementalBackupchk Login type is ::" + logintype.ToString());
-                        chk = SnapNameCheck(vmIP, username, password, port, vmName, str6, null, null);
-                        if (chk.Count > 0)
+                        objUtil.WriteTrace("IsIncrementalBackupchk Login type is ::" + logintype);
+                        serverSnaps = SnapNameCheck(vmIP, username, password, port, vmName, vmxPath, null, null);
+                        if (serverSnaps.Count > 0)
                         {
-                            for (int i = 0; i < chk.Count; i++)
+                            for (int i = 0; i < serverSnaps.Count; i++)
                             {
-                                objUtil.WriteTrace("from SnapNameCheck function  from server currentsnap ::" + chk[i].ToString());
+                                objUtil.WriteTrace("from SnapNameCheck function  from server currentsnap ::" + serverSnaps[i]);
                             }
 
                         }
@@ -79,48 +77,48 @@ namespace BrimeRel
                     // Any status other than "success" (compared case-insensitively) means the
                     // previous set cannot be extended. The VM folder is deleted and a full backup
                     // is forced.
-                    if (str4.ToLower() == "success")
+                    if (backupStatus.ToLower() == "success")
                     {
                         // ✅ STEP 1: If currentsnapshot exists in INI → use exact comparison
-                        if (!string.IsNullOrEmpty(str5))
+                        if (!string.IsNullOrEmpty(currentSnapshot))
                         {
-                            objUtil.WriteTrace("from ini file  currentsnap ::" + str5);
+                            objUtil.WriteTrace("from ini file  currentsnap ::" + currentSnapshot);
                             // The stored value is a comma-separated list. Blank entries are
                             // dropped and each name is trimmed, so "a.vmdk, b.vmdk," becomes
                             // ["a.vmdk", "b.vmdk"].
-                            List<string> iniSnaps = str5.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).ToList();
+                            List<string> iniSnaps = currentSnapshot.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).ToList();
 
                             // Exact match check (case-sensitive)
-                            if (iniSnaps.Count == chk.Count &&
-                                iniSnaps.All(snap => chk.Any(c => string.Equals(c, snap))))
+                            if (iniSnaps.Count == serverSnaps.Count &&
+                                iniSnaps.All(snap => serverSnaps.Any(c => string.Equals(c, snap))))
                             {
-                                flag = true;  // Incremental
+                                isIncremental = true;  // Incremental
                             }
                             else
                             {
-                                flag = false; // Full
+                                isIncremental = false; // Full
                             }
                         }
                         // ✅ STEP 2: Backward compatibility — if currentsnapshot missing, verify in server snapshots
-                        else if (chk.Any(snap => System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileName(snap), @"-00000\d+\.vmdk$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)))
+                        else if (serverSnaps.Any(snap => System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileName(snap), @"-00000\d+\.vmdk$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)))
 
                         {
                             objUtil.WriteTrace("Backward compatibility: Server has snapshot with -0000xx pattern → Full Backup");
-                            flag = false; // Full Backup
+                            isIncremental = false; // Full Backup
                         }
                         else
                         {
                             objUtil.WriteTrace("Backward compatibility: No currentsnapshot in INI and server snapshots are base/underscore form → Incremental Backup");
-                            flag = true; // Incremental
+                            isIncremental = true; // Incremental
                         }
                     }
                     else
                     {
                         // The whole VM backup folder is removed so the next run starts a fresh
                         // set.
-                        objUtil.Write_Trace("Failure BackupStatus deleting vmfolder" + item);
-                        DeleteBackupsetfolder(item);
-                        flag = false;
+                        objUtil.Write_Trace("Failure BackupStatus deleting vmfolder" + path);
+                        DeleteBackupsetfolder(path);
+                        isIncremental = false;
                     }
                 }
             }
@@ -128,7 +126,7 @@ namespace BrimeRel
             {
                 objUtil.Write_Trace(objUtil.FormatExceptionData(exception));
             }
-            return flag;
+            return isIncremental;
         }
 
         /// <summary>
@@ -324,7 +322,7 @@ namespace BrimeRel
                 else if (sPureExeName.ToLowerInvariant() == this.IB_ID_SYSTEMBKPEXE.ToLowerInvariant())
                 {
                     string sdestPath = string.Empty;
-                    string str4 = string.Empty;
+                    string sOrigDestPath = string.Empty;
                     string UncPath = string.Empty;
                     string session = string.Empty;
 
@@ -340,11 +338,11 @@ namespace BrimeRel
                     if (!string.IsNullOrEmpty(sdestPath) && sdestPath.StartsWith(@"\\"))
                     {
                         //* -----[ Get UNCPath from map data ]----- 
-                        str4 = sdestPath;
+                        sOrigDestPath = sdestPath;
                         objUtil.ReadUserProfile(strLocalPath + this.IBCOMMON + @"\", IBWININI, ELMERAIDRIVE, "SessionFile", ref session);
                         bool foundMatchinFirstfile = false;
                         bool  foundMatchinSecondfile = false;
-                        string destFolderPath_ = str4.TrimEnd(new char[] { '\\' });
+                        string destFolderPath_ = sOrigDestPath.TrimEnd(new char[] { '\\' });
                         MapDriveUNCInfo objUncInfo = objUtil.ReadMapInformation(string.Empty, destFolderPath_, false, false);
                         // Handles the scenario when using Computer Name instead of IP.
                         if(string.IsNullOrEmpty(objUncInfo.UNCPath))
@@ -363,7 +361,7 @@ namespace BrimeRel
                                 string sErrMsg = objUtil.GetErrorByPriority(lstOutput);
                                 string sEvent = string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_FAIL_NETDRV"), "System State backup", UncPath) + LocalizationResourceManager.GetLocalizedMessage("LBLERRORADV") + sErrMsg;
                                 objUtil.Write_Trace(sEvent + " Because of Net Use error.");
-                                objUtil.Write_Log(session, sEvent, 2);
+                                objUtil.Write_Log(session, sEvent, (int)OpType.Crit);
                                 // map_perm.txt reports why a network destination failed: "3" means
                                 // net use failed, "2" means no map data was found, and "1" means
                                 // write permission was denied.
@@ -372,7 +370,7 @@ namespace BrimeRel
                             }
                             // The share prefix is swapped for the connected UNC path, and the
                             // result is forced to end with exactly one backslash.
-                            sdestPath = sdestPath.Replace(str4, UncPath);
+                            sdestPath = sdestPath.Replace(sOrigDestPath, UncPath);
                             sdestPath = sdestPath.TrimEnd('\\') + "\\";
                         }
 
@@ -406,7 +404,7 @@ namespace BrimeRel
                                         string sErrMsg = objUtil.GetErrorByPriority(lstOutput);
                                         string sEvent = string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_FAIL_NETDRV"), "System State backup", UncPath) + LocalizationResourceManager.GetLocalizedMessage("LBLERRORADV") + sErrMsg;
                                         objUtil.Write_Trace(sEvent + " Because of Net Use error.");
-                                        objUtil.Write_Log(session, sEvent, 2);
+                                        objUtil.Write_Log(session, sEvent, (int)OpType.Crit);
                                         System.IO.File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + @"\" + @"map_perm.txt", "3");
                                         return;
                                     }
@@ -417,7 +415,7 @@ namespace BrimeRel
                                         Util.nUncPaths.Add(UncPath);
                                     }
 
-                                    sdestPath = sdestPath.Replace(str4, UncPath);
+                                    sdestPath = sdestPath.Replace(sOrigDestPath, UncPath);
                                     sdestPath = sdestPath.TrimEnd('\\') + "\\";
                                 }
                             }
@@ -425,9 +423,9 @@ namespace BrimeRel
                         if(!foundMatchinFirstfile && !foundMatchinSecondfile)
                         {
                             // Mapped drive letter could not be found in both map files [1] and [2]
-                            string sEvent = string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_FAIL_NETDRV"), "System State backup", str4);
+                            string sEvent = string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_FAIL_NETDRV"), "System State backup", sOrigDestPath);
                             objUtil.Write_Trace(sEvent + " Because Mapped drive details file not found.");
-                            objUtil.Write_Log(session, sEvent, 2);
+                            objUtil.Write_Log(session, sEvent, (int)OpType.Crit);
                             System.IO.File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + @"\" + @"map_perm.txt", "2");
                             return;
                         }
@@ -443,7 +441,7 @@ namespace BrimeRel
                             }
                             catch (Exception ex)
                             {
-                                objUtil.Write_Log(session, "System State Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR") + sdestPath + "\\ " + LocalizationResourceManager.GetLocalizedMessage("MSG_EMAIL_REASON") + ex.Message.ToString(), 2);
+                                objUtil.Write_Log(session, "System State Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR") + sdestPath + "\\ " + LocalizationResourceManager.GetLocalizedMessage("MSG_EMAIL_REASON") + ex.Message, (int)OpType.Crit);
                                 objUtil.Write_Trace("AdvMonitor.LaunchAdvanceProcess() System State Backup - Error in CreateDirectory:  " + sdestPath + " Reason: " + ex.ToString());
                                 return;
                             }
@@ -451,14 +449,14 @@ namespace BrimeRel
 
                         if (!Directory.Exists(sdestPath))
                         {
-                            objUtil.Write_Log(session, "System State Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR_2") + sdestPath, 2);
+                            objUtil.Write_Log(session, "System State Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR_2") + sdestPath, (int)OpType.Crit);
                             objUtil.Write_Trace("AdvMonitor.LaunchAdvanceProcess(): System State Backup: Unable to create the directory: " + sdestPath);
                             return;
                         }
 
                         if (!objUtil.ChkforWriteAccess_Folder(sdestPath).Result)
                         {
-                            objUtil.Write_Log(session, "System State Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_PERMISSION_DENIED") + sdestPath, 2);
+                            objUtil.Write_Log(session, "System State Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_PERMISSION_DENIED") + sdestPath, (int)OpType.Crit);
                             objUtil.Write_Trace("AdvMonitor.LaunchAdvanceProcess(): System State Backup: Unable to continue backup. Reason: Permission denied to the path: " + sdestPath);
                             System.IO.File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + @"\" + @"map_perm.txt", "1");
                             return;
@@ -570,12 +568,12 @@ namespace BrimeRel
                 WindowStyle = ProcessWindowStyle.Hidden
                 });
                 bool backupSuccessflag = true;
-                bool ExchExeRunningflag = false;
+                bool exeRunningFlag = false;
                 do
                 {
                     // The loop runs while any process with this exe name is alive, not only the
                     // one started here. The check is made before the five-second sleep.
-                    ExchExeRunningflag = IDComponent.Utility.Util.IsExeRunning(sPureExeName, false);
+                    exeRunningFlag = IDComponent.Utility.Util.IsExeRunning(sPureExeName, false);
                     Thread.Sleep(5000);
                     string sTermRead = string.Empty;
                     try
@@ -609,10 +607,10 @@ namespace BrimeRel
                     // is written, and the polling stops.
                     if (sTermRead.Trim() == "3")
 	                {
-                        ExchExeRunningflag = IDComponent.Utility.Util.IsExeRunning(sPureExeName, true);
-                        if (!ExchExeRunningflag)
+                        exeRunningFlag = IDComponent.Utility.Util.IsExeRunning(sPureExeName, true);
+                        if (!exeRunningFlag)
                         {
-                            ExchExeRunningflag = IDComponent.Utility.Util.IsExeRunning(sPureExeName.ToLowerInvariant(), true);
+                            exeRunningFlag = IDComponent.Utility.Util.IsExeRunning(sPureExeName.ToLowerInvariant(), true);
                             System.GC.Collect();
                             try
                             {
@@ -625,7 +623,7 @@ namespace BrimeRel
                         backupSuccessflag = false;
                         break;
                     }
-                } while (ExchExeRunningflag);
+                } while (exeRunningFlag);
 
                 // A disk-image run that left no image file is checked for write access at the
                 // target. When access is missing, PermissionError.txt is written with "3" so the

@@ -53,8 +53,8 @@ namespace BrimeRel
 
             string sSessionlog = string.Empty;
             string username = "";
-            string s = "";
-            string sub = "";
+            string sBackupSet = "";
+            string sProgramFolder = "";
             string sDrivename = string.Empty;
             string Nu_ConnectionPath = string.Empty;
             Stopwatch swstpimg = null;
@@ -71,9 +71,9 @@ namespace BrimeRel
                 if (sCmdArglist.Length > 4)
                 {
                     sDestPath = sCmdArglist[0];
-                    s = sCmdArglist[1];
+                    sBackupSet = sCmdArglist[1];
                     sSessionlog = sCmdArglist[2];
-                    sub = sCmdArglist[3];
+                    sProgramFolder = sCmdArglist[3];
                     username = sCmdArglist[4];
                     // The sixth field is an optional drive or share name. Without it, a UNC
                     // destination is used as its own share name, so the map lookups and the net
@@ -89,7 +89,7 @@ namespace BrimeRel
                 }
                 // An empty or missing backup set ends the run with false, meaning "not cancelled
                 // by the user". It does not report a failure.
-                List<Util.VMListDetails> VmListDetailsArray = objUtil.GetVMwareBackupsetContent(username, s);
+                List<Util.VMListDetails> VmListDetailsArray = objUtil.GetVMwareBackupsetContent(username, sBackupSet);
                 if (VmListDetailsArray == null || VmListDetailsArray.Count <= 0)
                 {
                     return false;
@@ -112,11 +112,11 @@ namespace BrimeRel
                     // The backup-set name's suffix picks the progress channel. The comparison
                     // ignores case, and any set without a "[Local]" or "[Express]" suffix reports
                     // as a plain VMBackup.
-                    if (s.ToLowerInvariant().EndsWith("[Local]".ToLowerInvariant()))
+                    if (sBackupSet.ToLowerInvariant().EndsWith("[Local]".ToLowerInvariant()))
                     {
                         progressType = IDComponent.TCP.ProgressType.VMBackup_Local;
                     }
-                    else if (s.ToLowerInvariant().EndsWith("[Express]".ToLowerInvariant()))
+                    else if (sBackupSet.ToLowerInvariant().EndsWith("[Express]".ToLowerInvariant()))
                     {
                         progressType = IDComponent.TCP.ProgressType.Vmbackup_Express;
                     }
@@ -270,7 +270,7 @@ namespace BrimeRel
                         }
                         catch (Exception ex)
                         {
-                            objUtil.Write_Log(sSessionlog, "Vmware Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR") + sDestPath + "\\ " + LocalizationResourceManager.GetLocalizedMessage("MSG_EMAIL_REASON") + ex.Message.ToString(), (int)IDComponent.TCP.OpType.Crit);
+                            objUtil.Write_Log(sSessionlog, "Vmware Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR") + sDestPath + "\\ " + LocalizationResourceManager.GetLocalizedMessage("MSG_EMAIL_REASON") + ex.Message, (int)IDComponent.TCP.OpType.Crit);
                             objUtil.Write_Trace("AdvMonitor.StartVMwareBackup() - Error in CreateDirectory:  " + sDestPath + " Reason: " + ex.ToString());
                             return false;
                         }
@@ -309,7 +309,7 @@ namespace BrimeRel
                         }
                         catch (Exception ex)
                         {
-                            objUtil.Write_Log(sSessionlog, "VMware Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR") + sDestPath + " " + LocalizationResourceManager.GetLocalizedMessage("MSG_EMAIL_REASON") + ex.Message.ToString(), (int)IDComponent.TCP.OpType.Crit);
+                            objUtil.Write_Log(sSessionlog, "VMware Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR") + sDestPath + " " + LocalizationResourceManager.GetLocalizedMessage("MSG_EMAIL_REASON") + ex.Message, (int)IDComponent.TCP.OpType.Crit);
                             objUtil.Write_Trace("AdvanceBackupInterface.StartVMwareBackup() - Error in CreateDirectory:  " + sDestPath + " Reason: " + ex.ToString());
                             return false;
                         }
@@ -385,9 +385,9 @@ namespace BrimeRel
                     // Free space is read again for every VM, so space used by the machines already
                     // backed up is taken into account.
                     nDiskFreeSpace = Convert.ToInt64(Util.GetDriveFreeSpace(sDestPath));
-                    string ver = System.Threading.Thread.CurrentThread.CurrentCulture.Name;
+                    string cultureName = System.Threading.Thread.CurrentThread.CurrentCulture.Name;
                     System.Threading.Thread.Sleep(10);
-                    objUtil.Write_Trace("[StartVMwareBackup]: Current Culture: " + ver + " vmsize: " + sVmSize);
+                    objUtil.Write_Trace("[StartVMwareBackup]: Current Culture: " + cultureName + " vmsize: " + sVmSize);
                     System.Threading.Thread.Sleep(10);
                     // A size of zero or less, which may also come from a size string that fails to
                     // parse, skips the machine. Skipped machines are still counted as successful.
@@ -407,13 +407,13 @@ namespace BrimeRel
                         // The skip message is appended to the trace file of each worker binary
                         // folder that already has one ("bin 6.5" and "bin"). A missing trace file
                         // is never created here.
-                        if (File.Exists(sub + @"\bin 6.5\vmwarebkptrace.txt"))
+                        if (File.Exists(sProgramFolder + @"\bin 6.5\vmwarebkptrace.txt"))
                         {
-                            objUtil.File_WriteAppend(sub + @"\bin 6.5\", "vmwarebkptrace.txt", sErrMessage, true, true, (int)IDComponent.TCP.OpType.Info1, Encoding.ASCII);
+                            objUtil.File_WriteAppend(sProgramFolder + @"\bin 6.5\", "vmwarebkptrace.txt", sErrMessage, true, true, (int)IDComponent.TCP.OpType.Info1, Encoding.ASCII);
                         }
-                        if (File.Exists(sub + @"\bin\vmwarebkptrace.txt"))
+                        if (File.Exists(sProgramFolder + @"\bin\vmwarebkptrace.txt"))
                         {
-                            objUtil.File_WriteAppend(sub + @"\bin\", "vmwarebkptrace.txt", sErrMessage, true, true, (int)IDComponent.TCP.OpType.Info1, Encoding.ASCII);
+                            objUtil.File_WriteAppend(sProgramFolder + @"\bin\", "vmwarebkptrace.txt", sErrMessage, true, true, (int)IDComponent.TCP.OpType.Info1, Encoding.ASCII);
                         }
                         nSuccessfullyVms++;
                         nRemainingVms--;
@@ -454,13 +454,13 @@ namespace BrimeRel
                         sErrMessage = "Available free disk space " + Util.FormatSizeWithCulture(nDiskFreeSpace) + " at " + sDestPath + " is less than vm size " + Util.FormatSizeWithCulture(nVmSize) + ".\nHence skipping the backup of vmname: " + vmname + " vmxpath: " + vmxpath;
                         objUtil.Write_Trace(sErrMessage);
                         objUtil.Write_Log(sSessionlog, sErrMessage, (int)IDComponent.TCP.OpType.Info1);
-                        if (File.Exists(sub + @"\bin 6.5\vmwarebkptrace.txt"))
+                        if (File.Exists(sProgramFolder + @"\bin 6.5\vmwarebkptrace.txt"))
                         {
-                            objUtil.File_WriteAppend(sub + @"\bin 6.5\", "vmwarebkptrace.txt", sErrMessage, true, true, (int)IDComponent.TCP.OpType.Info1, Encoding.ASCII);
+                            objUtil.File_WriteAppend(sProgramFolder + @"\bin 6.5\", "vmwarebkptrace.txt", sErrMessage, true, true, (int)IDComponent.TCP.OpType.Info1, Encoding.ASCII);
                         }
-                        if (File.Exists(sub + @"\bin\vmwarebkptrace.txt"))
+                        if (File.Exists(sProgramFolder + @"\bin\vmwarebkptrace.txt"))
                         {
-                            objUtil.File_WriteAppend(sub + @"\bin\", "vmwarebkptrace.txt", sErrMessage, true, true, (int)IDComponent.TCP.OpType.Info1, Encoding.ASCII);
+                            objUtil.File_WriteAppend(sProgramFolder + @"\bin\", "vmwarebkptrace.txt", sErrMessage, true, true, (int)IDComponent.TCP.OpType.Info1, Encoding.ASCII);
                         }
                         nSuccessfullyVms++;
                         nRemainingVms--;
@@ -468,10 +468,10 @@ namespace BrimeRel
                     }
                     // Both worker executables are passed to IsExeRunning with true before each VM
                     // starts, so a worker left over from the previous VM is dealt with first.
-                    string setHypervProcessName = "vmdisk.exe";
-                    string setHypervProcessName2 = "vmdisk6.5.exe";
-                    Util.IsExeRunning(setHypervProcessName, true);
-                    Util.IsExeRunning(setHypervProcessName2, true);
+                    string vmdiskProcessName = "vmdisk.exe";
+                    string vmdisk65ProcessName = "vmdisk6.5.exe";
+                    Util.IsExeRunning(vmdiskProcessName, true);
+                    Util.IsExeRunning(vmdisk65ProcessName, true);
                     
 
                     // The password is written to the trace only in its EncryptPwd form.
@@ -481,9 +481,9 @@ namespace BrimeRel
                     // The lambda reads the loop variables directly. They are assigned again only
                     // after this thread has finished, because the poll loop below waits until the
                     // thread is no longer alive.
-                    Thread vmwareExpressBackupThread = new Thread(
+                    Thread vmwareBackupThread = new Thread(
                     () => DoVMwareBackup(sIPAddress, sUsername, sPassword, sPort, vmname, vmxpath, string.Empty, sDestPath, sDataCentre, sVmIP, lstItem.vmSrvDetails.LoginType, sSessionlog,termfile));
-                    vmwareExpressBackupThread.Start();
+                    vmwareBackupThread.Start();
 
                     // The loop polls every 5 seconds. It sends progress and checks the term file,
                     // where a value of "3" means the user cancelled. On cancel it sets
@@ -503,7 +503,7 @@ namespace BrimeRel
                             objUtil.WriteFile(strLocalPath + @"\", "sch_term_vmware.txt", "3", Encoding.ASCII);
                             objUtil.Write_Trace("VMware backup operation cancelled by user.");
                         }
-                    } while (vmwareExpressBackupThread.IsAlive);
+                    } while (vmwareBackupThread.IsAlive);
                     objUtil.Write_Trace("VMware backup: After while loop.");
 
                     // After a cancel, no further machines are started, and the method returns
@@ -738,12 +738,12 @@ namespace BrimeRel
                 stack.Push(directory);
                 while (stack.Count > 0)
                 {
-                    var directory2 = stack.Pop();
-                    directory2.Attributes = directory2.Attributes & ~FileAttributes.ReadOnly & ~FileAttributes.Hidden
+                    var currentDirectory = stack.Pop();
+                    currentDirectory.Attributes = currentDirectory.Attributes & ~FileAttributes.ReadOnly & ~FileAttributes.Hidden
                                           & ~FileAttributes.Archive;
-                    foreach (var childDirectory in directory2.GetDirectories())
+                    foreach (var childDirectory in currentDirectory.GetDirectories())
                         stack.Push(childDirectory);
-                    foreach (var file in directory2.GetFiles())
+                    foreach (var file in currentDirectory.GetFiles())
                     {
                         file.Attributes = file.Attributes & ~FileAttributes.ReadOnly & ~FileAttributes.Hidden
                                         & ~FileAttributes.Archive;
@@ -823,8 +823,6 @@ namespace BrimeRel
             try
             {
                 string backupPath = ConstructVMwareBackupFolderPath(destPath, dataCentre, vmIP, vmName);
-                string vmdkSetPath = backupPath;
-                String vmBackupPath = vmdkSetPath;
                 // The backup.ini file is read from the per-VM backup folder. Only a status of
                 // "success" allows an incremental backup; any other status deletes the folder so
                 // that the next backup is a full one.
@@ -832,16 +830,16 @@ namespace BrimeRel
                 {
                     string backupstatus = string.Empty;
                     string currentsnapshot = string.Empty;
-                    objUtil.ReadUserProfile(vmdkSetPath, "backup.ini", vmName, "BackupStatus", ref backupstatus);
-                    objUtil.ReadUserProfile(vmdkSetPath, "backup.ini", vmName, "currentsnapshot", ref currentsnapshot);
+                    objUtil.ReadUserProfile(backupPath, "backup.ini", vmName, "BackupStatus", ref backupstatus);
+                    objUtil.ReadUserProfile(backupPath, "backup.ini", vmName, "currentsnapshot", ref currentsnapshot);
                     if (backupstatus.ToLower() == "success")
                     {
                         isIncrementalBackup = true;
                     }
                     else
                     {
-                        objUtil.Write_Trace("Failure BackupStatus deleting vmfolder" + vmBackupPath);
-                        DeleteBackupsetfolder(vmBackupPath);
+                        objUtil.Write_Trace("Failure BackupStatus deleting vmfolder" + backupPath);
+                        DeleteBackupsetfolder(backupPath);
                         isIncrementalBackup = false;
                     }
                 }
