@@ -189,7 +189,7 @@ namespace BrimeRel
                 {
                     sSessionFileName = sSessionFile;
                 }
-                objUtil.Write_Log(sSessionFileName, "[HEADER:]", 0);
+                objUtil.Write_Log(sSessionFileName, "[HEADER:]", Util.LogType.Info);
 
                 Thread bkpThread;
                 string sTimeElapsed;
@@ -237,7 +237,7 @@ namespace BrimeRel
                                         + LocalizationResourceManager.GetLocalizedMessage("LBLERRORADV") + sPriorError;
 
                                 objUtil.Write_Trace(sAlertLogMsg + " Because of Net Use error.");
-                                objUtil.Write_Log(sSessionFileName, sAlertLogMsg, 2);                                
+                                objUtil.Write_Log(sSessionFileName, sAlertLogMsg, Util.LogType.Error);                                
                                 // map_perm.txt gets "3" for a net use failure, "2" when no stored
                                 // map details match and "1" when the folder is not writable. Each
                                 // of these paths returns false right after.
@@ -293,7 +293,7 @@ namespace BrimeRel
                                                + LocalizationResourceManager.GetLocalizedMessage("LBLERRORADV") + sPriorError;
 
                                         objUtil.Write_Trace(sAlertLogMsg + " Because of Net Use error.");
-                                        objUtil.Write_Log(sSessionFileName, sAlertLogMsg, 2);                                        
+                                        objUtil.Write_Log(sSessionFileName, sAlertLogMsg, Util.LogType.Error);                                        
                                         File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + @"\map_perm.txt", "3");
                                         return false;
                                     }
@@ -311,7 +311,7 @@ namespace BrimeRel
 
 
                             objUtil.Write_Trace(sAlertLogMsg + " Because Mapped drive details file not found.");
-                            objUtil.Write_Log(sSessionFileName, sAlertLogMsg, 2);
+                            objUtil.Write_Log(sSessionFileName, sAlertLogMsg, Util.LogType.Error);
 
                             File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + @"\map_perm.txt", "2"); //User credentials might have got changed in server
                             return false;
@@ -324,7 +324,7 @@ namespace BrimeRel
                             }
                             catch (Exception ex)
                             {
-                                objUtil.Write_Log(sSessionFileName, "Exchange server Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR") + backuppath + @"\ " + LocalizationResourceManager.GetLocalizedMessage("MSG_EMAIL_REASON") + ex.Message.ToString(), 2);
+                                objUtil.Write_Log(sSessionFileName, "Exchange server Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR") + backuppath + @"\ " + LocalizationResourceManager.GetLocalizedMessage("MSG_EMAIL_REASON") + ex.Message, Util.LogType.Error);
                                 objUtil.Write_Trace("AdvMonitor.StartExchangeBackup - Error in CreateDirectory:  " + backuppath + " Reason: " + ex.ToString());
                                 return false;
                             }
@@ -333,7 +333,7 @@ namespace BrimeRel
                         // with a logged error and no map_perm.txt code.
                         if (!Directory.Exists(backuppath))
                         {
-                            objUtil.Write_Log(sSessionFileName, "Exchange server Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR_2") + backuppath, 2);
+                            objUtil.Write_Log(sSessionFileName, "Exchange server Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR_2") + backuppath, Util.LogType.Error);
                             objUtil.Write_Trace("AdvMonitor.StartExchangeBackup: Exchange server Backup: Unable to create the directory: " + backuppath);
                             return false;
                         }
@@ -342,7 +342,7 @@ namespace BrimeRel
                         bool bChkCreateFileWithAccess = (objUtil.ChkforWriteAccess_Folder(backuppath)).Result;
                         if (!bChkCreateFileWithAccess)
                         {
-                            objUtil.Write_Log(sSessionFileName, "Exchange server Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_PERMISSION_DENIED") + backuppath, 2);
+                            objUtil.Write_Log(sSessionFileName, "Exchange server Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_PERMISSION_DENIED") + backuppath, Util.LogType.Error);
                             objUtil.Write_Trace("AdvMonitor.StartExchangeBackup: Exchange server Backup: Unable to continue backup. Reason: Permission denied to the path: " + backuppath);
                             File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + @"\map_perm.txt", "1"); //Permission denied
                             return false;
@@ -462,7 +462,7 @@ namespace BrimeRel
         {
             string sProgressData = string.Empty;
             string strXMLData = string.Empty;
-            TimeSpan currentTime = TimeSpan.Zero;
+            TimeSpan elapsedTime = TimeSpan.Zero;
             TimeSpan estimatedTime = TimeSpan.Zero;
             decimal dcEstimatedSeconds = 0;
             string cumsize = string.Empty;
@@ -508,13 +508,13 @@ namespace BrimeRel
                 long completedSize = Convert.ToInt64(arrProgData[3]);
                 currentCompletedFiles = Convert.ToInt32(arrProgData[4]);
                 int totalFiles = Convert.ToInt32(arrProgData[5]);
-                currentTime = swStopWatch.Elapsed;
+                elapsedTime = swStopWatch.Elapsed;
 
                 // Only the hour component is shown, so elapsed and left times roll over past 24
                 // hours.
-                string telapse = string.Format("{0:00}:{1:00}:{2:00}", currentTime.Hours, currentTime.Minutes, currentTime.Seconds);
+                string telapse = string.Format("{0:00}:{1:00}:{2:00}", elapsedTime.Hours, elapsedTime.Minutes, elapsedTime.Seconds);
 
-                dcEstimatedSeconds = CalculateEstimatedTime(arrProgData[2], arrProgData[3], currentTime);
+                dcEstimatedSeconds = CalculateEstimatedTime(arrProgData[2], arrProgData[3], elapsedTime);
                 estimatedTime = TimeSpan.FromSeconds(Convert.ToDouble(dcEstimatedSeconds));
 
                 string tleft = string.Format("{0:00}:{1:00}:{2:00}", estimatedTime.Hours, estimatedTime.Minutes, estimatedTime.Seconds);
@@ -528,7 +528,7 @@ namespace BrimeRel
                 File.WriteAllText(strLocalPath + IBCOMMON + @"\exchbkpprogress_ui.txt", strXMLData); //Saving to this file, tocompare in CheckExchBackupStatus(), if Progress in UI will be updated are now, e.g if incrementalfile sized xx/yy
 
                 objUtil.Write_Trace("ExchangeBkpProgress: " + strXMLData + "\nTotalSize=" + Convert.ToString(totalSize) +
-                    " CompletedSize=" + Convert.ToString(completedSize) + " TimeElaped=" + currentTime.TotalSeconds.ToString() +
+                    " CompletedSize=" + Convert.ToString(completedSize) + " TimeElaped=" + elapsedTime.TotalSeconds.ToString() +
                         "Time Left = " + dcEstimatedSeconds.ToString());
             }
             catch (Exception ex)
@@ -552,7 +552,7 @@ namespace BrimeRel
             }
             catch (Exception ex)
             {
-                objUtil.Write_Trace("Error in AdvMonitor.DoExchangeBackup: " + ex.Message.ToString());
+                objUtil.Write_Trace("Error in AdvMonitor.DoExchangeBackup: " + ex.Message);
                 return;
             }
         }

@@ -472,23 +472,23 @@ namespace BrimeRel
                         {
                             foreach (string drv in lstBitMapErrorDrives)
                             {
-                                string embFolder = EmbFolder + "\\" + drv;
-                                if (!embFolder.EndsWith("\\"))
+                                string driveEmbFolder = EmbFolder + "\\" + drv;
+                                if (!driveEmbFolder.EndsWith("\\"))
                                 {
-                                    embFolder += "\\";
+                                    driveEmbFolder += "\\";
                                 }
 
-                                if (Directory.Exists(embFolder))
+                                if (Directory.Exists(driveEmbFolder))
                                 {
-                                    ForceDeleteDirectory(embFolder);
+                                    ForceDeleteDirectory(driveEmbFolder);
 
                                 }
-                                Util.CreateDirStructure(embFolder);
+                                Util.CreateDirStructure(driveEmbFolder);
                                 // FileMode.Create truncates any existing marker. The text is
                                 // written as UTF-16 (Encoding.Unicode).
-                                using (FileStream inputStream = File.Open(embFolder + "\\" + drv + "_file1.txt", FileMode.Create, FileAccess.Write, FileShare.Write))
+                                using (FileStream outputStream = File.Open(driveEmbFolder + "\\" + drv + "_file1.txt", FileMode.Create, FileAccess.Write, FileShare.Write))
                                 {
-                                    using (StreamWriter sw = new StreamWriter(inputStream, System.Text.Encoding.Unicode))
+                                    using (StreamWriter sw = new StreamWriter(outputStream, System.Text.Encoding.Unicode))
                                     {
                                         sw.WriteLine("RESCAN");
                                     }
@@ -548,7 +548,7 @@ namespace BrimeRel
             catch (Exception ex)
             {
                 // Only the message is traced, and any unexpected error returns false.
-                objUtil.Write_Trace("Error in StartSystemBackup: " + ex.Message.ToString());
+                objUtil.Write_Trace("Error in StartSystemBackup: " + ex.Message);
                 return false;
             }
         }

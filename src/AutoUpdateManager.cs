@@ -33,7 +33,7 @@ namespace BrimeRel
         /// <summary>
         /// The first check runs 2 minutes (120,000 ms) after Start.
         /// </summary>
-        private const int initalDelay = 120000;
+        private const int initialDelay = 120000;
         private const int autoUpdateCheckInterval = 24 * 60 * 60 * 1000;//for every 24 Hours
         private bool isUpdateinProgress = false;
         private WebClient webClient;
@@ -70,7 +70,7 @@ namespace BrimeRel
             // The timer is kept in a field so it stays referenced, since an unreferenced
             // System.Threading.Timer can be collected and stop firing. Ticks run on the thread
             // pool and may block there for up to 20 hours.
-            timerAutoUpdateCheck = new Timer(timerCallback, string.Empty, initalDelay, autoUpdateCheckInterval);
+            timerAutoUpdateCheck = new Timer(timerCallback, string.Empty, initialDelay, autoUpdateCheckInterval);
         }
 
         /// <summary>
@@ -161,7 +161,7 @@ namespace BrimeRel
             }
             catch (Exception ex)
             {
-                objUtil.Write_Software_Update_Trace("Error in Preferences.AutoUpdateCall: " + ex.Message.ToString());
+                objUtil.Write_Software_Update_Trace("Error in Preferences.AutoUpdateCall: " + ex.Message);
             }
         }
 
@@ -199,7 +199,7 @@ namespace BrimeRel
             try
             {
                 #region Software udpate New Modification
-                string appName = string.Empty, getAppversionResponse = string.Empty, serverVersion = string.Empty;
+                string appName = string.Empty, getAppversionResponse = string.Empty, serverAppVersion = string.Empty;
                 bool bProxyState = objUtil.GetProxyStatus();
                 HttpConnect objConnect = new HttpConnect(LOCALPATH, EXEPATH);
 
@@ -227,10 +227,10 @@ namespace BrimeRel
                 objUtil.Write_Software_Update_Trace("CheckForNewVersion call: " + getAppversionResponse.Trim());
                 objUtil.WriteUserProfile(LOCALPATH + IBCOMMON, IBWINIDRIVEINI, IBACKUPIDRIVE, "VersionCheckDate", objUtil.FormatDate());
                 strSetupName = Util.GetJsonAttribValue("setupname", getAppversionResponse);
-                serverVersion = Util.GetJsonAttribValue("version", getAppversionResponse);
+                serverAppVersion = Util.GetJsonAttribValue("version", getAppversionResponse);
                 // A response whose version field holds one of these texts is treated as carrying
                 // no version.
-                if (!string.IsNullOrEmpty(serverVersion.Trim()) && !serverVersion.ToLowerInvariant().Contains("enter application name") && !serverVersion.ToLowerInvariant().Contains("no application with the given name"))
+                if (!string.IsNullOrEmpty(serverAppVersion.Trim()) && !serverAppVersion.ToLowerInvariant().Contains("enter application name") && !serverAppVersion.ToLowerInvariant().Contains("no application with the given name"))
                 {
                     var localAppVersion = Util.GetAppVersion();
                     // A local version that is empty or ends in "00" never updates.
@@ -241,22 +241,22 @@ namespace BrimeRel
                     // Both strings must parse as System.Version. A malformed one throws, and the
                     // check returns false.
                     var localVersion = new Version(localAppVersion);
-                    var ServerVersion = new Version(serverVersion);
+                    var serverVersion = new Version(serverAppVersion);
                     if (!IsAutoUpdateCall || IDComponent.Utility.Util.IsCoBrandProduct)
                     {
                         // CompareTo returns -1 only when the local version is older. Equal or
                         // newer means no update.
-                        if (localVersion.CompareTo(ServerVersion) == -1) return true;
+                        if (localVersion.CompareTo(serverVersion) == -1) return true;
 
                     }
-                    else if (localVersion.CompareTo(ServerVersion) == -1) return true;
+                    else if (localVersion.CompareTo(serverVersion) == -1) return true;
 
                 }
                 #endregion
             }
             catch (Exception ex)
             {
-                objUtil.Write_Software_Update_Trace("Error in Preferences.CheckForUpdates: " + ex.Message.ToString());
+                objUtil.Write_Software_Update_Trace("Error in Preferences.CheckForUpdates: " + ex.Message);
             }
             return false;
         }
@@ -269,16 +269,16 @@ namespace BrimeRel
             try
             {
                 objUtil.Write_Trace("Update Software:No backup/Restore running and application is closed");
-                string sItemUser = string.Empty, sItmAppPwd = string.Empty, enc_appPassword = string.Empty;
+                string sItemUser = string.Empty, sAppProfileUser = string.Empty, sWssEnabled = string.Empty;
 
                 objUtil.ReadUserProfile(LOCALPATH + IBCOMMON + "\\", IBWINIDRIVEINI, IBACKUPIDRIVE, "UserName", ref sItemUser);
-                objUtil.ReadUserProfile(LOCALPATH + IBCOMMON + "\\", IBWINIDRIVEINI, IBACKUPIDRIVE, "AppProfileUser", ref sItmAppPwd);
+                objUtil.ReadUserProfile(LOCALPATH + IBCOMMON + "\\", IBWINIDRIVEINI, IBACKUPIDRIVE, "AppProfileUser", ref sAppProfileUser);
                 // The per-user ini sits under the folder named by UserName. WSSENABLED "1" is
                 // passed as true, and any other value as false.
-                objUtil.ReadUserProfile(LOCALPATH + IBCOMMON + "\\" + sItemUser + "\\", IBWINSERVERINI, IBACKUPIDRIVE, "WSSENABLED", ref enc_appPassword);
+                objUtil.ReadUserProfile(LOCALPATH + IBCOMMON + "\\" + sItemUser + "\\", IBWINSERVERINI, IBACKUPIDRIVE, "WSSENABLED", ref sWssEnabled);
 
-                RequestProcess obj = new RequestProcess(LOCALPATH, EXEPATH, enc_appPassword == "1" ? true : false);
-                obj.ReinstallDesktopApp(sItmAppPwd, true);
+                RequestProcess obj = new RequestProcess(LOCALPATH, EXEPATH, sWssEnabled == "1" ? true : false);
+                obj.ReinstallDesktopApp(sAppProfileUser, true);
             }
             catch (Exception ex)
             {
@@ -303,7 +303,7 @@ namespace BrimeRel
             {
                 if (objUtil != null)
                 {
-                    objUtil.Write_Trace("Unable to close Auto update Timer : " + ex.Message.ToString());
+                    objUtil.Write_Trace("Unable to close Auto update Timer : " + ex.Message);
                 }
 
             }
