@@ -34,10 +34,10 @@ namespace BrimeRel
                     objUtil.Write_Trace("AdvMonitor.StartHyperVBackup: the request carries no backup arguments (destination, set, session log, folder, user).");
                     return false;
                 }
-                string sDestPath = sCmdArglist[0], s = sCmdArglist[1], sSessionlog = sCmdArglist[2];
+                string sDestPath = sCmdArglist[0], sBackupSet = sCmdArglist[1], sSessionlog = sCmdArglist[2];
                 username = sCmdArglist[4];
                 sDrivename = sCmdArglist.Length > 5 ? sCmdArglist[5] : sDestPath.StartsWith(@"\\") ? sDestPath : string.Empty;
-                string setFile = strLocalPath + IBCOMMON + "\\" + username + "\\HyperV\\" + s + ".txt";
+                string setFile = strLocalPath + IBCOMMON + "\\" + username + "\\HyperV\\" + sBackupSet + ".txt";
                 List<string> vms = File.Exists(setFile) ? File.ReadAllLines(setFile).Select(l => l.Trim()).Where(l => l != "").ToList() : new List<string>();
                 if (vms.Count == 0)
                 {
@@ -49,8 +49,8 @@ namespace BrimeRel
                 else
                     sSessionlog = sSessionFile;
                 objUtil.Write_Log(sSessionlog, "[HEADER:]", (int)OpType.Info);
-                ProgressType progressType = s.ToLowerInvariant().EndsWith("[local]") ? ProgressType.VMBackup_Local
-                    : s.ToLowerInvariant().EndsWith("[express]") ? ProgressType.Vmbackup_Express : ProgressType.VMBackup;
+                ProgressType progressType = sBackupSet.ToLowerInvariant().EndsWith("[local]") ? ProgressType.VMBackup_Local
+                    : sBackupSet.ToLowerInvariant().EndsWith("[express]") ? ProgressType.Vmbackup_Express : ProgressType.VMBackup;
 
                 if (sDestPath.StartsWith(@"\\") && !ConnectShare(sDrivename, "Hyper-V backup", sSessionlog, ref Nu_ConnectionPath))
                     return false;

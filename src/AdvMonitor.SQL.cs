@@ -37,7 +37,7 @@ namespace BrimeRel
                 {
                     Util.CreateTimeStampFile(ref sSessionFileName);
                 }
-                objUtil.Write_Log(sSessionFileName, "[HEADER:]", 0);
+                objUtil.Write_Log(sSessionFileName, "[HEADER:]", (int)OpType.Info);
 
                 if (backuppath.StartsWith(@"\\"))
                 {
@@ -57,12 +57,12 @@ namespace BrimeRel
                 }
                 catch (Exception ex)
                 {
-                    objUtil.Write_Log(sSessionFileName, "SQL server Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR") + backuppath + LocalizationResourceManager.GetLocalizedMessage("MSG_EMAIL_REASON") + ex.Message, 2);
+                    objUtil.Write_Log(sSessionFileName, "SQL server Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_ERR_CREATE_DIR") + backuppath + LocalizationResourceManager.GetLocalizedMessage("MSG_EMAIL_REASON") + ex.Message, (int)OpType.Crit);
                     return false;
                 }
                 if (!objUtil.ChkforWriteAccess_Folder(backuppath).Result)
                 {
-                    objUtil.Write_Log(sSessionFileName, "SQL server Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_PERMISSION_DENIED") + backuppath, 2);
+                    objUtil.Write_Log(sSessionFileName, "SQL server Backup:" + LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_PERMISSION_DENIED") + backuppath, (int)OpType.Crit);
                     File.WriteAllText(objUtil.APPDATA_PATH + IBCOMMON + @"\map_perm.txt", "1");
                     return false;
                 }
@@ -79,11 +79,11 @@ namespace BrimeRel
                         try
                         {
                             new DBBackup().BackupDatabase(sDatabase, backuppath + sDatabase + ".bak");
-                            objUtil.Write_Log(sSessionFileName, string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_SQL_COMPLETE"), sDatabase, backuppath), 1);
+                            objUtil.Write_Log(sSessionFileName, string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_SQL_COMPLETE"), sDatabase, backuppath), (int)OpType.Info1);
                         }
                         catch (Exception ex)
                         {
-                            objUtil.Write_Log(sSessionFileName, string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_SQL_FAIL"), sDatabase, ex.Message), 2);
+                            objUtil.Write_Log(sSessionFileName, string.Format(LocalizationResourceManager.GetLocalizedMessage("MSG_ADV_BACKUP_SQL_FAIL"), sDatabase, ex.Message), (int)OpType.Crit);
                         }
                         nCompleted++;
                     }
