@@ -13,7 +13,7 @@ namespace BrimeRel.Tests
     /// <summary>Machine backup, with the disk report built from the WMI stand-in's data.</summary>
     public class MachineBackupTests
     {
-        private static Dictionary<string, object> I(string cls, string rel, params object[] kv)
+        private static Dictionary<string, object> Instance(string cls, string rel, params object[] kv)
         {
             var o = new Dictionary<string, object> { ["__CLASS"] = cls, ["__RELPATH"] = rel };
             for (int i = 0; i < kv.Length; i += 2)
@@ -29,7 +29,7 @@ namespace BrimeRel.Tests
         private static void Wmi(TestEnv env, string os, string partitionType, params (string path, object mbr, string gpt, bool boot)[] parts)
         {
             var d = new List<Dictionary<string, object>> {
-                I("Win32_OperatingSystem", "Win32_OperatingSystem=@", "Version", os, "BuildNumber", "1", "BootDevice", "\\Device\\HarddiskVolume1", "Caption", "Windows",
+                Instance("Win32_OperatingSystem", "Win32_OperatingSystem=@", "Version", os, "BuildNumber", "1", "BootDevice", "\\Device\\HarddiskVolume1", "Caption", "Windows",
                   "Name", "Windows", "OSArchitecture", "64-bit", "OSLanguage:uint32", 1033, "OSProductSuite:uint32", 256, "OSType:uint16", 18,
                   "PortableOperatingSystem", false, "Primary", true, "ProductType:uint32", 1, "Status", "OK") };
             Disk(d, 0, partitionType, parts);
@@ -42,22 +42,22 @@ namespace BrimeRel.Tests
         private static void Disk(List<Dictionary<string, object>> d, int disk, string partitionType, params (string path, object mbr, string gpt, bool boot)[] parts)
         {
             string drive = "Win32_DiskDrive.DeviceID=\"PHYSICALDRIVE" + disk + "\"";
-            d.Add(I("Win32_DiskDrive", drive, "Index:uint32", disk, "MediaType", "Fixed hard disk media", "Size:uint64", 64000000000, "BytesPerSector:uint32", 512));
-            d.Add(I("MSFT_Disk", "MSFT_Disk.Number=" + disk, "Number:uint32", disk, "BootFromDisk", disk == 0));
+            d.Add(Instance("Win32_DiskDrive", drive, "Index:uint32", disk, "MediaType", "Fixed hard disk media", "Size:uint64", 64000000000, "BytesPerSector:uint32", 512));
+            d.Add(Instance("MSFT_Disk", "MSFT_Disk.Number=" + disk, "Number:uint32", disk, "BootFromDisk", disk == 0));
             for (int n = 0; n < parts.Length; n++)
             {
                 var p = parts[n];
-                d.Add(I("Win32_DiskPartition", Part(disk, n), "DiskIndex:uint32", disk, "Index:uint32", n, "Type", partitionType, "PrimaryPartition", true,
+                d.Add(Instance("Win32_DiskPartition", Part(disk, n), "DiskIndex:uint32", disk, "Index:uint32", n, "Type", partitionType, "PrimaryPartition", true,
                     "Bootable", p.boot, "BootPartition", p.boot, "Size:uint64", 1000000 * (n + 1)));
-                d.Add(I("Win32_DiskDriveToDiskPartition", "", "Antecedent", drive, "Dependent", Part(disk, n)));
-                d.Add(I("MSFT_Partition", "MSFT_Partition.N=" + disk + "." + n, "DiskNumber:uint32", disk, "PartitionNumber:uint32", n + 1, "AccessPaths", new[] { p.path },
+                d.Add(Instance("Win32_DiskDriveToDiskPartition", "", "Antecedent", drive, "Dependent", Part(disk, n)));
+                d.Add(Instance("MSFT_Partition", "MSFT_Partition.N=" + disk + "." + n, "DiskNumber:uint32", disk, "PartitionNumber:uint32", n + 1, "AccessPaths", new[] { p.path },
                     "MbrType:uint16", p.mbr, "GptType", p.gpt, "Size:uint64", 1000000 * (n + 1), "IsSystem", p.path.Contains("?"), "IsBoot", p.boot));
                 if (!p.path.Contains("?"))
                 {
                     string l = p.path;
-                    d.Add(I("Win32_LogicalDisk", "Win32_LogicalDisk.DeviceID=\"" + l + "\"", "DeviceID", l, "Name", l, "FileSystem", "NTFS", "Size:uint64", 900000));
-                    d.Add(I("Win32_LogicalDiskToPartition", "", "Antecedent", Part(disk, n), "Dependent", "Win32_LogicalDisk.DeviceID=\"" + l + "\""));
-                    d.Add(I("MSFT_Volume", "MSFT_Volume.L=" + l, "DriveLetter", "", "Path", l, "FileSystem", "NTFS"));
+                    d.Add(Instance("Win32_LogicalDisk", "Win32_LogicalDisk.DeviceID=\"" + l + "\"", "DeviceID", l, "Name", l, "FileSystem", "NTFS", "Size:uint64", 900000));
+                    d.Add(Instance("Win32_LogicalDiskToPartition", "", "Antecedent", Part(disk, n), "Dependent", "Win32_LogicalDisk.DeviceID=\"" + l + "\""));
+                    d.Add(Instance("MSFT_Volume", "MSFT_Volume.L=" + l, "DriveLetter", "", "Path", l, "FileSystem", "NTFS"));
                 }
             }
         }
@@ -70,7 +70,7 @@ namespace BrimeRel.Tests
         }
 
         private static void Lock(TestEnv env, string volume) =>
-            Add(env, d => d.Add(I("Win32_EncryptableVolume", "E=" + volume, "DriveLetter", null, "DeviceID", volume, "ProtectionStatus:uint32", 2)));
+            Add(env, d => d.Add(Instance("Win32_EncryptableVolume", "E=" + volume, "DriveLetter", null, "DeviceID", volume, "ProtectionStatus:uint32", 2)));
 
         private static string Run(TestEnv env, string user)
         {

@@ -21,7 +21,7 @@ namespace System.ServiceProcess
 
         private string[] Lines => File.Exists(StateFile) ? File.ReadAllLines(StateFile) : new string[0];
 
-        private int Line
+        private int LineIndex
         {
             get
             {
@@ -33,12 +33,12 @@ namespace System.ServiceProcess
         }
 
         public ServiceControllerStatus Status =>
-            (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), Lines[Line].Split('=')[1].Trim(), true);
+            (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), Lines[LineIndex].Split('=')[1].Trim(), true);
 
         public void Start()
         {
             string[] lines = Lines;
-            lines[Line] = name + "=Running";
+            lines[LineIndex] = name + "=Running";
             File.WriteAllLines(StateFile, lines);
         }
 
